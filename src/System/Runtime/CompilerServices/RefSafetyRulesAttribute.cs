@@ -1,0 +1,19 @@
+/*
+ * Declares an internal attribute, allowed once per module, storing one integer version given at
+ * construction.
+ */
+using System;
+
+namespace System.Runtime.CompilerServices
+{
+	[AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
+	internal sealed class RefSafetyRulesAttribute : Attribute
+	{
+		public readonly int Version;
+
+		public RefSafetyRulesAttribute(int version)
+		{
+			Version = version;
+		}
+	}
+}
