@@ -72,12 +72,12 @@ namespace LanneRix.Core
 
                 // Grades compare by enum order, so Good also covers every higher grade; GoodTier3
                 // is always a subset of GoodItems.
-                if (it.Grade >= ItemGrade.Good)
+                if (it.Grade >= Grade.Good)
                 {
                     s.GoodItems++;
                     if (it.Tier >= Chapter2Tier) s.GoodTier3++;
                 }
-                if (it.Grade >= ItemGrade.Fine && it.Tier >= Chapter3Tier) s.FineTier5++;
+                if (it.Grade >= Grade.Fine && it.Tier >= Chapter3Tier) s.FineTier5++;
 
                 // WornItems counts every worn item, while Wearers counts distinct Profile.PlayerOf
                 // values, so three items worn under one such value give 3 and 1.

@@ -68,7 +68,7 @@ namespace LanneRix.Core
             data[StampKey] = stamp ?? "";
             // The grade, affix and value keys are written or removed together, so TryAffix never
             // sees a value left over from an earlier write.
-            if (grade == Grade.None || affix == Affix.None)
+            if (grade == Grade.Common || affix == Affix.None)
             {
                 data.Remove(GradeKey);
                 data.Remove(AffixKey);

@@ -114,7 +114,7 @@ namespace LanneRix.Core
                 var taker = MasterOrders.TakerOf(s, o, now);
                 // Awaiting takes precedence over taken: an order waiting for payment is never
                 // labelled "взят", even if TakerOf returns someone.
-                var line = o.State == OrderState.Awaiting ? "ждёт оплаты" : (taker != "" ? "взят" : "открыт");
+                var line = o.State == OrderState.Unpaid ? "ждёт оплаты" : (taker != "" ? "взят" : "открыт");
                 text.Append('\n').Append(string.Format("№{0} · {1} · {2} ур. {3} · не хуже: {4} · {5} монет · ",
                     o.Id, line, o.Prefab, o.Tier, Grades.Name(o.MinGrade), o.Coins)
                     + "заказчик " + st.NameOf(o.Customer) + " · мастер " + (o.Master == "" ? "любой" : st.NameOf(o.Master)));
@@ -187,7 +187,7 @@ namespace LanneRix.Core
             // no prefix at all. Any other grade gets its grade name and one affix effect.
             var grade = o.Grade == Grade.Masterpiece ? "Шедевр «" + o.MasterpieceName + "»! "
                 + Affixes.Effect(o.Affix, o.Value) + ", " + Affixes.Effect(o.Affix2, o.Value2) + ". "
-                : o.Grade == Grade.Plain ? "" : Grades.Name(o.Grade) + " изделие! " + Affixes.Effect(o.Affix, o.Value) + ". ";
+                : o.Grade == Grade.Common ? "" : Grades.Name(o.Grade) + " изделие! " + Affixes.Effect(o.Affix, o.Value) + ". ";
             // Xp of 0 is read as the period's full-experience allowance being used up. The message
             // then quotes DailyFullCrafts as the limit.
             var xp = o.Xp > 0 ? string.Format("+{0} опыта", o.Xp)

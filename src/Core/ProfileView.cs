@@ -159,6 +159,34 @@ namespace LanneRix.Core
         public readonly List<OrderView> Orders = new List<OrderView>(); // own orders newest first, then this craft's notices
         public readonly List<KeyValuePair<string, string>> TitleOptions = new List<KeyValuePair<string, string>>();
 
+        // Build unlocks: every listed piece with whether this player's sagas open it.
+        public List<BuildUnlockView> Unlocks = new List<BuildUnlockView>();
+
+        // Kell's dome: the right, the consecrated generator and the trial wins.
+        public bool DomeKnown;          // domes are on at the server
+        public bool DomeTaken;          // a generator is consecrated
+        public string DomeKey = "";     // the consecrated generator's key
+        public string DomeRight = "";   // the right's name, "" when off
+        public int DomeRadius;          // metres, 0 without a right
+        public int DomeLevel;
+        public int KellWins;
+        public int KellPlusWins;
+
+        // The raft: metres sailed and the title.
+        public bool RaftKnown;
+        public bool RaftAwarded;
+        public long RaftMeters;
+        public long RaftTitleMeters;
+
+        // The cart: the right, the consecrated cart, metres and the title.
+        public bool CartKnown;
+        public bool CartGranted;
+        public bool CartAwarded;
+        public bool CartTaken;
+        public string CartRight = "";
+        public long CartMeters;
+        public long CartTitleMeters;
+
         public ProfileView()
         {
         }
@@ -252,6 +280,26 @@ namespace LanneRix.Core
                 });
             }
             v.OrdersOn = cfg.OrdersEnabled;
+            v.Unlocks = BuildUnlocks.Views(cfg.BuildUnlocks, p);
+            v.DomeKnown = !data.DomeOff;
+            v.DomeTaken = p.DomeKey != "";
+            v.DomeKey = p.DomeKey;
+            v.DomeRight = cfg.DomeRight;
+            v.DomeRadius = Dome.Radius(cfg, p.DomeLevel);
+            v.DomeLevel = p.DomeLevel;
+            v.KellWins = p.KellWins;
+            v.KellPlusWins = p.KellPlusWins;
+            v.RaftKnown = !data.RaftOff;
+            v.RaftAwarded = p.RaftAwarded;
+            v.RaftMeters = p.RaftMeters;
+            v.RaftTitleMeters = cfg.RaftTitleMeters;
+            v.CartKnown = !data.CartOff;
+            v.CartGranted = p.CartGranted;
+            v.CartAwarded = p.CartAwarded;
+            v.CartTaken = p.CartKey != "";
+            v.CartRight = cfg.CartRight;
+            v.CartMeters = p.CartMeters;
+            v.CartTitleMeters = cfg.CartTitleMeters;
             // Orders are added before the no-craft return, so a player without a craft still sees
             // their own orders.
             AddOrders(data, cfg, p, key, now, v);
@@ -442,6 +490,13 @@ namespace LanneRix.Core
             // defaults.
             if (HuntKind != "")
                 Fields.Line(b, "hunt", HuntKind, HuntName, Fields.I(HuntMinutes));
+            foreach (var u in Unlocks)
+                Fields.Line(b, "unlock", u.Prefab, Fields.I(u.Tier), B(u.Sea), B(u.Full), B(u.Open));
+            Fields.Line(b, "dome", B(DomeKnown), B(DomeTaken), DomeKey, Fields.I(DomeRadius),
+                Fields.I(DomeLevel), Fields.I(KellWins), Fields.I(KellPlusWins), DomeRight);
+            Fields.Line(b, "raft", B(RaftKnown), B(RaftAwarded), Fields.L(RaftMeters), Fields.L(RaftTitleMeters));
+            Fields.Line(b, "cart", B(CartKnown), B(CartGranted), B(CartAwarded), B(CartTaken),
+                Fields.L(CartMeters), Fields.L(CartTitleMeters), CartRight);
             return b.ToString();
         }
 
@@ -570,11 +625,55 @@ namespace LanneRix.Core
                             v.HuntMinutes = Fields.Int(f[3]);
                         }
                         break;
+                    case "unlock":
+                        if (f.Length < 6) break;
+                        v.Unlocks.Add(new BuildUnlockView
+                        {
+                            Prefab = f[1], Tier = Fields.Int(f[2]), Sea = f[3] == "1",
+                            Full = f[4] == "1", Open = f[5] == "1"
+                        });
+                        break;
+                    case "dome":
+                        if (f.Length < 9) break;
+                        v.DomeKnown = f[1] == "1";
+                        v.DomeTaken = f[2] == "1";
+                        v.DomeKey = f[3];
+                        v.DomeRadius = Fields.Int(f[4]);
+                        v.DomeLevel = Fields.Int(f[5]);
+                        v.KellWins = Fields.Int(f[6]);
+                        v.KellPlusWins = Fields.Int(f[7]);
+                        v.DomeRight = f[8];
+                        break;
+                    case "raft":
+                        if (f.Length < 5) break;
+                        v.RaftKnown = f[1] == "1";
+                        v.RaftAwarded = f[2] == "1";
+                        v.RaftMeters = Lng(f[3]);
+                        v.RaftTitleMeters = Lng(f[4]);
+                        break;
+                    case "cart":
+                        if (f.Length < 8) break;
+                        v.CartKnown = f[1] == "1";
+                        v.CartGranted = f[2] == "1";
+                        v.CartAwarded = f[3] == "1";
+                        v.CartTaken = f[4] == "1";
+                        v.CartMeters = Lng(f[5]);
+                        v.CartTitleMeters = Lng(f[6]);
+                        v.CartRight = f[7];
+                        break;
                 }
             }
             return v;
         }
 
         private static string B(bool b) => b ? "1" : "0";
+
+        // A failed parse gives zero, as on the sea line.
+        private static long Lng(string s)
+        {
+            long.TryParse(s, System.Globalization.NumberStyles.Integer,
+                System.Globalization.CultureInfo.InvariantCulture, out var v);
+            return v;
+        }
     }
 }

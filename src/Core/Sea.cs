@@ -29,19 +29,28 @@ namespace LanneRix.Core {
     /// </summary>
     public static bool TryParseTitle(string code, out bool full) { full = code == "sea:full"; return full || code == "sea:pass"; }
 
+    /// <summary>The raft hull (Raft.Prefab): its right is kept apart from the sea ships.</summary>
+    public static readonly string[] RaftPrefabs = { Raft.Prefab };
+
     public static bool IsShipPrefab(string prefab) { return Array.IndexOf(ShipPrefabs, prefab) >= 0; }
+    public static bool IsRaftPrefab(string prefab) { return Array.IndexOf(RaftPrefabs, prefab) >= 0; }
 
     /// <summary>One entry "id:Prefab:Name" → definition, or null with a configuration
     /// warning. The prefab must be one of Valheim's own ship prefabs.</summary>
     public static SeaShipDef ParseShip(string text, string setting, List<string> warnings) {
+      return ParseShip(text, setting, warnings, ShipPrefabs);
+    }
+
+    /// <summary>The same, with the prefab checked against the given list (the raft right takes RaftPrefabs).</summary>
+    public static SeaShipDef ParseShip(string text, string setting, List<string> warnings, string[] prefabs) {
       text = (text ?? "").Trim();
       // Blank entries give null with no warning, unlike malformed ones.
       if (text.Length == 0) return null;
       string[] p = text.Split(':');
       // Needs exactly three fields, so a name holding ':' is rejected; the id and name must not be
-      // blank and the prefab must match ShipPrefabs exactly after trimming.
-      if (p.Length != 3 || p[0].Trim() == "" || p[2].Trim() == "" || !IsShipPrefab(p[1].Trim())) {
-        warnings.Add(setting + ": «" + text + "» — нужно id:Префаб:Имя, префаб " + string.Join(", ", ShipPrefabs) + "; право не выдаётся");
+      // blank and the prefab must match one of prefabs exactly after trimming.
+      if (p.Length != 3 || p[0].Trim() == "" || p[2].Trim() == "" || Array.IndexOf(prefabs, p[1].Trim()) < 0) {
+        warnings.Add(setting + ": «" + text + "» — нужно id:Префаб:Имя, префаб " + string.Join(", ", prefabs) + "; право не выдаётся");
         return null;
       }
       return new SeaShipDef { Id = p[0].Trim(), Prefab = p[1].Trim(), Name = p[2].Trim() };
