@@ -227,7 +227,7 @@ namespace LanneRix
             if (Connected && WornSent.Add(uid)) _server.Invoke("LanneRix_Worn", uid);
         }
 
-        public static void Request(string action, string arg)
+        public static void Request(string action, string arg = "")
         {
             if (Connected) _server.Invoke("LanneRix_Request", action, arg ?? "");
         }
@@ -239,6 +239,8 @@ namespace LanneRix
         public static void Tick()
         {
             DomeClient.Tick();
+            CartClient.Tick();
+            RaftClient.Tick();
             TickRunes();
             TickConfirmations();
             TickBills();

@@ -132,7 +132,7 @@ namespace LanneRix
                     // A 32-hex-digit uid ("N" format) is stored on the item before sending, so
                     // later equip reports can refer to it.
                     var uid = Guid.NewGuid().ToString("N");
-                    created.m_customData["sansara.Path.uid"] = uid;
+                    created.m_customData[ItemKeys.UidKey] = uid;
                     var tier = ItemInfo.TierOf(created);
                     var profile = ClientSide.Profile;
                     // A masterpiece needs a non-empty MasterpieceReady and the trophy for the

@@ -364,11 +364,17 @@ internal static class Hunt
     }
   }
 
-  internal static void OnGone(ZDO zdo, bool killed, List<ZNetPeer> marked)
+  /// <summary>The object carries the start tag of the hunt that is running now.</summary>
+  internal static bool IsActiveLeader(ZDO zdo)
+  {
+    return _state != null && _state.Active && zdo.GetString(TagKeyHash, "") == HuntPlanner.Tag(_state.StartedAt);
+  }
+
+  internal static void OnGone(ZDO zdo, bool killed, List<ZNetPeer> marked, bool destroyed)
   {
     // Only the object carrying this hunt's start tag ends the hunt. Destruction of any other
     // tagged object is ignored.
-    if (_state == null || !_state.Active || zdo.GetString(TagKeyHash, "") != HuntPlanner.Tag(_state.StartedAt))
+    if (!IsActiveLeader(zdo))
     {
       return;
     }
@@ -750,17 +756,15 @@ internal static class Hunt
     }
   }
 
-  private static ZDO Create(int hash, GameObject prefab, Vector3 pos, int level, Vector3 patrol)
+  internal static ZDO CreateSkippingEwp(Vector3 pos, int hash)
   {
-    ZNetView view = prefab.GetComponent<ZNetView>();
-    ZDO zdo;
     // An external Skip flag, if present, is set during creation and restored afterwards, but only
     // when a previous value was read.
     object previous = EwpSkip?.GetValue(null);
     try
     {
       EwpSkip?.SetValue(null, true);
-      zdo = ZDOMan.instance.CreateNewZDO(pos, hash);
+      return ZDOMan.instance.CreateNewZDO(pos, hash);
     }
     finally
     {
@@ -769,6 +773,12 @@ internal static class Hunt
         EwpSkip.SetValue(null, previous);
       }
     }
+  }
+
+  private static ZDO Create(int hash, GameObject prefab, Vector3 pos, int level, Vector3 patrol)
+  {
+    ZNetView view = prefab.GetComponent<ZNetView>();
+    ZDO zdo = CreateSkippingEwp(pos, hash);
     // Persistent and despawnInDay false keep the creature alive across unloads and daytime. Patrol
     // ties it to the patrol point.
     zdo.Persistent = true;

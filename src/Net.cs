@@ -29,5 +29,11 @@ namespace LanneRix
 
         public const string Payout = "LanneRix_Payout";
         public const string SeaTag = "LanneRix_SeaTag";
+
+        /// <summary>The dome note's text: the generator key and the reward, split by DomeClient.OnNote at the first tab.</summary>
+        public static string DomeTagText(string domeKey, string reward)
+        {
+            return (domeKey ?? "") + "\t" + (reward ?? "");
+        }
     }
 }

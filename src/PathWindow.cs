@@ -493,7 +493,7 @@ namespace LanneRix
             Header(v.Name);
             Line($"Титул: {(v.Title == "" ? "нет" : v.Title)}");
             Line($"Слава: {v.Renown}");
-            Line(v.Craft == Craft.Unset
+            Line(v.Craft == Craft.None
                 ? "Ремесло не выбрано — вкладка «Ремесло»."
                 : $"Ремесло: {Crafts.Name(v.Craft)}, {Ranks.Name(v.Rank)}");
             List<TitleButton> choice = PathTexts.TitleButtons(v);
@@ -523,7 +523,7 @@ namespace LanneRix
         private static void DrawCraft(ProfileView v)
         {
             PathSettings settings = PathHelp.Settings();
-            if (v.Craft == Craft.Unset)
+            if (v.Craft == Craft.None)
             {
                 Line("Выберите ремесло. Оно ничего не запрещает: любые вещи делаются как обычно, а изделия "
                      + "своего ремесла со временем выходят лучше и получают ваше клеймо, стопки — лишнюю партию.");
@@ -572,7 +572,7 @@ namespace LanneRix
                 Line($"Сменить ремесло можно после {v.NextSwitch}.");
                 return;
             }
-            if (v.Craft != Craft.Unset)
+            if (v.Craft != Craft.None)
             {
                 if (!_switchOpen)
                 {
@@ -594,8 +594,8 @@ namespace LanneRix
                 string code = Crafts.Code(craft);
                 if (_confirm == code)
                 {
-                    Line(v.Craft == Craft.Unset
-                        ? $"Стать: {Crafts.Name(craft)}? Сменить ремесло можно будет через {PathTexts.Num(v.SwitchDays)} дн."
+                    Line(v.Craft == Craft.None
+                        ? $"Стать: {Crafts.Name(craft)}? Сменить ремесло можно будет через {PathTexts.Num((float)v.SwitchDays)} дн."
                         : $"Сменить на: {Crafts.Name(craft)}? Опыт нынешнего ремесла обнулится, {v.KeepPercent} % перейдёт в новое.");
                     AddConfirm(() =>
                     {
@@ -611,14 +611,14 @@ namespace LanneRix
                 else
                 {
                     Line($"{Crafts.Name(craft)} — {Crafts.Makes(craft)}.");
-                    AddButton((v.Craft == Craft.Unset ? "Стать: " : "Сменить на: ") + Crafts.Name(craft), () =>
+                    AddButton((v.Craft == Craft.None ? "Стать: " : "Сменить на: ") + Crafts.Name(craft), () =>
                     {
                         _confirm = code;
                         _dirty = true;
                     });
                 }
             }
-            if (v.Craft != Craft.Unset) AddButton("Не менять", () =>
+            if (v.Craft != Craft.None) AddButton("Не менять", () =>
             {
                 _confirm = "";
                 _switchOpen = false;
@@ -767,7 +767,7 @@ namespace LanneRix
         private static void DrawMasterSaga(ProfileView v)
         {
             Header("Сага «Путь мастера»");
-            if (v.Craft == Craft.Unset)
+            if (v.Craft == Craft.None)
             {
                 Line("«Путь мастера» начинается с выбора ремесла.");
                 return;

@@ -1,0 +1,141 @@
+// Stand-in for the game's process loop and its network: one dedicated server and clients in one process.
+// Each side has its own ZNet, routed RPC and (on a client) local player and HUD; the world (ZDOMan,
+// ZNetScene, ObjectDB) is shared, in place of ZDO sync. A frame enters each side in turn: it sets that
+// side's globals, delivers its waiting messages (what ZNet.Update does with its sockets) and calls the
+// Update of the plugins it was given, as Unity calls a BepInEx plugin's Update every frame.
+using System.Collections.Generic;
+using UnityEngine;
+
+public sealed class GameSession
+{
+    public sealed class Side
+    {
+        public string Name = "";
+        public bool IsServer;
+        public ZNet Net;
+        public ZRoutedRpc Routed;
+        public Player LocalPlayer;
+        public MessageHud MessageHud;
+        public Chat Chat;
+        public Hud Hud;
+        public InventoryGui InventoryGui;
+        public Menu Menu;
+        public Console Console;
+        public Minimap Minimap;
+        /// <summary>On a client: its end of the link to the server. On the server: null.</summary>
+        public ZNetPeer ServerPeer;
+        /// <summary>On a client: the server's end of its link.</summary>
+        public ZNetPeer PeerOnServer;
+    }
+
+    public readonly Side Server;
+    public readonly List<Side> Clients = new List<Side>();
+    private readonly MonoBehaviour[] m_plugins;
+    private long m_nextUid = 1000L;
+
+    /// <summary>Starts a dedicated server for the world; the plugins' Update runs on every side's frame.</summary>
+    public GameSession(string worldName, params MonoBehaviour[] plugins)
+    {
+        m_plugins = plugins ?? new MonoBehaviour[0];
+        if (ZDOMan.instance == null) ZDOMan.instance = new ZDOMan();
+        Server = NewSide("server", true, worldName);
+        Enter(Server);
+    }
+
+    private Side NewSide(string name, bool server, string worldName)
+    {
+        long uid = m_nextUid++;
+        var side = new Side { Name = name, IsServer = server };
+        side.Routed = new ZRoutedRpc(server) { m_id = uid };
+        side.Net = new GameObject("_ZNet " + name).AddComponent<ZNet>();
+        side.Net.m_isServer = server;
+        side.Net.m_isDedicated = server;
+        side.Net.m_sessionID = uid;
+        side.Net.m_world = new World(worldName);
+        side.Net.m_routedRpc = side.Routed;
+        return side;
+    }
+
+    /// <summary>
+    /// Connects a client as the named player: the client's side, its player object with its ZDO, and a
+    /// pair of linked ZRpc ends; ZNet.OnNewConnection runs on each side with that side's end.
+    /// </summary>
+    public Side Connect(string playerName, string hostName, long playerId, Vector3 position = default(Vector3))
+    {
+        Side client = NewSide(playerName, false, Server.Net.GetWorldName());
+        Clients.Add(client);
+        Enter(client);
+        var ui = new GameObject("_GameGui " + playerName);
+        client.MessageHud = ui.AddComponent<MessageHud>();
+        client.Chat = ui.AddComponent<Chat>();
+        client.Hud = ui.AddComponent<Hud>();
+        client.InventoryGui = ui.AddComponent<InventoryGui>();
+        client.Menu = ui.AddComponent<Menu>();
+        client.Console = ui.AddComponent<Console>();
+        client.Minimap = ui.AddComponent<Minimap>();
+
+        ZDO zdo = ZDOMan.instance.CreateNewZDO(position, "Player".GetStableHashCode());
+        var body = new GameObject(playerName);
+        body.SetActive(false);
+        body.transform.position = position;
+        ZNetView view = body.AddComponent<ZNetView>();
+        ZNetScene.instance?.AddInstance(zdo, view);
+        if (ZNetScene.instance == null) view.m_zdo = zdo;
+        body.AddComponent<VisEquipment>();
+        client.LocalPlayer = body.AddComponent<Player>();
+        body.SetActive(true);
+        client.LocalPlayer.SetPlayerID(playerId, playerName);
+        Player.m_localPlayer = client.LocalPlayer;
+
+        client.ServerPeer = new ZNetPeer(new ZLinkSocket(""), true) { m_uid = Server.Net.GetUID() };
+        client.PeerOnServer = new ZNetPeer(new ZLinkSocket(hostName), false)
+        {
+            m_uid = client.Net.GetUID(), m_playerName = playerName, m_characterID = zdo.m_uid, m_refPos = position
+        };
+        ZRpc.Link(client.PeerOnServer.m_rpc, client.ServerPeer.m_rpc);
+        Enter(Server);
+        Server.Net.OnNewConnection(client.PeerOnServer);
+        Enter(client);
+        client.Net.OnNewConnection(client.ServerPeer);
+        return client;
+    }
+
+    /// <summary>Sets the side's globals, as if this process were that side.</summary>
+    public void Enter(Side side)
+    {
+        ZNet.instance = side.Net;
+        ZRoutedRpc.instance = side.Routed;
+        Application.isBatchMode = side.IsServer;
+        Player.m_localPlayer = side.LocalPlayer;
+        MessageHud.instance = side.MessageHud;
+        Chat.instance = side.Chat;
+        Hud.instance = side.Hud;
+        InventoryGui.instance = side.InventoryGui;
+        Menu.instance = side.Menu;
+        Console.instance = side.Console;
+        Minimap.instance = side.Minimap;
+    }
+
+    /// <summary>One frame of the given length: the server's, then each client's.</summary>
+    public void Frame(float seconds)
+    {
+        Time.Advance(seconds);
+        Step(Server);
+        foreach (Side client in Clients.ToArray()) Step(client);
+        Input.keysDown.Clear();
+    }
+
+    /// <summary>Frames of the given length until the given game time has passed.</summary>
+    public void Run(float seconds, float frame = 0.1f)
+    {
+        for (float t = 0f; t < seconds; t += frame) Frame(frame);
+    }
+
+    private void Step(Side side)
+    {
+        Enter(side);
+        side.Net.Update();
+        foreach (MonoBehaviour plugin in m_plugins)
+            if (plugin != null && plugin.isActiveAndEnabled) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
+    }
+}

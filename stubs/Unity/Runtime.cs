@@ -1,0 +1,51 @@
+// Stand-in for Unity's Time, Application, Input and KeyCode: only the members the plugin calls, with
+// host hooks. The host advances the clocks (Time.Advance, or the setters), switches
+// Application.isBatchMode per side, and presses keys through Input.keysDown / Input.keysHeld.
+using System.Collections.Generic;
+
+namespace UnityEngine {
+  public static class Time {
+    public static float time { get; set; }
+    public static float unscaledTime { get; set; }
+    public static float realtimeSinceStartup { get; set; }
+    public static float deltaTime { get; set; }
+    public static int frameCount { get; set; }
+
+    // One host frame of the given length: every clock moves on and the frame counter rises.
+    public static void Advance(float seconds) {
+      deltaTime = seconds;
+      time += seconds;
+      unscaledTime += seconds;
+      realtimeSinceStartup += seconds;
+      frameCount++;
+    }
+  }
+
+  public static class Application {
+    public static bool isBatchMode { get; set; }
+  }
+
+  public static class Input {
+    // Keys pressed this frame (GetKeyDown) and keys held (GetKey); the host fills and clears them.
+    public static readonly HashSet<KeyCode> keysDown = new HashSet<KeyCode>();
+    public static readonly HashSet<KeyCode> keysHeld = new HashSet<KeyCode>();
+
+    public static bool GetKeyDown(KeyCode key) => keysDown.Contains(key);
+    public static bool GetKey(KeyCode key) => keysHeld.Contains(key) || keysDown.Contains(key);
+  }
+
+  public enum KeyCode {
+    None = 0, Backspace = 8, Tab = 9, Return = 13, Pause = 19, Escape = 27, Space = 32,
+    Alpha0 = 48, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52, Alpha5 = 53, Alpha6 = 54, Alpha7 = 55, Alpha8 = 56, Alpha9 = 57,
+    A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, H = 104, I = 105, J = 106, K = 107, L = 108, M = 109,
+    N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116, U = 117, V = 118, W = 119, X = 120, Y = 121, Z = 122,
+    Delete = 127,
+    Keypad0 = 256, Keypad1 = 257, Keypad2 = 258, Keypad3 = 259, Keypad4 = 260, Keypad5 = 261, Keypad6 = 262, Keypad7 = 263,
+    Keypad8 = 264, Keypad9 = 265, KeypadEnter = 271,
+    UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, Insert = 277, Home = 278, End = 279, PageUp = 280, PageDown = 281,
+    F1 = 282, F2 = 283, F3 = 284, F4 = 285, F5 = 286, F6 = 287, F7 = 288, F8 = 289, F9 = 290, F10 = 291, F11 = 292, F12 = 293,
+    F13 = 294, F14 = 295, F15 = 296,
+    RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
+    Mouse0 = 323, Mouse1 = 324, Mouse2 = 325,
+  }
+}
