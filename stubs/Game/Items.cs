@@ -429,7 +429,8 @@ public class ItemDrop : MonoBehaviour
     protected void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
+        // A copy's drop prefab is the prefab, never the copy itself (the game keeps it out of serialization).
+        if ((m_itemData.m_dropPrefab == null || m_itemData.m_dropPrefab == gameObject) && ObjectDB.instance != null)
             m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
         if (m_nview != null && m_nview.IsValid()) Load();
     }

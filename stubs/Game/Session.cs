@@ -100,6 +100,17 @@ public sealed class GameSession
         return client;
     }
 
+    /// <summary>
+    /// The client's connection is made anew (as when a player reconnects): ZNet.OnNewConnection runs on the
+    /// client with its end again. The plugin's client half is static, as in a game process that holds one
+    /// client, so in this one process it serves the client that connected last.
+    /// </summary>
+    public void Reconnect(Side client)
+    {
+        Enter(client);
+        client.Net.OnNewConnection(client.ServerPeer);
+    }
+
     /// <summary>Sets the side's globals, as if this process were that side.</summary>
     public void Enter(Side side)
     {
