@@ -26,11 +26,26 @@ namespace LanneRix.Tests
             _session.Run(2f);
         }
 
-        /// <summary>Runs frames, then leaves the process on the client's side.</summary>
+        private static GameSession.Side _focus;
+
+        /// <summary>
+        /// Makes the plugin's client half serve the given client (it serves the one that connected last, as a
+        /// game process serves its one player): reconnects it when needed and waits for its profile.
+        /// </summary>
+        public static void Use(GameSession.Side client)
+        {
+            _focus = client;
+            Session.Enter(client);
+            if (ClientSide.Connected) return;
+            Session.Reconnect(client);
+            Run(6f);
+        }
+
+        /// <summary>Runs frames, then leaves the process on the side of the client in use.</summary>
         public static void Run(float seconds)
         {
             Session.Run(seconds);
-            Session.Enter(Client);
+            Session.Enter(_focus ?? Client);
         }
     }
 }
