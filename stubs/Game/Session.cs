@@ -32,6 +32,7 @@ public sealed class GameSession
     public readonly List<Side> Clients = new List<Side>();
     private readonly MonoBehaviour[] m_plugins;
     private long m_nextUid = 1000L;
+    private Side m_entered;
 
     /// <summary>Starts a dedicated server for the world; the plugins' Update runs on every side's frame.</summary>
     public GameSession(string worldName, params MonoBehaviour[] plugins)
@@ -114,6 +115,7 @@ public sealed class GameSession
     /// <summary>Sets the side's globals, as if this process were that side.</summary>
     public void Enter(Side side)
     {
+        m_entered = side;
         ZNet.instance = side.Net;
         ZRoutedRpc.instance = side.Routed;
         Application.isBatchMode = side.IsServer;
@@ -131,9 +133,16 @@ public sealed class GameSession
     public void Frame(float seconds)
     {
         Time.Advance(seconds);
-        Step(Server);
-        foreach (Side client in Clients.ToArray()) Step(client);
+        // Each player has their own keyboard: the keys pressed before the frame reach only the
+        // side that was entered then (the client in use). That client's frame comes first, so the
+        // plugin's static client half serves it before the other clients' frames touch it.
+        Side keyboard = m_entered;
+        var keys = new HashSet<KeyCode>(Input.keysDown);
+        Step(Server, keyboard == Server ? keys : null);
+        if (Clients.Contains(keyboard)) Step(keyboard, keys);
+        foreach (Side client in Clients.ToArray()) if (client != keyboard) Step(client, null);
         Input.keysDown.Clear();
+        m_entered = keyboard; // still the side in use for the next frame
     }
 
     /// <summary>Frames of the given length until the given game time has passed.</summary>
@@ -142,8 +151,10 @@ public sealed class GameSession
         for (float t = 0f; t < seconds; t += frame) Frame(frame);
     }
 
-    private void Step(Side side)
+    private void Step(Side side, HashSet<KeyCode> keys)
     {
+        Input.keysDown.Clear();
+        if (keys != null) Input.keysDown.UnionWith(keys);
         Enter(side);
         side.Net.Update();
         foreach (MonoBehaviour plugin in m_plugins)
