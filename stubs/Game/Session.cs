@@ -2,7 +2,10 @@
 // Each side has its own ZNet, routed RPC and (on a client) local player and HUD; the world (ZDOMan,
 // ZNetScene, ObjectDB) is shared, in place of ZDO sync. A frame enters each side in turn: it sets that
 // side's globals, delivers its waiting messages (what ZNet.Update does with its sockets) and calls the
-// Update of the plugins it was given, as Unity calls a BepInEx plugin's Update every frame.
+// Update of the plugins it was given, as Unity calls a BepInEx plugin's Update every frame. The
+// plugins' state is static, as in a game process that holds one client, so on the clients' side
+// they run in the client in use only (the client last entered, whose player also has the keyboard);
+// the other clients' frames only deliver their messages.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -32,9 +35,9 @@ public sealed class GameSession
     public readonly List<Side> Clients = new List<Side>();
     private readonly MonoBehaviour[] m_plugins;
     private long m_nextUid = 1000L;
-    private Side m_entered;
+    private Side m_inUse;
 
-    /// <summary>Starts a dedicated server for the world; the plugins' Update runs on every side's frame.</summary>
+    /// <summary>Starts a dedicated server for the world; the plugins' Update runs on the server's and the client in use's frames.</summary>
     public GameSession(string worldName, params MonoBehaviour[] plugins)
     {
         m_plugins = plugins ?? new MonoBehaviour[0];
@@ -115,7 +118,7 @@ public sealed class GameSession
     /// <summary>Sets the side's globals, as if this process were that side.</summary>
     public void Enter(Side side)
     {
-        m_entered = side;
+        if (!side.IsServer) m_inUse = side;
         ZNet.instance = side.Net;
         ZRoutedRpc.instance = side.Routed;
         Application.isBatchMode = side.IsServer;
@@ -133,16 +136,17 @@ public sealed class GameSession
     public void Frame(float seconds)
     {
         Time.Advance(seconds);
-        // Each player has their own keyboard: the keys pressed before the frame reach only the
-        // side that was entered then (the client in use). That client's frame comes first, so the
-        // plugin's static client half serves it before the other clients' frames touch it.
-        Side keyboard = m_entered;
+        Side inUse = m_inUse;
         var keys = new HashSet<KeyCode>(Input.keysDown);
-        Step(Server, keyboard == Server ? keys : null);
-        if (Clients.Contains(keyboard)) Step(keyboard, keys);
-        foreach (Side client in Clients.ToArray()) if (client != keyboard) Step(client, null);
         Input.keysDown.Clear();
-        m_entered = keyboard; // still the side in use for the next frame
+        Step(Server, true);
+        foreach (Side client in Clients.ToArray())
+        {
+            if (client == inUse) Input.keysDown.UnionWith(keys);
+            Step(client, client == inUse);
+            Input.keysDown.Clear();
+        }
+        m_inUse = inUse;
     }
 
     /// <summary>Frames of the given length until the given game time has passed.</summary>
@@ -151,13 +155,12 @@ public sealed class GameSession
         for (float t = 0f; t < seconds; t += frame) Frame(frame);
     }
 
-    private void Step(Side side, HashSet<KeyCode> keys)
+    private void Step(Side side, bool plugins)
     {
-        Input.keysDown.Clear();
-        if (keys != null) Input.keysDown.UnionWith(keys);
         Enter(side);
         side.Net.Update();
-        foreach (MonoBehaviour plugin in m_plugins)
-            if (plugin != null && plugin.isActiveAndEnabled) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
+        if (plugins)
+            foreach (MonoBehaviour plugin in m_plugins)
+                if (plugin != null && plugin.isActiveAndEnabled) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
     }
 }

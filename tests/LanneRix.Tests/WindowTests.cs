@@ -204,5 +204,121 @@ namespace LanneRix.Tests
             Close();
             World.Use(World.Client);
         }
+
+        private static InputField Field(string placeholder) =>
+            GUIManager.CustomGUIFront.GetComponentsInChildren<InputField>().First(f => ((Text)f.placeholder).text == placeholder);
+
+        /// <summary>Clicks the first button with the label drawn after the row that starts with the text.</summary>
+        private static void ClickAfter(string rowStart, string label)
+        {
+            bool seen = false;
+            foreach (Component c in GUIManager.CustomGUIFront.GetComponentsInChildren<Component>())
+            {
+                if (c is Text t && t.text.StartsWith(rowStart) || c is TMP_Text m && m.text.StartsWith(rowStart)) seen = true;
+                if (!seen || !(c is Button b) || Label(b) != label) continue;
+                b.onClick.Invoke();
+                World.Run(0.5f);
+                return;
+            }
+            throw new InvalidOperationException($"no «{label}» after «{rowStart}»");
+        }
+
+        private static int Coins(GameSession.Side side) => side.LocalPlayer.GetInventory().CountItems("$item_coins");
+
+        /// <summary>Fills the new-order form for a flint knife and asks; «Да» is left to the caller.</summary>
+        private static void AskOrder(int coins, string master)
+        {
+            OpenAt("Заказы");
+            Field("Поиск по названию").text = "knife";
+            World.Run(0.2f);
+            Click("$item_knifeflint · Кузнец");
+            Field("Плата, монет").text = coins.ToString();
+            Field("Мастер (имя, по желанию)").text = master;
+            Click("Заказать");
+        }
+
+        private static OrderView Mine() => ClientSide.Profile.Orders.Where(o => o.Role == "mine").OrderBy(o => o.Id).Last();
+
+        [Fact]
+        public void MasterOrderIsPaidTakenAndFulfilled_PayoutOnce_DropCancelExpiryAndTooFewCoins()
+        {
+            var master = NewPlayer("Эйвинд", 76561198000000066L);
+            ClientSide.Request("choose", Crafts.Code(Craft.Smith));
+            var customer = NewPlayer("Гудрун", 76561198000000067L);
+            customer.LocalPlayer.GetInventory().AddItem("Coins", 300, 1, 0, 0L, "");
+
+            AskOrder(100, "Эйвинд");
+            Click("Да"); // order-new → LanneRix_OrderBill: the coins go, the bill is kept
+            Assert.Equal(200, Coins(customer));
+            Assert.True(customer.LocalPlayer.m_customData.ContainsKey(ClientSide.BillsKey));
+            World.Run(1f); // order-paid → LanneRix_OrderPaidSeen: the bill is done with
+            Assert.False(customer.LocalPlayer.m_customData.ContainsKey(ClientSide.BillsKey));
+            int id = Mine().Id;
+            Assert.Equal("open", Mine().State);
+
+            Close();
+            World.Use(master);
+            OpenAt("Заказы");
+            ClickAfter("№" + id + " ", "Взять");
+            Assert.True(ClientSide.Profile.Orders.Single(o => o.Id == id).TakenByMe);
+            Close();
+            Inventory tools = master.LocalPlayer.GetInventory();
+            tools.AddItem("Wood", 2, 1, 0, 0L, "");
+            tools.AddItem("Flint", 4, 1, 0, 0L, "");
+            InventoryGui.instance.m_craftRecipe = ObjectDB.instance.m_recipes.First(r => r.m_item.name == "KnifeFlint");
+            InventoryGui.instance.DoCrafting(master.LocalPlayer);
+            World.Run(1f);
+            ItemDrop.ItemData knife = tools.GetAllItems().First(i => i.m_dropPrefab.name == "KnifeFlint");
+            tools.RemoveItem(knife); // handed over
+            customer.LocalPlayer.GetInventory().AddItem(knife);
+            World.Use(customer);
+            customer.LocalPlayer.EquipItem(knife);
+            World.Run(1f);
+            World.Use(master);
+            World.Run(6f); // a scan: a payout not yet taken would come again
+            Assert.Equal(100, Coins(master));
+            Assert.Single(Plugin.Log.Lines, l => l.Contains("Эйвинд получил(а) 100 монет за заказ №" + id));
+            Assert.Empty(ServerSide.State.PayoutsFor(Profile.KeyOf("Steam_76561198000000066", "Эйвинд")));
+
+            // Taken and dropped, then cancelled with the coins back.
+            World.Use(customer);
+            AskOrder(100, "");
+            Click("Да");
+            World.Run(1f);
+            int second = Mine().Id;
+            Assert.Equal(100, Coins(customer));
+            Close();
+            World.Use(master);
+            OpenAt("Заказы");
+            ClickAfter("№" + second + " ", "Взять");
+            ClickAfter("№" + second + " ", "Отказаться");
+            Assert.False(ClientSide.Profile.Orders.Single(o => o.Id == second).TakenByMe);
+            Close();
+            World.Use(customer);
+            OpenAt("Заказы");
+            ClickAfter("№" + second + " ", "Отменить");
+            Assert.Equal(200, Coins(customer));
+            Assert.Equal("cancelled", Mine().State);
+
+            // The order's days pass: it burns at the next scan and the coins come back.
+            AskOrder(100, "");
+            Click("Да");
+            World.Run(1f);
+            ServerSide.State.Orders[Mine().Id].Created -= (long)(PluginConfig.OrderDays.Value * 86400f) + 1;
+            World.Run(6f);
+            Assert.Equal(200, Coins(customer));
+            Assert.Contains(customer.MessageHud.m_shown, m => m.m_text.Contains("сгорел"));
+
+            // Coins spent between the question and «Да»: the bill cannot be paid, the order is cancelled.
+            AskOrder(150, "");
+            customer.LocalPlayer.GetInventory().RemoveItem("$item_coins", 100);
+            Click("Да");
+            Assert.Equal(100, Coins(customer));
+            Assert.Contains(customer.MessageHud.m_shown, m => m.m_text.StartsWith("Не хватает монет на заказ №" + Mine().Id));
+            Close(); OpenAt("Заказы");
+            Assert.Equal("unpaid-expired", Mine().State);
+            Close();
+            World.Use(World.Client);
+        }
     }
 }
