@@ -35,7 +35,7 @@ public sealed class GameSession
     public readonly List<Side> Clients = new List<Side>();
     private readonly MonoBehaviour[] m_plugins;
     private long m_nextUid = 1000L;
-    private Side m_inUse;
+    private Side m_inUse, m_frameInUse;
 
     /// <summary>Starts a dedicated server for the world; the plugins' Update runs on the server's and the client in use's frames.</summary>
     public GameSession(string worldName, params MonoBehaviour[] plugins)
@@ -118,7 +118,7 @@ public sealed class GameSession
     /// <summary>Sets the side's globals, as if this process were that side.</summary>
     public void Enter(Side side)
     {
-        if (!side.IsServer) m_inUse = side;
+        if (!side.IsServer && m_frameInUse == null) m_inUse = side;
         ZNet.instance = side.Net;
         ZRoutedRpc.instance = side.Routed;
         Application.isBatchMode = side.IsServer;
@@ -136,17 +136,17 @@ public sealed class GameSession
     public void Frame(float seconds)
     {
         Time.Advance(seconds);
-        Side inUse = m_inUse;
+        m_frameInUse = m_inUse;
         var keys = new HashSet<KeyCode>(Input.keysDown);
         Input.keysDown.Clear();
-        Step(Server, true);
+        Step(Server);
         foreach (Side client in Clients.ToArray())
         {
-            if (client == inUse) Input.keysDown.UnionWith(keys);
-            Step(client, client == inUse);
+            if (client == m_frameInUse) Input.keysDown.UnionWith(keys); // each player has their own keyboard
+            Step(client);
             Input.keysDown.Clear();
         }
-        m_inUse = inUse;
+        m_frameInUse = null;
     }
 
     /// <summary>Frames of the given length until the given game time has passed.</summary>
@@ -155,12 +155,11 @@ public sealed class GameSession
         for (float t = 0f; t < seconds; t += frame) Frame(frame);
     }
 
-    private void Step(Side side, bool plugins)
+    private void Step(Side side)
     {
         Enter(side);
         side.Net.Update();
-        if (plugins)
-            foreach (MonoBehaviour plugin in m_plugins)
-                if (plugin != null && plugin.isActiveAndEnabled) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
+        foreach (MonoBehaviour plugin in m_plugins)
+            if (plugin != null && plugin.isActiveAndEnabled && (side.IsServer || side == m_frameInUse)) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
     }
 }

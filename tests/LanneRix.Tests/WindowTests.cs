@@ -320,5 +320,114 @@ namespace LanneRix.Tests
             Close();
             World.Use(World.Client);
         }
+
+        private static int _deals;
+
+        /// <summary>Another plugin adds its tab at load, before any window is built (as in its Awake).</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void RegisterTradeTab() => PathTabs.Register("Торг", () =>
+        {
+            PathTabs.Header("Торг у причала");
+            PathTabs.Line("Сделок: " + _deals);
+            PathTabs.Button("Торговать", () => _deals++);
+        });
+
+        [Fact]
+        public void ExternalTabStandsBeforeHelp_ItsButtonRuns_RefreshRedraws()
+        {
+            World.Use(World.Client);
+            OpenAt("Заказы");
+            List<string> tabs = Buttons().Select(Label).TakeWhile(l => l != "Помощь").ToList();
+            Assert.Equal("Торг", tabs.Last());
+            Click("Торг");
+            Assert.Contains("Торг у причала", Lines());
+            int before = _deals;
+            Click("Торговать");
+            Assert.Equal(before + 1, _deals);
+            Assert.Contains("Сделок: " + before, Lines()); // drawn until the plugin asks to redraw
+            PathTabs.Refresh();
+            World.Run(0.2f);
+            Assert.Contains("Сделок: " + (before + 1), Lines());
+            Close();
+        }
+
+        [Fact]
+        public void OpenWindowTakesTheGamesInput_EscAndChatBindsStayWithTheField()
+        {
+            World.Use(World.Client);
+            Player player = World.Client.LocalPlayer;
+            var controller = player.gameObject.GetComponent<PlayerController>() ?? player.gameObject.AddComponent<PlayerController>();
+            int ran = 0;
+            new Terminal.ConsoleCommand("lannerix_window_bind", "", _ => ran++);
+            Terminal.AddBind(KeyCode.K, "lannerix_window_bind");
+            ServerDevcommands.BindManager.Binds.Add(new KeyValuePair<KeyCode, string>(KeyCode.K, "lannerix_window_bind"));
+            try
+            {
+                OpenAt("Заказы");
+                Assert.False(controller.TakeInput());
+                Assert.False(player.TakeInput());
+
+                Field("Поиск по названию").ActivateInputField(); // the player clicks into the field
+                World.Run(0.2f);
+                Input.keysDown.Add(KeyCode.Escape);
+                Input.keysDown.Add(KeyCode.K);
+                World.Client.Menu.Update();
+                World.Client.Chat.Update();
+                Assert.Empty(ServerDevcommands.BindManager.GetBestKeyCommands());
+                World.Run(0.2f);
+                Assert.False(Menu.IsVisible());
+                Assert.Equal(0, ran);
+                Assert.True(Open); // Esc stayed with the field
+
+                Click("Закрыть (Esc)");
+                Assert.True(controller.TakeInput());
+                Assert.True(player.TakeInput());
+                Input.keysDown.Add(KeyCode.K);
+                World.Client.Chat.Update();
+                Assert.Single(ServerDevcommands.BindManager.GetBestKeyCommands());
+                Input.keysDown.Clear();
+                Assert.Equal(1, ran);
+            }
+            finally
+            {
+                Terminal.GetBinds().Remove(KeyCode.K);
+                ServerDevcommands.BindManager.Binds.RemoveAll(b => b.Key == KeyCode.K);
+            }
+        }
+
+        [Fact]
+        public void ForgeBonusAndRenownAreExportedForOtherMods()
+        {
+            var side = NewPlayer("Рагнар", 76561198000000068L);
+            ClientSide.Request("choose", Crafts.Code(Craft.Smith));
+            Admin("path xp Рагнар smith 400");
+            for (int ch = 1; ch <= 5; ch++) Admin("path seadeed Рагнар " + ch);
+            string good = PluginConfig.GoodChance.Value, fine = PluginConfig.FineChance.Value;
+            PluginConfig.GoodChance.Value = "100,100,100,100";
+            PluginConfig.FineChance.Value = "0,0,0,0";
+            try
+            {
+                Inventory bag = side.LocalPlayer.GetInventory();
+                bag.AddItem("Wood", 2, 1, 0, 0L, "");
+                bag.AddItem("Flint", 4, 1, 0, 0L, "");
+                InventoryGui.instance.m_craftRecipe = ObjectDB.instance.m_recipes.First(r => r.m_item.name == "KnifeFlint");
+                InventoryGui.instance.DoCrafting(side.LocalPlayer); // a Good item: the first chapter, rank 1
+                World.Run(6f);
+            }
+            finally { PluginConfig.GoodChance.Value = good; PluginConfig.FineChance.Value = fine; }
+
+            var forgeBonus = (Func<string, float>)AppDomain.CurrentDomain.GetData("elralix.Path.forgeBonus.v1");
+            Assert.Equal(1, ClientSide.Profile.Rank);
+            Assert.Equal(PathSettings.DefaultForgeBonusByRank[1], forgeBonus("SwordIron"));
+            Assert.Equal(0f, forgeBonus("ArmorIronChest")); // another craft's
+            Assert.Equal(0f, forgeBonus("NoSuchPrefab"));
+            var renown = (Func<string[]>)AppDomain.CurrentDomain.GetData("elralix.Path.renown.v1");
+            Assert.InRange(renown().Length, 1, 5);
+            Assert.Contains(renown(), l => l.StartsWith("Рагнар · " + ClientSide.Profile.Renown));
+
+            World.Session.Enter(World.Client); // a game without its link to the server
+            Assert.Equal(0f, forgeBonus("SwordIron"));
+            World.Use(World.Client);
+        }
     }
 }
