@@ -54,16 +54,16 @@ namespace LanneRix.Tests
         public void HotkeyOpensTheTabs_LoadingUntilProfile_EscAndCloseButton_OfflineMessage()
         {
             // A player who has just logged in presses F8 before the profile has come.
-            var ulf = World.Session.Connect("Ульф", "Steam_76561198000000061", 76561198000000061L, new Vector3(30f, 30f, 30f));
-            World.Use(ulf);
             Close();
+            var ulf = World.Session.Connect("Ульвгрим", "Steam_76561198000006601", 76561198000006601L, new Vector3(30f, 30f, 30f));
+            World.Use(ulf);
             Press(KeyCode.F8, 0.1f);
             Assert.Contains("Загрузка…", Lines());
             Assert.Equal(new[] { "Герой", "Ремесло", "Саги", "Руны", "Заказы" },
                 Buttons().Select(Label).Take(5));
             Assert.Equal("Помощь", Buttons().Select(Label).Last(l => l != "Закрыть (Esc)"));
             World.Run(1f);
-            Assert.Contains("Ульф", Lines());
+            Assert.Contains("Ульвгрим", Lines());
 
             Click("Саги");
             foreach (string sub in new[] { "Мастер", "Биомы", "Море", "Охота", "Плот и телега" }) Assert.Contains(sub, Buttons().Select(Label));
@@ -99,7 +99,7 @@ namespace LanneRix.Tests
         [Fact]
         public void CraftIsChosenAndSwitchedFromTheCraftTab()
         {
-            NewPlayer("Сигрид", 76561198000000062L);
+            NewPlayer("Сигрлинн", 76561198000006602L);
             OpenAt("Ремесло");
             Click("Стать: " + Crafts.Name(Craft.Smith));
             Assert.Contains(Lines(), l => l.StartsWith("Стать: " + Crafts.Name(Craft.Smith) + "?"));
@@ -134,8 +134,8 @@ namespace LanneRix.Tests
         [Fact]
         public void TitleIsChosenOnTheHeroTab_AndOtherPlayersSeeIt()
         {
-            var side = NewPlayer("Хальвдан", 76561198000000063L);
-            for (int ch = 1; ch <= 5; ch++) Admin("path seadeed Хальвдан " + ch); // the Sea saga earns a title
+            var side = NewPlayer("Хальвгрим", 76561198000006603L);
+            for (int ch = 1; ch <= 5; ch++) Admin("path seadeed Хальвгрим " + ch); // the Sea saga earns a title
             OpenAt("Герой");
             Click("Хозяин морей");
             Assert.Equal("Хозяин морей", ClientSide.Profile.Title);
@@ -146,18 +146,18 @@ namespace LanneRix.Tests
 
             Assert.Equal(World.Session.Clients.Count, Plugin.Log.Lines.Skip(logged).Count(l => l.Contains("Путь: титулы:")));
             World.Session.Enter(World.Client);
-            Assert.Equal("Хальвдан, Хозяин морей", side.LocalPlayer.GetHoverName());
+            Assert.Equal("Хальвгрим, Хозяин морей", side.LocalPlayer.GetHoverName());
             World.Use(World.Client);
         }
 
         [Fact]
         public void RunesArePutOnAndTakenOff_TheEffectFollows_ShelterOnlyUnderOwnDome()
         {
-            const long id = 76561198000000064L;
-            var side = NewPlayer("Торгерд", id);
-            foreach (string deed in new[] { "hunt", "trial", "treasure" }) Admin("path deed Торгерд " + deed + " 1"); // «Лёгкий шаг»
+            const long id = 76561198000006604L;
+            var side = NewPlayer("Торгрима", id);
+            foreach (string deed in new[] { "hunt", "trial", "treasure" }) Admin("path deed Торгрима " + deed + " 1"); // «Лёгкий шаг»
             World.Session.Enter(World.Session.Server);
-            Elralix.Deeds.DeedBus.Publish("trial", "kell_plus", 5, "victory", new[] { id }, new[] { "Торгерд" }, _ => { }); // «Зимний покров»
+            Elralix.Deeds.DeedBus.Publish("trial", "kell_plus", 5, "victory", new[] { id }, new[] { "Торгрима" }, _ => { }); // «Зимний покров»
             ZDO generator = ZDOMan.instance.CreateNewZDO(side.LocalPlayer.transform.position + new Vector3(3f, 0f, 0f), DomeWatch.PrefabHash);
             generator.Set(ZDOVars.s_creator, id);
             generator.Set(ZDOVars.s_fuel, 5f);
@@ -242,12 +242,12 @@ namespace LanneRix.Tests
         [Fact]
         public void MasterOrderIsPaidTakenAndFulfilled_PayoutOnce_DropCancelExpiryAndTooFewCoins()
         {
-            var master = NewPlayer("Эйвинд", 76561198000000066L);
+            var master = NewPlayer("Эйвгрим", 76561198000006606L);
             ClientSide.Request("choose", Crafts.Code(Craft.Smith));
-            var customer = NewPlayer("Гудрун", 76561198000000067L);
+            var customer = NewPlayer("Гудрлинн", 76561198000006607L);
             customer.LocalPlayer.GetInventory().AddItem("Coins", 300, 1, 0, 0L, "");
 
-            AskOrder(100, "Эйвинд");
+            AskOrder(100, "Эйвгрим");
             Click("Да"); // order-new → LanneRix_OrderBill: the coins go, the bill is kept
             Assert.Equal(200, Coins(customer));
             Assert.True(customer.LocalPlayer.m_customData.ContainsKey(ClientSide.BillsKey));
@@ -277,8 +277,8 @@ namespace LanneRix.Tests
             World.Use(master);
             World.Run(6f); // a scan: a payout not yet taken would come again
             Assert.Equal(100, Coins(master));
-            Assert.Single(Plugin.Log.Lines, l => l.Contains("Эйвинд получил(а) 100 монет за заказ №" + id));
-            Assert.Empty(ServerSide.State.PayoutsFor(Profile.KeyOf("Steam_76561198000000066", "Эйвинд")));
+            Assert.Single(Plugin.Log.Lines, l => l.Contains("Эйвгрим получил(а) 100 монет за заказ №" + id));
+            Assert.Empty(ServerSide.State.PayoutsFor(Profile.KeyOf("Steam_76561198000006606", "Эйвгрим")));
 
             // Taken and dropped, then cancelled with the coins back.
             World.Use(customer);
@@ -398,10 +398,10 @@ namespace LanneRix.Tests
         [Fact]
         public void ForgeBonusAndRenownAreExportedForOtherMods()
         {
-            var side = NewPlayer("Рагнар", 76561198000000068L);
+            var side = NewPlayer("Рагнгрим", 76561198000006608L);
             ClientSide.Request("choose", Crafts.Code(Craft.Smith));
-            Admin("path xp Рагнар smith 400");
-            for (int ch = 1; ch <= 5; ch++) Admin("path seadeed Рагнар " + ch);
+            Admin("path xp Рагнгрим smith 400");
+            for (int ch = 1; ch <= 5; ch++) Admin("path seadeed Рагнгрим " + ch);
             string good = PluginConfig.GoodChance.Value, fine = PluginConfig.FineChance.Value;
             PluginConfig.GoodChance.Value = "100,100,100,100";
             PluginConfig.FineChance.Value = "0,0,0,0";
@@ -423,7 +423,7 @@ namespace LanneRix.Tests
             Assert.Equal(0f, forgeBonus("NoSuchPrefab"));
             var renown = (Func<string[]>)AppDomain.CurrentDomain.GetData("elralix.Path.renown.v1");
             Assert.InRange(renown().Length, 1, 5);
-            Assert.Contains(renown(), l => l.StartsWith("Рагнар · " + ClientSide.Profile.Renown));
+            Assert.Contains(renown(), l => l.StartsWith("Рагнгрим · " + ClientSide.Profile.Renown));
 
             World.Session.Enter(World.Client); // a game without its link to the server
             Assert.Equal(0f, forgeBonus("SwordIron"));
