@@ -911,7 +911,9 @@ namespace LanneRix
                     }
                     return;
                 }
-                inventory.AddItem("Coins", coins, 1, 0, 0L, "");
+                // One AddItem makes one stack at most, so a payout above the stack size comes in stacks.
+                int stack = Math.Max(1, coinPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize);
+                for (int left = coins; left > 0; left -= stack) inventory.AddItem("Coins", Math.Min(left, stack), 1, 0, 0L, "");
                 player.m_customData["elralix.Path.payouts"] = MasterOrders.AddReceived(data, uid, 100);
                 Notify(PathTexts.PayoutReceived(id, coins, second));
                 QueuePayoutTaken(uid);

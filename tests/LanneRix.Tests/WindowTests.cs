@@ -137,11 +137,11 @@ namespace LanneRix.Tests
             var side = NewPlayer("Хальвгрим", 76561198000006603L);
             for (int ch = 1; ch <= 5; ch++) Admin("path seadeed Хальвгрим " + ch); // the Sea saga earns a title
             OpenAt("Герой");
+            int logged = Plugin.Log.Lines.Count;
             Click("Хозяин морей");
             Assert.Equal("Хозяин морей", ClientSide.Profile.Title);
             Assert.Contains("[x] Хозяин морей", Buttons().Select(Label));
             Close();
-            int logged = Plugin.Log.Lines.Count;
             World.Run(5.5f); // the server's scan sends the new title table to every client
 
             Assert.Equal(World.Session.Clients.Count, Plugin.Log.Lines.Skip(logged).Count(l => l.Contains("Путь: титулы:")));
@@ -245,11 +245,12 @@ namespace LanneRix.Tests
             var master = NewPlayer("Эйвгрим", 76561198000006606L);
             ClientSide.Request("choose", Crafts.Code(Craft.Smith));
             var customer = NewPlayer("Гудрлинн", 76561198000006607L);
-            customer.LocalPlayer.GetInventory().AddItem("Coins", 300, 1, 0, 0L, "");
+            customer.LocalPlayer.GetInventory().AddItem("Coins", 999, 1, 0, 0L, "");
+            customer.LocalPlayer.GetInventory().AddItem("Coins", 500, 1, 0, 0L, "");
 
             AskOrder(100, "Эйвгрим");
             Click("Да"); // order-new → LanneRix_OrderBill: the coins go, the bill is kept
-            Assert.Equal(200, Coins(customer));
+            Assert.Equal(1399, Coins(customer));
             Assert.True(customer.LocalPlayer.m_customData.ContainsKey(ClientSide.BillsKey));
             World.Run(1f); // order-paid → LanneRix_OrderPaidSeen: the bill is done with
             Assert.False(customer.LocalPlayer.m_customData.ContainsKey(ClientSide.BillsKey));
@@ -280,13 +281,13 @@ namespace LanneRix.Tests
             Assert.Single(Plugin.Log.Lines, l => l.Contains("Эйвгрим получил(а) 100 монет за заказ №" + id));
             Assert.Empty(ServerSide.State.PayoutsFor(Profile.KeyOf("Steam_76561198000006606", "Эйвгрим")));
 
-            // Taken and dropped, then cancelled with the coins back.
+            // Taken and dropped, then cancelled with the coins back (more than one stack of them).
             World.Use(customer);
-            AskOrder(100, "");
+            AskOrder(1200, "");
             Click("Да");
             World.Run(1f);
             int second = Mine().Id;
-            Assert.Equal(100, Coins(customer));
+            Assert.Equal(199, Coins(customer));
             Close();
             World.Use(master);
             OpenAt("Заказы");
@@ -297,7 +298,7 @@ namespace LanneRix.Tests
             World.Use(customer);
             OpenAt("Заказы");
             ClickAfter("№" + second + " ", "Отменить");
-            Assert.Equal(200, Coins(customer));
+            Assert.Equal(1399, Coins(customer));
             Assert.Equal("cancelled", Mine().State);
 
             // The order's days pass: it burns at the next scan and the coins come back.
@@ -306,12 +307,12 @@ namespace LanneRix.Tests
             World.Run(1f);
             ServerSide.State.Orders[Mine().Id].Created -= (long)(PluginConfig.OrderDays.Value * 86400f) + 1;
             World.Run(6f);
-            Assert.Equal(200, Coins(customer));
+            Assert.Equal(1399, Coins(customer));
             Assert.Contains(customer.MessageHud.m_shown, m => m.m_text.Contains("сгорел"));
 
             // Coins spent between the question and «Да»: the bill cannot be paid, the order is cancelled.
             AskOrder(150, "");
-            customer.LocalPlayer.GetInventory().RemoveItem("$item_coins", 100);
+            customer.LocalPlayer.GetInventory().RemoveItem("$item_coins", 1299);
             Click("Да");
             Assert.Equal(100, Coins(customer));
             Assert.Contains(customer.MessageHud.m_shown, m => m.m_text.StartsWith("Не хватает монет на заказ №" + Mine().Id));
