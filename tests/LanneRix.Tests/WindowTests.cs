@@ -8,16 +8,12 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace LanneRix.Tests
 {
     /// <summary>The Path window (F8) driven as a player drives it, and the requests its buttons send.</summary>
     public class WindowTests
     {
-        private readonly ITestOutputHelper _out;
-        public WindowTests(ITestOutputHelper o) { _out = o; }
-
         private static void Press(KeyCode key, float seconds = 0.2f) { Input.keysDown.Add(key); World.Run(seconds); }
 
         private static GameObject Panel => GUIManager.CustomGUIFront.transform.Find("LanneRixWindow")?.gameObject;
@@ -79,7 +75,8 @@ namespace LanneRix.Tests
             Click("Закрыть (Esc)");
             Assert.False(Open);
 
-            // Бьорн's game now has no link to the server: F8 only tells where «Путь» works.
+            // The plugin's client half now serves Ульвгрим: in Бьорн's game it has no link to the server,
+            // as offline, and F8 only tells where «Путь» works.
             World.Session.Enter(World.Client);
             Press(KeyCode.F8);
             Assert.False(Open);
@@ -90,7 +87,7 @@ namespace LanneRix.Tests
         /// <summary>A new player in the world, whom the plugin's client half now serves.</summary>
         private static GameSession.Side NewPlayer(string name, long id)
         {
-            var side = World.Session.Connect(name, "Steam_" + id, id, new Vector3(id % 100, 30f, 20f));
+            var side = World.Session.Connect(name, "Steam_" + id, id, new Vector3(500f + 40f * (id % 100), 30f, 500f));
             World.Use(side);
             World.Run(5.5f); // the server's scan binds the player to a profile
             return side;
@@ -228,10 +225,11 @@ namespace LanneRix.Tests
         /// <summary>Fills the new-order form for a flint knife and asks; «Да» is left to the caller.</summary>
         private static void AskOrder(int coins, string master)
         {
+            string knife = OrderCatalog.Find("KnifeFlint").Name;
             OpenAt("Заказы");
-            Field("Поиск по названию").text = "knife";
+            Field("Поиск по названию").text = knife;
             World.Run(0.2f);
-            Click("$item_knifeflint · Кузнец");
+            Click(knife + " · " + Crafts.Name(Craft.Smith));
             Field("Плата, монет").text = coins.ToString();
             Field("Мастер (имя, по желанию)").text = master;
             Click("Заказать");
