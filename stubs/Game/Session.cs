@@ -2,10 +2,8 @@
 // Each side has its own ZNet, routed RPC and (on a client) local player and HUD; the world (ZDOMan,
 // ZNetScene, ObjectDB) is shared, in place of ZDO sync. A frame enters each side in turn: it sets that
 // side's globals, delivers its waiting messages (what ZNet.Update does with its sockets) and calls the
-// Update of the plugins it was given, as Unity calls a BepInEx plugin's Update every frame. The
-// plugins' state is static, as in a game process that holds one client, so on the clients' side
-// they run in the client in use only (the client last entered, whose player also has the keyboard);
-// the other clients' frames only deliver their messages.
+// Update of the plugins it was given, as Unity calls a BepInEx plugin's Update every frame: on the server
+// and on the client the plugins serve (the one that connected last), as a game process runs one client.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -35,9 +33,10 @@ public sealed class GameSession
     public readonly List<Side> Clients = new List<Side>();
     private readonly MonoBehaviour[] m_plugins;
     private long m_nextUid = 1000L;
-    private Side m_inUse, m_frameInUse;
+    /// <summary>The client the plugins serve: the one that connected last (a game process runs one client).</summary>
+    private Side m_served;
 
-    /// <summary>Starts a dedicated server for the world; the plugins' Update runs on the server's and the client in use's frames.</summary>
+    /// <summary>Starts a dedicated server for the world; the plugins' Update runs on the server's frame and the served client's.</summary>
     public GameSession(string worldName, params MonoBehaviour[] plugins)
     {
         m_plugins = plugins ?? new MonoBehaviour[0];
@@ -68,6 +67,7 @@ public sealed class GameSession
     {
         Side client = NewSide(playerName, false, Server.Net.GetWorldName());
         Clients.Add(client);
+        m_served = client;
         Enter(client);
         var ui = new GameObject("_GameGui " + playerName);
         client.MessageHud = ui.AddComponent<MessageHud>();
@@ -111,6 +111,7 @@ public sealed class GameSession
     /// </summary>
     public void Reconnect(Side client)
     {
+        m_served = client;
         Enter(client);
         client.Net.OnNewConnection(client.ServerPeer);
     }
@@ -118,7 +119,6 @@ public sealed class GameSession
     /// <summary>Sets the side's globals, as if this process were that side.</summary>
     public void Enter(Side side)
     {
-        if (!side.IsServer && m_frameInUse == null) m_inUse = side;
         ZNet.instance = side.Net;
         ZRoutedRpc.instance = side.Routed;
         Application.isBatchMode = side.IsServer;
@@ -136,17 +136,9 @@ public sealed class GameSession
     public void Frame(float seconds)
     {
         Time.Advance(seconds);
-        m_frameInUse = m_inUse;
-        var keys = new HashSet<KeyCode>(Input.keysDown);
-        Input.keysDown.Clear();
         Step(Server);
-        foreach (Side client in Clients.ToArray())
-        {
-            if (client == m_frameInUse) Input.keysDown.UnionWith(keys); // each player has their own keyboard
-            Step(client);
-            Input.keysDown.Clear();
-        }
-        m_frameInUse = null;
+        foreach (Side client in Clients.ToArray()) Step(client);
+        Input.keysDown.Clear();
     }
 
     /// <summary>Frames of the given length until the given game time has passed.</summary>
@@ -159,7 +151,8 @@ public sealed class GameSession
     {
         Enter(side);
         side.Net.Update();
+        if (!side.IsServer && side != m_served) return;
         foreach (MonoBehaviour plugin in m_plugins)
-            if (plugin != null && plugin.isActiveAndEnabled && (side.IsServer || side == m_frameInUse)) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
+            if (plugin != null && plugin.isActiveAndEnabled) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
     }
 }

@@ -75,13 +75,19 @@ namespace LanneRix.Tests
             Click("Закрыть (Esc)");
             Assert.False(Open);
 
-            // The plugin's client half now serves Ульвгрим: in Бьорн's game it has no link to the server,
-            // as offline, and F8 only tells where «Путь» works.
-            World.Session.Enter(World.Client);
+            // The connection drops: offline, F8 only tells where «Путь» works.
+            Offline(ulf);
             Press(KeyCode.F8);
             Assert.False(Open);
-            Assert.Contains(World.Client.MessageHud.m_shown, m => m.m_text.Contains("работает на сервере"));
+            Assert.Contains(ulf.MessageHud.m_shown, m => m.m_text.Contains("работает на сервере"));
             World.Use(World.Client);
+        }
+
+        /// <summary>The player's connection drops (ZNet.Disconnect on both ends, as the game does).</summary>
+        private static void Offline(GameSession.Side side)
+        {
+            World.Session.Server.Net.Disconnect(side.PeerOnServer);
+            side.Net.Disconnect(side.ServerPeer);
         }
 
         /// <summary>A new player in the world, whom the plugin's client half now serves.</summary>
@@ -424,7 +430,7 @@ namespace LanneRix.Tests
             Assert.InRange(renown().Length, 1, 5);
             Assert.Contains(renown(), l => l.StartsWith("Рагнгрим · " + ClientSide.Profile.Renown));
 
-            World.Session.Enter(World.Client); // a game without its link to the server
+            Offline(side);
             Assert.Equal(0f, forgeBonus("SwordIron"));
             World.Use(World.Client);
         }
