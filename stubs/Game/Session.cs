@@ -151,8 +151,7 @@ public sealed class GameSession
     {
         Enter(side);
         side.Net.Update();
-        if (!side.IsServer && side != m_served) return;
         foreach (MonoBehaviour plugin in m_plugins)
-            if (plugin != null && plugin.isActiveAndEnabled) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
+            if (plugin != null && plugin.isActiveAndEnabled && (side.IsServer || side == m_served)) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
     }
 }
