@@ -52,9 +52,9 @@ namespace LanneRix.Tests
             // A player who has just logged in presses F8 before the profile has come.
             Close();
             var ulf = World.Session.Connect("Ульвгрим", "Steam_76561198000006601", 76561198000006601L, new Vector3(30f, 30f, 30f));
-            World.Use(ulf);
             Press(KeyCode.F8, 0.1f);
             Assert.Contains("Загрузка…", Lines());
+            World.Use(ulf);
             Assert.Equal(new[] { "Герой", "Ремесло", "Саги", "Руны", "Заказы" },
                 Buttons().Select(Label).Take(5));
             Assert.Equal("Помощь", Buttons().Select(Label).Last(l => l != "Закрыть (Esc)"));
