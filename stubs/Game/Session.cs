@@ -145,6 +145,8 @@ public sealed class GameSession
     private void Step(Side side)
     {
         Enter(side);
+        // A client keeps the server's player list (the game's "PlayerList" message).
+        if (!side.IsServer) side.Net.m_players = new List<ZNet.PlayerInfo>(Server.Net.GetPlayerList());
         side.Net.Update();
         foreach (MonoBehaviour plugin in m_plugins)
             if (plugin != null && plugin.isActiveAndEnabled) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
