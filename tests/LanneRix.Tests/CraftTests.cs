@@ -225,8 +225,9 @@ namespace LanneRix.Tests
             World.Run(6f);
             Assert.Empty(Seals());
             bag.AddItem(seal);
-            Admin("seal Ингрид 3");
-            World.Run(6f);
+            foreach (string deed in new[] { "hunt", "trial", "treasure", "order", "raid" })
+                Admin("deed Ингрид " + deed + " 3");
+            World.Run(1f);
             Assert.Equal(new[] { 2, 3 }, Seals().Select(i => ItemKeys.GetSealTier(i.m_customData)).OrderBy(t => t));
 
             var sword = Assert.Single(Craft("SwordBronze"));
