@@ -914,14 +914,11 @@ namespace LanneRix
             var warnings = new List<string>();
             PathSettings s = PluginConfig.Settings(warnings);
             s.BuildUnlocks = BuildUnlockTable();
-            if (warnings.Count > 0 && !_warned)
-            {
-                _warned = true;
-                foreach (string w in warnings) Plugin.Log.LogWarning("Путь: настройки: " + w);
-            }
+            foreach (string w in warnings)
+                if (Warned.Add(w)) Plugin.Log.LogWarning("Путь: настройки: " + w);
             return s;
         }
-        private static bool _warned;
+        private static readonly HashSet<string> Warned = new HashSet<string>(StringComparer.Ordinal);
         /// <summary>
         /// Sends each chapter event to every peer as a center-screen message and logs it.
         /// </summary>

@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using BepInEx;
+using BepInEx.Configuration;
+using Elralix.Admin;
+using Elralix.Chronicle;
+using Elralix.Deeds;
+using EventRewards;
+using LanneRix.Core;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+namespace LanneRix.Tests
+{
+    /// <summary>The server's admin verbs, deeds and sagas from other mods, saga rewards, build unlocks, settings and files.</summary>
+    public class AdminTests
+    {
+        private const string AdminName = "Один";
+
+        private static string Admin(string line)
+        {
+            string reply = null;
+            AdminChannel.Submit(line, AdminName, "Steam_76561198000000099", r => reply = r);
+            World.Run(0.3f);
+            return reply;
+        }
+
+        /// <summary>A new player logs in; the plugin's client half serves them until World.Use(World.Client).</summary>
+        private static GameSession.Side Join(string name, long id)
+        {
+            var side = World.Session.Connect(name, "Steam_" + id, id, new Vector3(20f, 30f, 20f));
+            World.Use(side);
+            World.Run(6f);
+            return side;
+        }
+
+        private static string KeyOf(long id, string name) => Profile.KeyOf("Steam_" + id, name);
+
+        private static bool Shown(GameSession.Side side, string text) => side.MessageHud.m_shown.Any(m => m.m_text == text);
+
+        [Fact]
+        public void EveryVerbAnswersThroughTheChannelAndTheCommandFile()
+        {
+            const long id = 76561198000000701L;
+            var ulf = Join("Ульф Рыжий", id);
+            try
+            {
+                foreach (string verb in PathAdmin.Verbs)
+                {
+                    string reply = Admin("path " + verb + " Ульф Рыжий");
+                    Assert.False(string.IsNullOrEmpty(reply), verb);
+                    Assert.DoesNotContain("неизвестная команда", reply);
+                    Assert.False(reply.StartsWith("ошибка"), verb + ": " + reply);
+                }
+
+                string raft = Admin("path raft Ульф Рыжий +500");
+
+                Assert.StartsWith("Ульф Рыжий: ", raft);
+                Assert.Equal(500L, ClientSide.Profile.RaftMeters);
+                Assert.Contains(Plugin.Log.Lines, l => l.EndsWith("Путь: " + AdminName + ": raft " + KeyOf(id, "Ульф Рыжий") + " +500"));
+                Assert.Contains("команды: " + string.Join(", ", PathAdmin.Verbs), Admin("path fly Ульф"));
+
+                string commands = AdminChannel.CommandFile(Plugin.Guid), replies = AdminChannel.ReplyFile(Plugin.Guid);
+                File.Delete(replies);
+                File.WriteAllText(commands, "info " + KeyOf(id, "Ульф Рыжий") + "\n");
+                for (int i = 0; i < 30 && !File.Exists(replies); i++) { Thread.Sleep(100); World.Run(0.1f); }
+
+                string file = File.ReadAllText(replies);
+                Assert.Contains("> info " + KeyOf(id, "Ульф Рыжий") + "\n", file);
+                Assert.Contains("Ульф Рыжий (" + KeyOf(id, "Ульф Рыжий") + ")", file);
+                Assert.False(File.Exists(commands));
+            }
+            finally { World.Use(World.Client); }
+        }
+
+        [Fact]
+        public void DeedsFromOtherModsWaitForThePlayerThenFillTheSagaAndGiveTheSeal()
+        {
+            const long id = 76561198000000702L;
+            World.Session.Enter(World.Session.Server);
+            foreach (string kind in new[] { "hunt", "trial", "treasure", "order", "raid" })
+                Assert.Equal(1, DeedBus.Publish(kind, "mod:" + kind, 2, "victory", new[] { id }, new[] { "Сигрид" }, null));
+            Assert.Equal(5, ServerSide.State.Pending.Count(d => d.PlayerId == id));
+
+            var sigrid = Join("Сигрид", id);
+            try
+            {
+                Profile p = ServerSide.State.Profiles[KeyOf(id, "Сигрид")];
+                Assert.Equal(id, p.PlayerId);
+                Assert.Equal((31, 2), (p.Sagas[2].Mask, p.Sagas[2].Awarded));
+                Assert.Contains(ClientSide.Profile.BiomeSagas, b => b.Tier == 2 && b.Mask == 31 && b.Awarded == 2);
+                Assert.True(ClientSide.Profile.Renown > 0);
+                Assert.Equal(p.Renown, ClientSide.Profile.Renown);
+                Assert.True(Shown(World.Client, PathTexts.SagaPassed("Сигрид", 2)) && Shown(World.Client, PathTexts.SagaFull("Сигрид", 2)));
+                string chronicle = File.ReadAllText(ChronicleFile.PathFor(Paths.ConfigPath, "Мидгард"));
+                Assert.Contains("\"kind\":\"saga\",\"id\":\"BlackForest\",\"result\":\"full\",\"players\":[{\"id\":" + id + ",\"name\":\"Сигрид\"}]", chronicle);
+                var seal = sigrid.LocalPlayer.GetInventory().GetAllItems().Single(i => ItemKeys.GetSeal(i.m_customData) != "");
+                Assert.Equal("2", seal.m_customData["elralix.Path.sealTier"]);
+                Assert.True(ServerSide.State.Seals[ItemKeys.GetSeal(seal.m_customData)].Delivered);
+            }
+            finally { World.Use(World.Client); }
+        }
+
+        [Fact]
+        public void AFullSagaQueuesItsRewardsOnce_AndRetryGivesTheFailedOne()
+        {
+            const long id = 76561198000000703L;
+            string before = PluginConfig.SagaFullRewards.Value;
+            PluginConfig.SagaFullRewards.Value = "3:swamp_axe+swamp_cloak";
+            ServerCatalog.Current.Declare("swamp_axe", "Болотный топор");
+            var gunnar = Join("Гуннар", id);
+            try
+            {
+                foreach (string kind in new[] { "hunt", "trial", "treasure", "order", "raid" })
+                    Admin("path deed Гуннар " + kind + " 3");
+                World.Run(6f);
+
+                Assert.Single(ExternalRewards.Queued, q => q.PlayerId == id);
+                Assert.Contains(ExternalRewards.Queued, q => q.PlayerId == id && q.RewardId == "swamp_axe" && q.Reason == "path:saga:3:swamp_axe");
+                Assert.True(Shown(gunnar, SagaRewards.Queued(3, "Болотный топор")));
+                Assert.Contains(Plugin.Log.Lines, l => l.Contains("swamp_cloak") && l.Contains("не поставлена: неизвестная награда"));
+                string key = KeyOf(id, "Гуннар");
+                Assert.Contains("given\t" + key + "\t3\tswamp_axe\t", File.ReadAllText(ServerSide.LedgerPath));
+
+                ServerCatalog.Current.Declare("swamp_cloak", "Болотный плащ");
+                World.Run(6f);
+                Assert.DoesNotContain(ExternalRewards.Queued, q => q.PlayerId == id && q.RewardId == "swamp_cloak");
+                Assert.StartsWith("неудачные попытки забыты", Admin("path sagarewards retry"));
+                World.Run(6f);
+
+                Assert.Equal(new[] { "swamp_axe", "swamp_cloak" }, ExternalRewards.Queued.Where(q => q.PlayerId == id).Select(q => q.RewardId));
+                Assert.True(Shown(gunnar, SagaRewards.Queued(3, "Болотный плащ")));
+                string ledger = File.ReadAllText(ServerSide.LedgerPath);
+                Assert.Equal(2, ledger.Split('\n').Count(l => l.StartsWith("given\t" + key + "\t3\t")));
+            }
+            finally
+            {
+                PluginConfig.SagaFullRewards.Value = before;
+                World.Use(World.Client);
+            }
+        }
+
+        [Fact]
+        public void ALockedPieceOpensWhenItsSagaIsPassed()
+        {
+            var torvald = Join("Торвальд", 76561198000000704L);
+            try
+            {
+                Player player = torvald.LocalPlayer;
+                player.GetInventory().AddItem("Stone", 20, 1, 0, 0L, "");
+                Piece piece = ZNetScene.instance.GetPrefab("sansara_runestone_hearth").GetComponent<Piece>();
+                torvald.Hud.m_pieceDescription = new GameObject("desc").AddComponent<TextMeshProUGUI>();
+                string lockText = PathTexts.BuildLocked(BuildUnlocks.Find(ClientSide.Profile.Unlocks, "sansara_runestone_hearth"));
+
+                Assert.False(player.HaveRequirements(piece, Player.RequirementMode.CanBuild));
+                Assert.False(player.TryPlacePiece(piece));
+                Assert.Equal(lockText, torvald.MessageHud.m_shown.Last().m_text);
+                torvald.Hud.SetupPieceInfo(piece);
+                Assert.EndsWith("<color=#ffb347>" + lockText + "</color>", torvald.Hud.m_pieceDescription.text);
+
+                foreach (string kind in new[] { "hunt", "trial", "treasure" })
+                    Admin("path deed Торвальд " + kind + " 2");
+
+                Assert.Contains(torvald.MessageHud.m_shown, m => m.m_text.EndsWith("в молоте открыта постройка «" + ClientSide.PieceName("sansara_runestone_hearth") + "»"));
+                Assert.True(player.TryPlacePiece(piece));
+                Assert.Equal(10, player.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+            }
+            finally { World.Use(World.Client); }
+        }
+
+        private static IEnumerable<ConfigEntryBase> Entries() =>
+            typeof(PluginConfig).GetFields(BindingFlags.Public | BindingFlags.Static)
+                .Select(f => f.GetValue(null)).OfType<ConfigEntryBase>()
+                .Concat(PluginConfig.HuntKinds.SelectMany(k => typeof(PluginConfig.HuntKindConfig).GetFields()
+                    .Select(f => f.GetValue(k)).OfType<ConfigEntryBase>()));
+
+        private static int Logged(string text) => Plugin.Log.Lines.Count(l => l.Contains(text));
+
+        [Fact]
+        public void TheConfigFileHoldsEveryEntry_IsReadBack_AndBadValuesAreClampedWithOneWarningEach()
+        {
+            string path = Plugin.ConfigFile.ConfigFilePath, original = File.ReadAllText(path);
+            var sections = new Dictionary<string, HashSet<string>>();
+            string section = "";
+            foreach (string line in original.Split('\n'))
+                if (line.StartsWith("[")) sections[section = line.Trim('[', ']')] = new HashSet<string>();
+                else if (line.Contains(" = ") && !line.StartsWith("#")) sections[section].Add(line.Substring(0, line.IndexOf(" = ")));
+            foreach (ConfigEntryBase e in Entries())
+            {
+                Assert.Contains(e.Definition.Key, sections[e.Definition.Section]);
+                Assert.Contains("## " + e.Description.Description.Split('\n')[0] + "\n", original);
+                if (e.Description.AcceptableValues != null)
+                    Assert.Contains(e.Description.AcceptableValues.ToDescriptionString() + "\n" + e.Definition.Key + " = ", original);
+                Assert.Equal(e.Definition.Section == "Server",
+                    e.Description.Tags.OfType<ConfigurationManagerAttributes>().Any(a => a.IsAdminOnly));
+            }
+
+            try
+            {
+                World.Session.Enter(World.Session.Server);
+                File.WriteAllText(path, original.Replace("RankXp = 0,300,1500,5000", "RankXp = 0,300,200,900"));
+                Plugin.ConfigFile.Reload();
+                World.Run(2f);
+                Assert.Equal("0,300,200,900", PluginConfig.RankXp.Value);
+                Assert.Equal(PathSettings.DefaultRankXp, ServerSide.Settings().RankXp);
+                Assert.Equal(1, Logged("Путь: настройки: RankXp"));
+
+                File.WriteAllText(path, File.ReadAllText(path).Replace("OrderMaxCoins = 5000", "OrderMaxCoins = 20"));
+                Plugin.ConfigFile.Reload();
+                World.Run(2f);
+                Assert.Equal(50, ServerSide.Settings().OrderMaxCoins);
+                Assert.Equal(1, Logged("Путь: настройки: OrderMaxCoins"));
+                Assert.Equal(1, Logged("Путь: настройки: RankXp"));
+            }
+            finally
+            {
+                File.WriteAllText(path, original);
+                Plugin.ConfigFile.Reload();
+                World.Use(World.Client);
+            }
+        }
+    }
+}
