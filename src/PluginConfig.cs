@@ -1019,7 +1019,7 @@ namespace LanneRix
             // players whose saga is already full when they log in.
             SagaFullRewards = cfg.Bind("SagaRewards", "SagaFullRewards",
                 "5:ivaldi_hoe,6:volund_woodaxe,7:sindri_pickaxe",
-                "Награды Event Rewards за полную сагу биома (все пять глав): уровень:id через запятую, несколько наград одной саги — через +, например 5:ivaldi_hoe,6:volund_woodaxe,7:sindri_pickaxe (5 — Равнины, 6 — Туманные земли, 7 — Пепельные земли). Пусто — без наград. Каждая награда выдаётся персонажу один раз (журнал sansara.Path.sagarewards.txt): убранная из списка не отбирается, добавленная выдаётся и тем, у кого сага уже полная, при их входе. Читает только сервер.");
+                "Награды Event Rewards за полную сагу биома (все пять глав): уровень:id через запятую, несколько наград одной саги — через +, например 5:ivaldi_hoe,6:volund_woodaxe,7:sindri_pickaxe (5 — Равнины, 6 — Туманные земли, 7 — Пепельные земли). Пусто — без наград. Каждая награда выдаётся персонажу один раз (журнал elralix.Path.sagarewards.txt): убранная из списка не отбирается, добавленная выдаётся и тем, у кого сага уже полная, при их входе. Читает только сервер.");
 
             // The array is sized by Quarry.Count and filled at each kind's Index. A slot that no
             // kind fills stays null.

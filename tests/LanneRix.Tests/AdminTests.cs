@@ -126,6 +126,7 @@ namespace LanneRix.Tests
                 Assert.Contains(Plugin.Log.Lines, l => l.Contains("swamp_cloak") && l.Contains("не поставлена: неизвестная награда"));
                 string key = KeyOf(id, "Гуннар");
                 Assert.Contains("given\t" + key + "\t3\tswamp_axe\t", File.ReadAllText(ServerSide.LedgerPath));
+                Assert.Contains("(журнал " + Path.GetFileName(ServerSide.LedgerPath) + ")", PluginConfig.SagaFullRewards.Description.Description);
 
                 ServerCatalog.Current.Declare("swamp_cloak", "Болотный плащ");
                 World.Run(6f);
@@ -159,6 +160,9 @@ namespace LanneRix.Tests
 
                 Assert.False(player.HaveRequirements(piece, Player.RequirementMode.CanBuild));
                 Assert.False(player.TryPlacePiece(piece));
+                Assert.Equal(lockText, torvald.MessageHud.m_shown.Last().m_text);
+                player.m_selectedPiece = piece;
+                player.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
                 Assert.Equal(lockText, torvald.MessageHud.m_shown.Last().m_text);
                 torvald.Hud.SetupPieceInfo(piece);
                 Assert.EndsWith("<color=#ffb347>" + lockText + "</color>", torvald.Hud.m_pieceDescription.text);
@@ -221,6 +225,101 @@ namespace LanneRix.Tests
             {
                 File.WriteAllText(path, original);
                 Plugin.ConfigFile.Reload();
+                World.Use(World.Client);
+            }
+        }
+
+        /// <summary>The server half forgets what it loaded, as a new server process starts with nothing, and loads its files again.</summary>
+        private static void Restart()
+        {
+            const BindingFlags flags = BindingFlags.NonPublic | BindingFlags.Static;
+            foreach (string field in new[] { "_state", "_broken", "_ledger", "_ledgerBroken" })
+                typeof(ServerSide).GetField(field, flags).SetValue(null, null);
+            typeof(ServerSide).GetField("_checked", flags).SetValue(null, false);
+            foreach (string part in new[] { "RaftBroken", "CartBroken", "DomeBroken" })
+                typeof(ServerSide).GetProperty(part, flags).SetValue(null, null);
+            World.Run(1f);
+        }
+
+        private static void OnDestroy() =>
+            UnityEngine.Object.SendMessageTo(UnityEngine.Object.FindObjectsByType<Plugin>(FindObjectsSortMode.None).Single(), "OnDestroy", typeof(MonoBehaviour));
+
+        private static long CartMetersOnDisk(string key)
+        {
+            PathState st = StateFile.Parse(File.ReadAllText(ServerSide.StatePath));
+            CartFile.Apply(st, File.ReadAllText(ServerSide.CartPath), new List<string>());
+            return st.Profiles[key].CartMeters;
+        }
+
+        private static string Files() => string.Join("\n", new[] { ServerSide.StatePath, ServerSide.RaftPath, ServerSide.CartPath,
+            ServerSide.DomePath, ServerSide.LedgerPath }.Select(p => File.Exists(p) ? File.ReadAllText(p) : ""));
+
+        private static string Loaded()
+        {
+            PathState st = ServerSide.State;
+            return string.Join("\n", StateFile.Serialize(st), RaftFile.Serialize(st), CartFile.Serialize(st), DomeFile.Serialize(st), ServerSide.Ledger.Serialize());
+        }
+
+        [Fact]
+        public void TheFilesAreSavedAndReadBack_AndADamagedFileIsLeftAlone()
+        {
+            const long id = 76561198000000705L;
+            string key = KeyOf(id, "Хельга");
+            var helga = Join("Хельга", id);
+            string good = null, goodRaft = null;
+            try
+            {
+                Admin("path cart Хельга +700");
+                for (int i = 0; i < 60 && CartMetersOnDisk(key) != 700L; i++) World.Run(0.1f);
+                Assert.Equal(700L, CartMetersOnDisk(key));
+                ClientSide.Request("order-new", MasterOrders.NewArg("AxeBronze", Grade.Common, 100, ""));
+                World.Run(0.3f);
+                Assert.Contains(StateFile.Parse(File.ReadAllText(ServerSide.StatePath)).Orders.Values, o => o.Customer == key && o.Prefab == "AxeBronze");
+                Admin("path cart Хельга +1");
+                Assert.Equal(700L, CartMetersOnDisk(key));
+                World.Run(5f);
+                Assert.Equal(701L, CartMetersOnDisk(key));
+                Admin("path cart Хельга +1");
+                OnDestroy();
+                Assert.Equal(702L, CartMetersOnDisk(key));
+                Assert.Empty(Directory.GetFiles(Paths.ConfigPath, "*.tmp"));
+
+                string saved = Files(), before = Loaded();
+                PathState old = ServerSide.State;
+                Restart();
+                Assert.NotSame(old, ServerSide.State);
+                Assert.Equal(before, Loaded());
+                Assert.Equal(saved, Files());
+
+                good = File.ReadAllText(ServerSide.StatePath);
+                File.WriteAllText(ServerSide.StatePath, "profile\t" + key);
+                Restart();
+                Assert.NotNull(ServerSide.BrokenReason);
+                Assert.StartsWith("состояние не прочитано (", Admin("path info Хельга"));
+                ClientSide.Request("profile");
+                World.Run(0.5f);
+                Assert.Equal("«Путь» временно недоступен: администратор чинит данные.", helga.MessageHud.m_shown.Last().m_text);
+                OnDestroy();
+                World.Run(6f);
+                Assert.Equal("profile\t" + key, File.ReadAllText(ServerSide.StatePath));
+
+                File.WriteAllText(ServerSide.StatePath, good);
+                goodRaft = File.ReadAllText(ServerSide.RaftPath);
+                File.WriteAllText(ServerSide.RaftPath, "raft?");
+                Restart();
+                Assert.Null(ServerSide.BrokenReason);
+                Assert.NotNull(ServerSide.RaftBroken);
+                Assert.StartsWith("файл плота не прочитан (", Admin("path raft Хельга"));
+                Admin("path cart Хельга +1");
+                World.Run(6f);
+                Assert.Equal(703L, CartMetersOnDisk(key));
+                Assert.Equal("raft?", File.ReadAllText(ServerSide.RaftPath));
+            }
+            finally
+            {
+                if (good != null && ServerSide.BrokenReason != null) File.WriteAllText(ServerSide.StatePath, good);
+                if (goodRaft != null) File.WriteAllText(ServerSide.RaftPath, goodRaft);
+                Restart();
                 World.Use(World.Client);
             }
         }
