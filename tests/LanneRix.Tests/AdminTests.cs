@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using BepInEx;
 using BepInEx.Configuration;
@@ -207,17 +208,17 @@ namespace LanneRix.Tests
             try
             {
                 World.Session.Enter(World.Session.Server);
-                File.WriteAllText(path, original.Replace("RankXp = 0,300,1500,5000", "RankXp = 0,300,200,900"));
+                File.WriteAllText(path, Regex.Replace(original, "^RankXp = .*$", "RankXp = 0,300,200,900", RegexOptions.Multiline));
                 Plugin.ConfigFile.Reload();
                 World.Run(2f);
                 Assert.Equal("0,300,200,900", PluginConfig.RankXp.Value);
                 Assert.Equal(PathSettings.DefaultRankXp, ServerSide.Settings().RankXp);
                 Assert.Equal(1, Logged("Путь: настройки: RankXp"));
 
-                File.WriteAllText(path, File.ReadAllText(path).Replace("OrderMaxCoins = 5000", "OrderMaxCoins = 20"));
+                File.WriteAllText(path, Regex.Replace(File.ReadAllText(path), "^OrderMaxCoins = .*$", "OrderMaxCoins = 1", RegexOptions.Multiline));
                 Plugin.ConfigFile.Reload();
                 World.Run(2f);
-                Assert.Equal(50, ServerSide.Settings().OrderMaxCoins);
+                Assert.Equal(PluginConfig.OrderMinCoins.Value, ServerSide.Settings().OrderMaxCoins);
                 Assert.Equal(1, Logged("Путь: настройки: OrderMaxCoins"));
                 Assert.Equal(1, Logged("Путь: настройки: RankXp"));
             }
