@@ -114,18 +114,18 @@ namespace LanneRix.Tests
             string before = PluginConfig.SagaFullRewards.Value;
             PluginConfig.SagaFullRewards.Value = "3:swamp_axe+swamp_cloak";
             ServerCatalog.Current.Declare("swamp_axe", "Болотный топор");
-            var gunnar = Join("Гуннар", id);
+            var gunnar = Join("Гейрмунд", id);
             try
             {
                 foreach (string kind in new[] { "hunt", "trial", "treasure", "order", "raid" })
-                    Admin("path deed Гуннар " + kind + " 3");
+                    Admin("path deed Гейрмунд " + kind + " 3");
                 World.Run(6f);
 
                 Assert.Single(ExternalRewards.Queued, q => q.PlayerId == id);
                 Assert.Contains(ExternalRewards.Queued, q => q.PlayerId == id && q.RewardId == "swamp_axe" && q.Reason == "path:saga:3:swamp_axe");
                 Assert.True(Shown(gunnar, SagaRewards.Queued(3, "Болотный топор")));
                 Assert.Contains(Plugin.Log.Lines, l => l.Contains("swamp_cloak") && l.Contains("не поставлена: неизвестная награда"));
-                string key = KeyOf(id, "Гуннар");
+                string key = KeyOf(id, "Гейрмунд");
                 Assert.Contains("given\t" + key + "\t3\tswamp_axe\t", File.ReadAllText(ServerSide.LedgerPath));
                 Assert.Contains("(журнал " + Path.GetFileName(ServerSide.LedgerPath) + ")", PluginConfig.SagaFullRewards.Description.Description);
 
