@@ -823,14 +823,17 @@ public class VisEquipment : MonoBehaviour
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(itemHash) : null;
         if (prefab == null) return null;
+        // As the game does: each attach_skin child of the item prefab is copied beside the body model and bound to its bones.
         var list = new List<GameObject>();
-        GameObject go = UnityEngine.Object.Instantiate(prefab, transform);
-        foreach (SkinnedMeshRenderer smr in go.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+        foreach (Transform child in prefab.transform)
         {
-            if (m_bodyModel == null) continue;
-            smr.bones = m_bodyModel.bones;
+            if (child.name != "attach_skin") continue;
+            GameObject go = UnityEngine.Object.Instantiate(child.gameObject, m_bodyModel != null ? m_bodyModel.transform.parent : transform);
+            go.SetActive(true);
+            foreach (SkinnedMeshRenderer smr in go.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+                if (m_bodyModel != null) smr.bones = m_bodyModel.bones;
+            list.Add(go);
         }
-        list.Add(go);
         return list;
     }
 }

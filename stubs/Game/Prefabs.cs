@@ -32,6 +32,7 @@ public static class GamePrefabs
         CraftingStation forge = AddStation("forge", 1000f, ("Stone", 4), ("Coal", 4), ("Wood", 10), ("Copper", 6));
         CraftingStation cauldron = AddStation("piece_cauldron", 500f, ("Tin", 10));
         Gear(workbench, forge);
+        Capes();
         StackCrafts(workbench, cauldron);
         Pieces();
         Vehicles();
@@ -98,6 +99,96 @@ public static class GamePrefabs
         // tier 6: Mistlands
         AddRecipe(AddArmour("CapeFeather", IT.Shoulder, 4, 4f, 1000f, 1f),
             workbench, 4, 1, ("Feathers", 10, 2), ("ScaleHide", 5, 2), ("Eitr", 20, 10));
+    }
+
+    /// <summary>
+    /// Two capes without recipes, and what every cape wears: an attach_skin child with its skinned mesh, its cloth
+    /// and a textured material (the wolf cape a plain layout, the lox cape mirrored halves, the feather cape feathers).
+    /// </summary>
+    private static void Capes()
+    {
+        AddArmour("CapeWolf", IT.Shoulder, 4, 4f, 1000f, 1f);
+        AddArmour("CapeLox", IT.Shoulder, 4, 4f, 1000f, 1f);
+        foreach (var (cape, uv, a, b) in new[] { ("CapeDeerHide", 'p', new Color32(120, 90, 60, 255), new Color32(90, 70, 50, 255)),
+            ("CapeWolf", 'p', new Color32(200, 200, 205, 255), new Color32(150, 150, 160, 255)),
+            ("CapeLox", 'm', new Color32(110, 60, 40, 255), new Color32(80, 45, 30, 255)),
+            ("CapeFeather", 'f', new Color32(40, 40, 50, 255), new Color32(70, 70, 90, 255)) })
+        {
+            GameObject skin = NewChild(s_db.GetItemPrefab(cape), "attach_skin", "Default");
+            SkinnedMeshRenderer smr = NewChild(skin, cape + "_cape", "Default").AddComponent<SkinnedMeshRenderer>();
+            smr.sharedMesh = CapeMesh(cape + "_mesh", uv);
+            smr.sharedMaterials = new[] { Cloth(cape, a, b) };
+            skin.AddComponent<MagicaCloth2.MagicaCloth>().SerializeData.sourceRenderers.Add(smr);
+        }
+    }
+
+    /// <summary>The body's skeleton in the player's rest pose (facing +z): the bones the capes bind to, in this order.</summary>
+    private static readonly (string name, Vector3 at)[] Skeleton = { ("Hips", new Vector3(0f, 1f, 0f)),
+        ("Spine", new Vector3(0f, 1.2f, 0f)), ("Head", new Vector3(0f, 1.7f, 0f)),
+        ("LeftShoulder", new Vector3(-0.2f, 1.45f, 0f)), ("RightShoulder", new Vector3(0.2f, 1.45f, 0f)) };
+
+    /// <summary>A player's body model: a skinned body under "Visual" with the skeleton's bones beside it.</summary>
+    public static SkinnedMeshRenderer Body(GameObject player)
+    {
+        GameObject visual = NewChild(player, "Visual", "character");
+        SkinnedMeshRenderer body = NewChild(visual, "body", "character").AddComponent<SkinnedMeshRenderer>();
+        body.bones = Array.ConvertAll(Skeleton, b =>
+        {
+            Transform bone = NewChild(visual, b.name, "character").transform;
+            bone.localPosition = b.at;
+            return bone;
+        });
+        return body;
+    }
+
+    /// <summary>
+    /// A cape's mesh in the rest pose: a back panel of 6×7 quads behind the body (z = -0.15), from the shoulders
+    /// (y 1.55) down to y 0.5, facing back and weighted to the Spine. Each quad has its own four vertices; uv 'p'
+    /// lays the panel out plainly, 'm' puts both halves on the same texels, 'f' puts every quad (a feather) on
+    /// one shared patch.
+    /// </summary>
+    private static Mesh CapeMesh(string name, char uv)
+    {
+        var v = new System.Collections.Generic.List<Vector3>();
+        var t = new System.Collections.Generic.List<Vector2>();
+        var tri = new System.Collections.Generic.List<int>();
+        for (int r = 0; r < 7; r++)
+            for (int c = 0; c < 6; c++)
+            {
+                int at = v.Count;
+                for (int k = 0; k < 4; k++)
+                {
+                    float x = -0.3f + (c + (k & 1)) * 0.1f, y = 1.55f - (r + (k >> 1)) * 0.15f;
+                    v.Add(new Vector3(x, y, -0.15f));
+                    t.Add(uv == 'f' ? new Vector2(0.45f + (k & 1) * 0.1f, 0.45f + (k >> 1) * 0.1f)
+                        : new Vector2(uv == 'm' ? Mathf.Abs(x) / 0.3f : (x + 0.3f) / 0.6f, (y - 0.5f) / 1.05f));
+                }
+                tri.AddRange(new[] { at, at + 1, at + 2, at + 1, at + 3, at + 2 });
+            }
+        Mesh mesh = new Mesh { name = name };
+        mesh.vertices = v.ToArray();
+        mesh.normals = v.ConvertAll(_ => new Vector3(0f, 0f, -1f)).ToArray();
+        mesh.uv = t.ToArray();
+        mesh.triangles = tri.ToArray();
+        mesh.boneWeights = v.ConvertAll(_ => new BoneWeight { boneIndex0 = 1, weight0 = 1f }).ToArray();
+        mesh.bindposes = Array.ConvertAll(Skeleton, b => Matrix4x4.TRS(-b.at, Quaternion.identity, Vector3.one));
+        return mesh;
+    }
+
+    private static Shader s_cloth;
+
+    /// <summary>A material with a 64×64 checked texture of two colours, on a shader with colour and emission maps.</summary>
+    private static Material Cloth(string name, Color32 a, Color32 b)
+    {
+        if (s_cloth == null) s_cloth = new Shader("Custom/Creature", "_MainTex", "_Color", "_EmissionMap", "_EmissionColor");
+        Texture2D tex = new Texture2D(64, 64) { name = name + "_d" };
+        Color32[] px = new Color32[64 * 64];
+        for (int i = 0; i < px.Length; i++) px[i] = (i % 64 / 8 + i / 64 / 8) % 2 == 0 ? a : b;
+        tex.SetPixels32(px);
+        Material m = new Material(s_cloth) { name = name + "_mat" };
+        m.SetTexture("_MainTex", tex);
+        m.SetColor("_Color", Color.white);
+        return m;
     }
 
     /// <summary>Stack crafts: arrows at the workbench (Fletcher), a mead at the cauldron (Herbalist).</summary>
@@ -239,6 +330,32 @@ public static class GamePrefabs
         floats.size = hull;
         ship.m_floatCollider = floats;
         NewChild(go, "ship_controls", "Default").AddComponent<ShipControlls>().m_ship = ship;
+        // The sail: m_sailObject holds the skinned sail cloth (its mesh in the ship's frame) and its MagicaCloth.
+        ship.m_sailObject = NewChild(go, "Sail", "vehicle");
+        SkinnedMeshRenderer cloth = NewChild(ship.m_sailObject, "sail_full", "vehicle").AddComponent<SkinnedMeshRenderer>();
+        cloth.sharedMesh = SailMesh(name + "_sail", hull.x, hull.y * 2f);
+        cloth.sharedMaterials = new[] { Cloth(name + "_sail", new Color32(225, 215, 190, 255), new Color32(150, 40, 35, 255)) };
+        ship.m_sailCloth = ship.m_sailObject.AddComponent<MagicaCloth2.MagicaCloth>();
+        ship.m_sailCloth.SerializeData.sourceRenderers.Add(cloth);
+    }
+
+    /// <summary>A sail of 6×6 quads above the deck (y 2.5 up), bellied 0.3 m forward in the middle, with a plain UV layout.</summary>
+    private static Mesh SailMesh(string name, float width, float height)
+    {
+        const int n = 6;
+        Vector3[] v = new Vector3[(n + 1) * (n + 1)];
+        Vector2[] uv = new Vector2[v.Length];
+        var tri = new System.Collections.Generic.List<int>();
+        for (int j = 0; j <= n; j++)
+            for (int i = 0; i <= n; i++)
+            {
+                int a = j * (n + 1) + i;
+                float u = i / (float)n, s = j / (float)n;
+                v[a] = new Vector3((u - 0.5f) * width, 2.5f + s * height, 0.3f * (1f - 4f * (u - 0.5f) * (u - 0.5f)));
+                uv[a] = new Vector2(u, s);
+                if (i < n && j < n) tri.AddRange(new[] { a, a + n + 1, a + 1, a + 1, a + n + 1, a + n + 2 });
+            }
+        return new Mesh { name = name, vertices = v, uv = uv, triangles = tri.ToArray() };
     }
 
     /// <summary>A built thing: ZNetView, Piece with its build cost, WearNTear; in ZNetScene.</summary>

@@ -81,7 +81,7 @@ public sealed class GameSession
         ZNetView view = body.AddComponent<ZNetView>();
         ZNetScene.instance?.AddInstance(zdo, view);
         if (ZNetScene.instance == null) view.m_zdo = zdo;
-        body.AddComponent<VisEquipment>();
+        body.AddComponent<VisEquipment>().m_bodyModel = GamePrefabs.Body(body);
         client.LocalPlayer = body.AddComponent<Player>();
         body.SetActive(true);
         client.LocalPlayer.SetPlayerID(playerId, playerName);
