@@ -13,17 +13,22 @@ namespace LanneRix.Tests
     /// <summary>Runes painted on capes and sails on the client, and the pathcape and pathsail console commands.</summary>
     public class RuneTests
     {
-        /// <summary>A new player with the given hunt title (kills through the admin verb, then the player's choice).</summary>
-        private static Player Titled(string name, long id, string kind, int kills, string title)
+        /// <summary>A new player, served by the plugin's client half, once the server's scan (5 s) has bound the profile.</summary>
+        private static Player Join(string name, long id)
         {
             GameSession.Side side = World.Session.Connect(name, "Steam_" + id, id, new Vector3(id % 100, 30f, 50f));
             World.Use(side);
-            World.Run(2f);
-            AdminChannel.Submit("path kills " + kind + " " + name + " +" + kills, "admin", "1");
-            World.Run(1f);
-            ClientSide.Request("title", title);
             World.Run(6f);
             return side.LocalPlayer;
+        }
+
+        /// <summary>The player earns a hunt title (kills through the admin verb) and chooses it; the server sends the titles.</summary>
+        private static void Title(string name, string kind, int kills, string code)
+        {
+            AdminChannel.Submit("path kills " + kind + " " + name + " +" + kills, "admin", "1");
+            World.Run(1f);
+            ClientSide.Request("title", code);
+            World.Run(6f);
         }
 
         /// <summary>Equips the cape from the inventory; returns the renderer of its worn instance.</summary>
@@ -54,11 +59,8 @@ namespace LanneRix.Tests
         [Fact]
         public void CapeGetsTheTitleRuneOrTheTestGlyph_RelaidMirroredGlowingAndAfterClothSwaps()
         {
+            Player p = Join("Торгрим", 76561198000000091L);
             PluginConfig.CapeRuneGlyph.Value = "fehu";
-            GameSession.Side side = World.Session.Connect("Торгрим", "Steam_76561198000000091", 76561198000000091L, new Vector3(91f, 30f, 50f));
-            World.Use(side);
-            World.Run(2f);
-            Player p = side.LocalPlayer;
 
             // No title yet: the test glyph in CapeRuneColor (white), on a copy of the cape's material and texture.
             SkinnedMeshRenderer wolf = Wear(p, "CapeWolf");
@@ -68,10 +70,7 @@ namespace LanneRix.Tests
             Assert.True(Near(Albedo(wolf.sharedMaterials[0]), Hex("FFFFFF")) > 1000);
 
             // The title arrives: Гроза Севера (troll, tier 3) is hagalaz in the third tier colour, with two tier marks below.
-            AdminChannel.Submit("path kills troll Торгрим +50", "admin", "1");
-            World.Run(1f);
-            ClientSide.Request("title", "troll:3");
-            World.Run(6f);
+            Title("Торгрим", "troll", 50, "troll:3");
             Texture2D titled = Albedo(wolf.sharedMaterials[0]);
             Assert.Equal(0, Near(titled, Hex("FFFFFF")));
             Assert.True(Near(titled, Hex("A45645")) > 1000);
@@ -111,7 +110,8 @@ namespace LanneRix.Tests
         [Fact]
         public void PathcapeShowsStatusAndTitles_DumpsTheCape_TakesTheRuneOff_AndReloadsTheConfig()
         {
-            Player p = Titled("Хальвдан", 76561198000000092L, "serpent", 10, "serpent:1");
+            Player p = Join("Хальвдан", 76561198000000092L);
+            Title("Хальвдан", "serpent", 10, "serpent:1");
             SkinnedMeshRenderer wolf = Wear(p, "CapeWolf");
             Material original = Asset("CapeWolf").sharedMaterials[0];
 
