@@ -110,8 +110,8 @@ namespace LanneRix.Tests
         [Fact]
         public void PathcapeShowsStatusAndTitles_DumpsTheCape_TakesTheRuneOff_AndReloadsTheConfig()
         {
-            Player p = Join("Хальвдан", 76561198000000092L);
-            Title("Хальвдан", "serpent", 10, "serpent:1");
+            Player p = Join("Хродгейр", 76561198000000092L);
+            Title("Хродгейр", "serpent", 10, "serpent:1");
             SkinnedMeshRenderer wolf = Wear(p, "CapeWolf");
             Material original = Asset("CapeWolf").sharedMaterials[0];
 

@@ -29,7 +29,7 @@ namespace LanneRix.Tests
         [Fact]
         public void ClientGetsItsProfileFromTheServer()
         {
-            World.Session.Enter(World.Client);
+            World.Use(World.Client);
             Assert.NotNull(ClientSide.Profile);
             Assert.Equal(World.PlayerName, ClientSide.Profile.Name);
 

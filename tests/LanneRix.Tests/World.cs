@@ -36,9 +36,17 @@ namespace LanneRix.Tests
         {
             _focus = client;
             Session.Enter(client);
-            if (ClientSide.Connected) return;
-            Session.Reconnect(client);
-            Run(6f);
+            if (!ClientSide.Connected)
+            {
+                Session.Reconnect(client);
+                Run(6f);
+            }
+            // Another client's profile may have been the last to arrive in this one process.
+            if (ClientSide.Profile == null || ClientSide.Profile.Name != client.Name)
+            {
+                ClientSide.Request("profile");
+                Run(0.5f);
+            }
         }
 
         /// <summary>Runs frames, then leaves the process on the side of the client in use.</summary>
