@@ -146,6 +146,9 @@ public sealed class GameSession
     {
         Enter(side);
         side.Net.Update();
+        // The server hears of the clients' destroyed objects; a client gets the server's player list.
+        if (side.IsServer) ZDOMan.instance.HandleSentDestroys();
+        else side.Net.m_players = Server.Net.GetPlayerList();
         foreach (MonoBehaviour plugin in m_plugins)
             if (plugin != null && plugin.isActiveAndEnabled) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
     }

@@ -120,12 +120,12 @@ public class WorldGenerator
 
     public static bool IsAshlands(float x, float y)
     {
-        return Mathf.Sqrt(x * x + (y - ashlandsYOffset) * (y - ashlandsYOffset)) > ashlandsMinDistance;
+        return Mathf.Sqrt(x * x + (y + ashlandsYOffset) * (y + ashlandsYOffset)) > ashlandsMinDistance;
     }
 
     public static bool IsDeepnorth(float x, float y)
     {
-        return Mathf.Sqrt(x * x + (y + ashlandsYOffset) * (y + ashlandsYOffset)) > ashlandsMinDistance;
+        return Mathf.Sqrt(x * x + (y - ashlandsYOffset) * (y - ashlandsYOffset)) > ashlandsMinDistance;
     }
 }
 

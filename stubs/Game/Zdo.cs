@@ -290,11 +290,25 @@ public class ZDOMan
 
     public void ForceSendZDO(ZDOID id) { m_forceSend.Add(id); }
 
-    /// <summary>Only the owner destroys; the destruction is handled at once (the game sends it on its next update).</summary>
+    private readonly List<ZDOID> m_destroySendList = new List<ZDOID>();
+
+    /// <summary>
+    /// Only the owner destroys; on the server the destruction is handled at once, a client's reaches the
+    /// server on its next frame (the game sends it on its next update, after the RPCs sent before it).
+    /// </summary>
     public void DestroyZDO(ZDO zdo)
     {
         if (zdo == null || !zdo.IsOwner()) return;
-        HandleDestroyedZDO(zdo.m_uid);
+        if (ZNet.instance != null && !ZNet.instance.IsServer()) m_destroySendList.Add(zdo.m_uid);
+        else HandleDestroyedZDO(zdo.m_uid);
+    }
+
+    /// <summary>Host hook, on the server's frame: handles the destructions that clients sent.</summary>
+    public void HandleSentDestroys()
+    {
+        ZDOID[] sent = m_destroySendList.ToArray();
+        m_destroySendList.Clear();
+        foreach (ZDOID uid in sent) HandleDestroyedZDO(uid);
     }
 
     /// <summary>Removes a destroyed object: listeners hear of it first, then it leaves the table and the scene.</summary>

@@ -1,0 +1,120 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace LanneRix.Tests
+{
+    /// <summary>The sea, quarry, hunt, raft, cart and dome jobs, run in the example's world from the plugin's start.</summary>
+    public class WorldJobTests : System.IDisposable
+    {
+        public void Dispose() { System.IO.File.WriteAllLines("/tmp/wt8log.txt", Plugin.Log.Lines); }
+        /// <summary>Spawns a prefab's object from a new ZDO owned by the side in use.</summary>
+        private static (ZDO zdo, GameObject go) Spawn(string prefab, Vector3 pos)
+        {
+            var zdo = ZDOMan.instance.CreateNewZDO(pos, prefab.GetStableHashCode());
+            return (zdo, ZNetScene.instance.CreateObject(zdo));
+        }
+
+        /// <summary>Moves a player: its body, its ZDO and the server's reference point for it.</summary>
+        private static void Place(GameSession.Side client, Vector3 pos)
+        {
+            client.LocalPlayer.transform.position = pos;
+            ZDOMan.instance.GetZDO(client.PeerOnServer.m_characterID).SetPosition(pos);
+            client.PeerOnServer.m_refPos = pos;
+        }
+
+        private static void Move(ZDO zdo, GameObject go, Vector3 pos)
+        {
+            zdo.SetPosition(pos);
+            go.transform.position = pos;
+        }
+
+        private static string Admin(string line)
+        {
+            string reply = null;
+            Elralix.Admin.AdminChannel.Submit(line, "admin", "Steam_1", r => reply = r);
+            World.Run(0.3f);
+            return reply;
+        }
+
+        private static bool Shown(GameSession.Side side, string part) => side.MessageHud.m_shown.Any(m => m.m_text.Contains(part));
+
+        [Fact]
+        public void SeaSaga_VoyageChaptersAndConsecration()
+        {
+            World.Session.Enter(World.Client);
+            var south = new Vector3(0f, 30f, -9000f);
+            var (ship, shipGo) = Spawn("Karve", south);
+            var sven = World.Session.Connect("Свен", "Steam_76561198000000801", 76561198000000801L, south + Vector3.up);
+            World.Use(sven);
+            sven.LocalPlayer.m_standingOnShip = shipGo.GetComponent<Ship>();
+            World.Run(12f);
+            var at = south + new Vector3(0f, 0f, 60f);
+            Move(ship, shipGo, at);
+            Place(sven, at + Vector3.up);
+            World.Run(6f);
+            ClientSide.Request("profile");
+            World.Run(0.3f);
+            Assert.True(ClientSide.Profile.SeaMeters >= 60);
+
+            var north = new Vector3(0f, 30f, 9000f);
+            Move(ship, shipGo, north);
+            Place(sven, north + Vector3.up);
+            Spawn("Leviathan", north + new Vector3(20f, 0f, 20f));
+            World.Run(6f);
+            ClientSide.Request("profile");
+            World.Run(0.3f);
+            Assert.Equal(4 | 8 | 16, ClientSide.Profile.SeaMask);
+            Assert.True(Shown(sven, "Морская сага пройдена"));
+
+            ClientSide.Consecrate("himinglaeva_karve");
+            World.Run(3f);
+            string key = ship.GetString(SeaWatch.ShipKeyHash);
+            Assert.NotEqual("", key);
+            Assert.Equal("himinglaeva_karve", ship.GetString(SeaWatch.RewardKeyHash));
+            Assert.NotEqual("", ship.GetString(SeaWatch.SailKeyHash));
+            Assert.Contains(ClientSide.Profile.SeaRights, r => r.Id == "himinglaeva_karve" && r.Taken);
+            Assert.Contains("корабль " + key, Admin("path sea Свен"));
+
+            World.Session.Enter(World.Session.Server);
+            ZDOMan.instance.HandleDestroyedZDO(ship.m_uid);
+            World.Run(1f);
+            Assert.Contains("свободно", Admin("path sea Свен"));
+            World.Use(World.Client);
+        }
+        private static void Strike(Character target, Player by, float damage)
+        {
+            var hit = new HitData();
+            hit.m_damage.m_slash = damage;
+            hit.SetAttacker(by);
+            target.Damage(hit);
+        }
+
+        [Fact]
+        public void QuarryKill_EveryStrikerGetsTheKillTierAndSeaChapter()
+        {
+            World.Session.Enter(World.Client);
+            var at = new Vector3(400f, 30f, 400f);
+            var ulf = World.Session.Connect("Ульв", "Steam_76561198000000802", 76561198000000802L, at);
+            World.Use(ulf);
+            World.Run(6f);
+            Admin("path kills serpent Ульв +9");
+            int bjorn = ServerSide.State.ByPlayerId(76561198000000001L).QuarryKills[0];
+
+            var serpent = Spawn("Serpent", at + new Vector3(5f, 0f, 0f)).go.GetComponent<Character>();
+            Strike(serpent, World.Client.LocalPlayer, 100f);
+            Strike(serpent, ulf.LocalPlayer, 1000f);
+            World.Run(1f);
+            ClientSide.Request("profile");
+            World.Run(0.3f);
+
+            var p = ClientSide.Profile;
+            Assert.Equal((10, 1), (p.QuarryKills[0], p.QuarryAwarded[0]));
+            Assert.Equal(1, p.SeaMask & 1);
+            Assert.Contains(p.TitleOptions, t => t.Key == "serpent:1");
+            Assert.True(Shown(ulf, "Ульв: 10 змеев — теперь Змеелов"));
+            Assert.Equal(bjorn + 1, ServerSide.State.ByPlayerId(76561198000000001L).QuarryKills[0]);
+            World.Use(World.Client);
+        }
+    }
+}
