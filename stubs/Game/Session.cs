@@ -38,6 +38,9 @@ public sealed class GameSession
     {
         m_plugins = plugins ?? new MonoBehaviour[0];
         if (ZDOMan.instance == null) ZDOMan.instance = new ZDOMan();
+        // The world's zones and terrain (shared by the sides, as ZDOMan).
+        if (ZoneSystem.instance == null) ZoneSystem.instance = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        if (WorldGenerator.instance == null) WorldGenerator.instance = new WorldGenerator();
         Server = NewSide("server", true, worldName);
         Enter(Server);
     }
@@ -146,7 +149,7 @@ public sealed class GameSession
     {
         Enter(side);
         side.Net.Update();
-        // The server hears of the clients' destroyed objects; a client gets the server's player list.
+        // The server hears of the destroyed objects; a client gets the server's player list.
         if (side.IsServer) ZDOMan.instance.HandleSentDestroys();
         else side.Net.m_players = Server.Net.GetPlayerList();
         foreach (MonoBehaviour plugin in m_plugins)

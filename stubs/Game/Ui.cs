@@ -1,7 +1,7 @@
 // Stand-in for the game's UI (Localization, ZInput, Terminal with ConsoleCommand/ConsoleEventArgs, Console,
 // Chat, Talker, MessageHud, Hud, Menu, InventoryGui, InventoryGrid, UITooltip, StoreGui, TextInput, Minimap):
 // only the members the plugin calls. Nothing is drawn: MessageHud records what was shown (m_shown), a
-// Terminal records its lines (m_chatBuffer), Chat records NPC texts (m_npcTexts).
+// Terminal records its lines (m_chatBuffer), Chat records NPC texts (m_npcTexts) and pings (GetPingWorldTexts).
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -245,9 +245,30 @@ public class Chat : Terminal
         OnNewChatMessage(null, sender, position, (Talker.Type)type, userInfo, text);
     }
 
+    /// <summary>A ping in the world: the map shows it as a pin under the sender's name.</summary>
+    public class WorldTextInstance
+    {
+        public long m_talkerID;
+        public Vector3 m_position;
+        public Talker.Type m_type;
+        public string m_name = "";
+        public string m_text = "";
+    }
+
+    private readonly List<WorldTextInstance> m_worldTexts = new List<WorldTextInstance>();
+
+    public List<WorldTextInstance> GetPingWorldTexts() { return m_worldTexts.FindAll(t => t.m_type == Talker.Type.Ping); }
+
     public void OnNewChatMessage(GameObject go, long senderID, Vector3 pos, Talker.Type type, UserInfo sender, string text)
     {
-        if (type == Talker.Type.Ping) return;
+        if (type == Talker.Type.Ping)
+        {
+            // One ping per sender and name: a new one moves it.
+            string name = sender != null ? sender.Name : "";
+            m_worldTexts.RemoveAll(t => t.m_talkerID == senderID && t.m_name == name);
+            m_worldTexts.Add(new WorldTextInstance { m_talkerID = senderID, m_position = pos, m_type = type, m_name = name, m_text = text });
+            return;
+        }
         AddStringFrom(sender, text, type);
     }
 

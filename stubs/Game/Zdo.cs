@@ -293,17 +293,16 @@ public class ZDOMan
     private readonly List<ZDOID> m_destroySendList = new List<ZDOID>();
 
     /// <summary>
-    /// Only the owner destroys; on the server the destruction is handled at once, a client's reaches the
-    /// server on its next frame (the game sends it on its next update, after the RPCs sent before it).
+    /// Only the owner destroys; the destruction is handled on the server's next frame (the game sends it
+    /// to everybody on its next update, after the RPCs sent before it).
     /// </summary>
     public void DestroyZDO(ZDO zdo)
     {
         if (zdo == null || !zdo.IsOwner()) return;
-        if (ZNet.instance != null && !ZNet.instance.IsServer()) m_destroySendList.Add(zdo.m_uid);
-        else HandleDestroyedZDO(zdo.m_uid);
+        m_destroySendList.Add(zdo.m_uid);
     }
 
-    /// <summary>Host hook, on the server's frame: handles the destructions that clients sent.</summary>
+    /// <summary>Host hook, on the server's frame: handles the destructions sent since the last one.</summary>
     public void HandleSentDestroys()
     {
         ZDOID[] sent = m_destroySendList.ToArray();

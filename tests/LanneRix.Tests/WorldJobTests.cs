@@ -116,5 +116,62 @@ namespace LanneRix.Tests
             Assert.Equal(bjorn + 1, ServerSide.State.ByPlayerId(76561198000000001L).QuarryKills[0]);
             World.Use(World.Client);
         }
+        private static void SetStatic(System.Type type, string field, object value) =>
+            type.GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, value);
+
+        [Fact]
+        public void WorldHunt_LeaderRetinueVictoryExpiryAndRestart()
+        {
+            World.Session.Enter(World.Client);
+            var deeds = new System.Collections.Generic.List<string>();
+            Elralix.Deeds.DeedBus.Subscribe("tests.hunt", (kind, id, tier, result, ids, names) => deeds.Add(kind + " " + result + " " + string.Join(",", names)));
+            EventRewards.ServerCatalog.Current.Declare("hunt_horn", "Рог охотника");
+            string rewards = PluginConfig.HuntKinds[0].Rewards.Value;
+            PluginConfig.HuntKinds[0].Rewards.Value = "hunt_horn";
+            var at = new Vector3(-3000f, 30f, 3000f);
+            var ivar = World.Session.Connect("Ивар", "Steam_76561198000000803", 76561198000000803L, at);
+            World.Use(ivar);
+            World.Run(6f);
+
+            Assert.Contains("Ёрмунганд", Admin("path hunt start serpent Ивар"));
+            World.Run(5f);
+            Assert.True(Shown(ivar, "Охота: в море замечен «Ёрмунганд» со свитой"));
+            Assert.Contains(ivar.Chat.m_chatBuffer, l => l.Contains("замечен «Ёрмунганд»"));
+            var ping = Assert.Single(ivar.Chat.GetPingWorldTexts(), t => t.m_name == "Охота · Ёрмунганд");
+            Assert.Equal(2, ZDOMan.instance.GetAllZDOs().Count(z => z.GetString(Hunt.RetinueKeyHash) != ""));
+            ClientSide.Request("profile");
+            World.Run(0.3f);
+            Assert.Equal("Ёрмунганд", ClientSide.Profile.HuntName);
+
+            // A new process: the hunt comes back from its file and finds its leader.
+            foreach (var f in new[] { "_nextTick", "_nextSearch", "_lastFightAt", "_missingSince" }) SetStatic(typeof(Hunt), f, f == "_nextTick" || f == "_nextSearch" ? (object)0f : 0d);
+            SetStatic(typeof(Hunt), "_state", null);
+            World.Run(2f);
+            Assert.Contains("идёт охота на «Ёрмунганд»", Admin("path hunt status"));
+
+            // Ivar's client owns the leader near him and strikes it down.
+            var leader = ZDOMan.instance.GetAllZDOs().Single(z => z.GetString(Hunt.TagKeyHash) != "" && z.IsValid());
+            leader.SetOwner(ivar.Net.GetUID());
+            var boss = ZNetScene.instance.CreateObject(leader).GetComponent<Character>();
+            Assert.Equal(600f * 3 * 2, boss.GetMaxHealth());
+            Strike(boss, ivar.LocalPlayer, 5000f);
+            World.Run(2f);
+            Assert.True(Shown(ivar, "Охота: «Ёрмунганд» — победа! Охотники: Ивар."));
+            Assert.Contains(EventRewards.ExternalRewards.Queued, q => q.PlayerId == 76561198000000803L && q.RewardId == "hunt_horn");
+            Assert.Contains("serpent victory Ивар", deeds);
+            Assert.Contains("\"kind\":\"hunt\"", System.IO.File.ReadAllText(Elralix.Chronicle.ChronicleFile.PathFor(BepInEx.Paths.ConfigPath, "Мидгард")));
+            Assert.Equal(0, ZDOMan.instance.GetAllZDOs().Count(z => z.GetString(Hunt.RetinueKeyHash) != ""));
+
+            // The next one runs out of time; a third is stopped.
+            Assert.Contains("«", Admin("path hunt start serpent Ивар"));
+            World.Session.Server.Net.m_netTime += 3 * 3600;
+            World.Run(2f);
+            Assert.True(Shown(ivar, "скрылся — охота окончена"));
+            Admin("path hunt start serpent @Steam_76561198000000803");
+            Assert.Contains("«Ёрмунганд» убран;", Admin("path hunt stop"));
+            Assert.Contains("охоты сейчас нет", Admin("path hunt status"));
+            PluginConfig.HuntKinds[0].Rewards.Value = rewards;
+            World.Use(World.Client);
+        }
     }
 }
