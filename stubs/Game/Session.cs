@@ -2,7 +2,8 @@
 // Each side has its own ZNet, routed RPC and (on a client) local player and HUD; the world (ZDOMan,
 // ZNetScene, ObjectDB) is shared, in place of ZDO sync. A frame enters each side in turn: it sets that
 // side's globals, delivers its waiting messages (what ZNet.Update does with its sockets) and calls the
-// Update of the plugins it was given, as Unity calls a BepInEx plugin's Update every frame.
+// Update of the plugins it was given, as Unity calls a BepInEx plugin's Update every frame: on the server
+// and on the client the plugins serve (the one that connected last), as a game process runs one client.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -32,8 +33,10 @@ public sealed class GameSession
     public readonly List<Side> Clients = new List<Side>();
     private readonly MonoBehaviour[] m_plugins;
     private long m_nextUid = 1000L;
+    /// <summary>The client the plugins serve: the one that connected last (a game process runs one client).</summary>
+    private Side m_served;
 
-    /// <summary>Starts a dedicated server for the world; the plugins' Update runs on every side's frame.</summary>
+    /// <summary>Starts a dedicated server for the world; the plugins' Update runs on the server's frame and the served client's.</summary>
     public GameSession(string worldName, params MonoBehaviour[] plugins)
     {
         m_plugins = plugins ?? new MonoBehaviour[0];
@@ -67,6 +70,7 @@ public sealed class GameSession
     {
         Side client = NewSide(playerName, false, Server.Net.GetWorldName());
         Clients.Add(client);
+        m_served = client;
         Enter(client);
         var ui = new GameObject("_GameGui " + playerName);
         client.MessageHud = ui.AddComponent<MessageHud>();
@@ -110,6 +114,7 @@ public sealed class GameSession
     /// </summary>
     public void Reconnect(Side client)
     {
+        m_served = client;
         Enter(client);
         client.Net.OnNewConnection(client.ServerPeer);
     }
@@ -152,6 +157,7 @@ public sealed class GameSession
         // The server hears of the destroyed objects; a client gets the server's player list.
         if (side.IsServer) ZDOMan.instance.HandleSentDestroys();
         else side.Net.m_players = Server.Net.GetPlayerList();
+        if (!side.IsServer && side != m_served) return;
         foreach (MonoBehaviour plugin in m_plugins)
             if (plugin != null && plugin.isActiveAndEnabled) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
     }

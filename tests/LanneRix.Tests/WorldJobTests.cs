@@ -82,7 +82,7 @@ namespace LanneRix.Tests
             Assert.Contains("свободно", Admin("path sea Свен"));
             World.Use(World.Client);
         }
-        private static void Strike(Character target, Player by, float damage)
+        private static void Strike(Character target, Character by, float damage)
         {
             var hit = new HitData();
             hit.m_damage.m_slash = damage;
@@ -171,6 +171,64 @@ namespace LanneRix.Tests
             Assert.Contains("«Ёрмунганд» убран;", Admin("path hunt stop"));
             Assert.Contains("охоты сейчас нет", Admin("path hunt status"));
             PluginConfig.HuntKinds[0].Rewards.Value = rewards;
+            World.Use(World.Client);
+        }
+        [Fact]
+        public void Raft_ConsecratedCrewTitleEscortFishAndSerpentTruce()
+        {
+            World.Session.Enter(World.Client);
+            float fishMinutes = PluginConfig.RaftFishMinutes.Value, fishChance = PluginConfig.RaftFishChance.Value;
+            PluginConfig.RaftFishMinutes.Value = 0.05f;
+            PluginConfig.RaftFishChance.Value = 1f;
+            var at = new Vector3(1500f, 30f, -1500f);
+            var tord = World.Session.Connect("Торд", "Steam_76561198000000804", 76561198000000804L, at + Vector3.up);
+            World.Use(tord);
+            var (raft, raftGo) = Spawn("Raft", at);
+            tord.LocalPlayer.m_standingOnShip = raftGo.GetComponent<Ship>();
+            World.Run(6f);
+            Assert.Contains(ClientSide.Profile.SeaRights, r => r.Id == "aegir_tub" && !r.Taken);
+
+            ClientSide.Consecrate("aegir_tub");
+            World.Run(3f);
+            string key = raft.GetString(SeaWatch.ShipKeyHash);
+            Assert.NotEqual("", key);
+            Admin("path raft Торд +950");
+            World.Run(6f);
+            var next = at + new Vector3(60f, 0f, 0f);
+            Move(raft, raftGo, next);
+            Place(tord, next + Vector3.up);
+            World.Run(6f);
+            Assert.True(Shown(tord, "Торд: 1010 м на освящённом плоту — теперь Покоритель лужи"));
+            Assert.Equal(4, ZDOMan.instance.GetAllZDOs().Count(z => z.GetString(RaftWatch.NeckKeyHash) == key));
+            Assert.Contains(ZDOMan.instance.GetAllZDOs(), z => z.GetPrefab() == "Fish1".GetStableHashCode() && Utils.DistanceXZ(z.GetPosition(), next) < 3f);
+
+            // On the client: a serpent spares the crew and the raft, visits and taunts.
+            var (serpentZdo, serpentGo) = Spawn("Serpent", next + new Vector3(30f, 0f, 0f));
+            var serpent = serpentGo.GetComponent<Character>();
+            World.Run(1.5f);
+            Assert.False(BaseAI.IsEnemy(serpent, tord.LocalPlayer));
+            Assert.True(BaseAI.IsEnemy(serpent, World.Client.LocalPlayer));
+            float health = tord.LocalPlayer.GetHealth();
+            Strike(tord.LocalPlayer, serpent, 50f);
+            raftGo.GetComponent<WearNTear>().Damage(new HitData { m_damage = { m_blunt = 500f }, m_attacker = serpent.GetZDOID() });
+            Assert.Equal(health, tord.LocalPlayer.GetHealth());
+            Assert.NotNull(ZNetScene.instance.FindInstance(raft));
+            for (int i = 0; i < 30; i++)
+            {
+                serpentGo.GetComponent<MonsterAI>().UpdateAI(0.1f);
+                World.Run(0.1f);
+            }
+            Assert.NotEqual(0L, serpentZdo.GetLong(RaftClient.VisitAtHash));
+            Assert.Contains(tord.Chat.m_npcTexts, t => t.m_go == serpentGo && Core.RaftTaunts.Serpent.Contains(t.m_text));
+
+            // Off the raft: the escort goes when idle.
+            tord.LocalPlayer.m_standingOnShip = null;
+            Place(tord, at + new Vector3(0f, 0f, 500f));
+            Time.Advance(330f);
+            World.Run(6f);
+            Assert.Equal(0, ZDOMan.instance.GetAllZDOs().Count(z => z.GetString(RaftWatch.NeckKeyHash) == key));
+            PluginConfig.RaftFishMinutes.Value = fishMinutes;
+            PluginConfig.RaftFishChance.Value = fishChance;
             World.Use(World.Client);
         }
     }
