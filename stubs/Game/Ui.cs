@@ -12,7 +12,8 @@ using UnityEngine;
 /// <summary>Replaces $tokens that have a translation; other text stays as it is.</summary>
 public class Localization
 {
-    public static Localization instance;
+    /// <summary>The game makes it on first use, so it is never missing.</summary>
+    public static Localization instance = new Localization();
 
     public readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
 

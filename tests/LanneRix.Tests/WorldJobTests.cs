@@ -231,5 +231,92 @@ namespace LanneRix.Tests
             PluginConfig.RaftFishChance.Value = fishChance;
             World.Use(World.Client);
         }
+        [Fact]
+        public void Cart_ConsecratedFieldCartPullTitleAndPortalToll()
+        {
+            World.Session.Enter(World.Client);
+            var at = new Vector3(2500f, 40f, 2500f);
+            var halv = World.Session.Connect("Хальвдан", "Steam_76561198000000805", 76561198000000805L, at);
+            World.Use(halv);
+            World.Run(6f);
+            var player = halv.LocalPlayer;
+            player.m_noPlacementCost = true;
+            Assert.True(player.TryPlacePiece(ZNetScene.instance.GetPrefab("Cart").GetComponent<Piece>()));
+            var cart = ZDOMan.instance.GetAllZDOs().Single(z => z.GetPrefab() == CartWatch.CartHash && z.GetLong(ZDOVars.s_creator) == 76561198000000805L);
+            var vagon = ZNetScene.instance.CreateObject(cart).GetComponent<Vagon>();
+            var body = vagon.GetComponent<Rigidbody>();
+            CartClient.Consecrate();
+            World.Run(3f);
+            Assert.NotEqual("", cart.GetString(CartWatch.KeyHash));
+            Assert.True(ClientSide.Profile.CartTaken);
+            Assert.True(Shown(halv, "Хальвдан: телега освящена — «Тачка Тьяльви»"));
+
+            // The field cart: workbench, hover lines, brake, no creature damage.
+            Assert.Contains("Походная мастерская", vagon.GetHoverText());
+            Assert.True(vagon.Interact(player, false, true));
+            Assert.Equal("$piece_workbench", player.GetCurrentCraftingStation().m_name);
+            halv.InventoryGui.m_visible = false;
+            Assert.Equal(RigidbodyConstraints.FreezePositionX | RigidbodyConstraints.FreezePositionZ, body.constraints);
+            var troll = Spawn("TrollFrost", at + new Vector3(0f, 0f, 50f)).go.GetComponent<Character>();
+            var hit = new HitData { m_damage = { m_blunt = 100f } };
+            hit.SetAttacker(troll);
+            vagon.GetComponent<WearNTear>().Damage(hit);
+            Assert.Equal(500f, vagon.GetComponent<WearNTear>().GetHealth());
+
+            // Drops nearby go into the body; ore makes it grumble and creak, and adds no mass.
+            var wood = ZDOMan.instance.CreateNewZDO(at + new Vector3(1.5f, 0f, 0f), "Wood".GetStableHashCode());
+            wood.Set(ZDOVars.s_stack, 5);
+            ZNetScene.instance.CreateObject(wood);
+            World.Run(1.5f);
+            var box = vagon.m_container.GetInventory();
+            Assert.Equal(5, box.CountItems("$item_wood"));
+            Assert.False(wood.IsValid());
+            var copper = ObjectDB.instance.GetItemPrefab("Copper").GetComponent<ItemDrop>().m_itemData.Clone();
+            copper.m_stack = 20;
+            box.AddItem(copper);
+            World.Run(1f);
+            Assert.Contains(halv.Chat.m_npcTexts, t => t.m_go == vagon.gameObject && t.m_topic == "Тачка Тьяльви" && Core.CartGrumbles.Parse("", null)["ore"].Contains(t.m_text));
+            Assert.True(vagon.m_maxVol > 1f);
+            vagon.FixedUpdate();
+            Assert.Equal(20f, body.mass);
+
+            // Tipped over, it rights itself.
+            vagon.transform.rotation = Quaternion.Euler(0f, 0f, 180f);
+            World.Run(4f);
+            Assert.True(vagon.transform.up.y > 0.9f);
+
+            // Pulled, its metres count toward the title.
+            Admin("path cart Хальвдан +2980");
+            Assert.True(vagon.Interact(player, false, false));
+            World.Run(6f);
+            at += new Vector3(30f, 0f, 0f);
+            Move(cart, vagon.gameObject, at);
+            Place(halv, at);
+            World.Run(6f);
+            Assert.True(Shown(halv, "Хальвдан: 3010 м в упряжке освящённой телеги — теперь"));
+
+            // Through a trial portal the cart stays; through a wooden one it pays the toll on its ore.
+            var (entry, entryGo) = Spawn("portal_wood", at + new Vector3(3f, 0f, 0f));
+            var (exit, _) = Spawn("portal_wood", at + new Vector3(1000f, 0f, 0f));
+            entry.SetConnection(ZDOExtraData.ConnectionType.Portal, exit.m_uid);
+            exit.SetConnection(ZDOExtraData.ConnectionType.Portal, entry.m_uid);
+            exit.Set("elralix.MinePortal.type", "mine");
+            entryGo.GetComponent<TeleportWorld>().Teleport(player);
+            World.Run(2f);
+            Assert.True(Shown(halv, "«Тачка Тьяльви» в испытание не идёт"));
+            Assert.Equal(at, cart.GetPosition());
+            player.UpdateTeleport(2.5f);
+            player.UpdateTeleport(1f);
+            Place(halv, at);
+            exit.Set("elralix.MinePortal.type", "");
+            entryGo.GetComponent<TeleportWorld>().Teleport(player);
+            World.Run(2f);
+            Assert.True(Utils.DistanceXZ(cart.GetPosition(), exit.GetPosition()) < 6f);
+            var moved = new Inventory("cart", null, 6, 3);
+            moved.Load(new ZPackage(cart.GetByteArray(ZDOVars.s_items)));
+            Assert.Equal((10, 5), (moved.CountItems("$item_copper"), moved.CountItems("$item_wood")));
+            Assert.Contains("Хальвдан", Admin("path customs"));
+            World.Use(World.Client);
+        }
     }
 }
