@@ -318,5 +318,50 @@ namespace LanneRix.Tests
             Assert.Contains("Хальвдан", Admin("path customs"));
             World.Use(World.Client);
         }
+        [Fact]
+        public void KellDome_TrialRightConsecrationShelterAndLoss()
+        {
+            World.Session.Enter(World.Client);
+            const long id = 76561198000000806L;
+            var at = new Vector3(-2500f, 40f, -2500f);
+            var gunnar = World.Session.Connect("Гуннар", "Steam_76561198000000806", id, at);
+            World.Use(gunnar);
+            World.Run(6f);
+            World.Session.Enter(World.Session.Server);
+            Elralix.Deeds.DeedBus.Publish("trial", "kell", 3, "victory", new[] { id }, new[] { "Гуннар" }, null);
+            Elralix.Deeds.DeedBus.Publish("trial", "kell_plus", 4, "victory", new[] { id }, new[] { "Гуннар" }, null);
+            World.Run(1f);
+            Assert.Equal((2, 1, 1), (ClientSide.Profile.DomeLevel, ClientSide.Profile.KellWins, ClientSide.Profile.KellPlusWins));
+
+            var player = gunnar.LocalPlayer;
+            player.m_noPlacementCost = true;
+            player.TryPlacePiece(ZNetScene.instance.GetPrefab(DomeWatch.Prefab).GetComponent<Piece>());
+            var gen = ZDOMan.instance.GetAllZDOs().Single(z => z.GetPrefab() == DomeWatch.PrefabHash && z.GetLong(ZDOVars.s_creator) == id);
+            ZNetScene.instance.CreateObject(gen).GetComponent<ShieldGenerator>().SetFuel(10f);
+            DomeClient.Consecrate();
+            World.Run(3f);
+            Assert.Equal(("kell_dome_plus", ClientSide.Profile.DomeKey), (gen.GetString(DomeWatch.RewardKeyHash), gen.GetString(DomeWatch.KeyHash)));
+            Assert.True(ClientSide.Profile.DomeTaken);
+            Assert.True(Shown(gunnar, "Гуннар: щитовой генератор освящён — «Купол Келла»"));
+
+            // Under their own dome the shelter rune takes a share of every hit.
+            ClientSide.Request("rune-on", "winter");
+            World.Run(1f);
+            Assert.True(DomeClient.Inside);
+            var troll = Spawn("TrollFrost", at + new Vector3(0f, 0f, 30f)).go.GetComponent<Character>();
+            Strike(player, troll, 4f);
+            Assert.Equal(10f - 4f * 0.85f, player.GetHealth(), 3);
+            Place(gunnar, at + new Vector3(0f, 0f, 200f));
+            World.Run(1f);
+            Assert.False(DomeClient.Inside);
+
+            World.Session.Enter(World.Session.Server);
+            ZDOMan.instance.HandleDestroyedZDO(gen.m_uid);
+            World.Run(1f);
+            Assert.False(ClientSide.Profile.DomeTaken);
+            Assert.Contains("право: уровень 2", Admin("path dome Гуннар"));
+            Assert.Contains("побед над Келлом 5", Admin("path dome Гуннар wins 5"));
+            World.Use(World.Client);
+        }
     }
 }
