@@ -153,11 +153,19 @@ public sealed class GameSession
     private void Step(Side side)
     {
         Enter(side);
-        side.Net.Update();
+        bool served = side.IsServer || side == m_served;
+        if (served) side.Net.Update();
+        else
+        {
+            // Another player's process: its game gets the routed messages (HUD, chat), while the messages
+            // on its link to the server wait for the plugin's client half, which serves one client at a time.
+            side.Net.m_netTime += Time.deltaTime;
+            side.Routed.Deliver();
+        }
         // The server hears of the destroyed objects; a client gets the server's player list.
         if (side.IsServer) ZDOMan.instance.HandleSentDestroys();
         else side.Net.m_players = Server.Net.GetPlayerList();
-        if (!side.IsServer && side != m_served) return;
+        if (!served) return;
         foreach (MonoBehaviour plugin in m_plugins)
             if (plugin != null && plugin.isActiveAndEnabled) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
     }

@@ -5,9 +5,8 @@ using Xunit;
 namespace LanneRix.Tests
 {
     /// <summary>The sea, quarry, hunt, raft, cart and dome jobs, run in the example's world from the plugin's start.</summary>
-    public class WorldJobTests : System.IDisposable
+    public class WorldJobTests
     {
-        public void Dispose() { System.IO.File.WriteAllLines("/tmp/wt8log.txt", Plugin.Log.Lines); }
         /// <summary>Spawns a prefab's object from a new ZDO owned by the side in use.</summary>
         private static (ZDO zdo, GameObject go) Spawn(string prefab, Vector3 pos)
         {
@@ -39,6 +38,17 @@ namespace LanneRix.Tests
 
         private static bool Shown(GameSession.Side side, string part) => side.MessageHud.m_shown.Any(m => m.m_text.Contains(part));
 
+        private static void Strike(Character target, Character by, float damage)
+        {
+            var hit = new HitData();
+            hit.m_damage.m_slash = damage;
+            hit.SetAttacker(by);
+            target.Damage(hit);
+        }
+
+        private static void SetStatic(System.Type type, string field, object value) =>
+            type.GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, value);
+
         [Fact]
         public void SeaSaga_VoyageChaptersAndConsecration()
         {
@@ -65,7 +75,7 @@ namespace LanneRix.Tests
             ClientSide.Request("profile");
             World.Run(0.3f);
             Assert.Equal(4 | 8 | 16, ClientSide.Profile.SeaMask);
-            Assert.True(Shown(sven, "Морская сага пройдена"));
+            Assert.True(Shown(sven, "Морская сага: глава «Северное море»") && Shown(sven, "Свен: Морская сага пройдена — теперь Мореход"));
 
             ClientSide.Consecrate("himinglaeva_karve");
             World.Run(3f);
@@ -81,13 +91,6 @@ namespace LanneRix.Tests
             World.Run(1f);
             Assert.Contains("свободно", Admin("path sea Свен"));
             World.Use(World.Client);
-        }
-        private static void Strike(Character target, Character by, float damage)
-        {
-            var hit = new HitData();
-            hit.m_damage.m_slash = damage;
-            hit.SetAttacker(by);
-            target.Damage(hit);
         }
 
         [Fact]
@@ -116,8 +119,6 @@ namespace LanneRix.Tests
             Assert.Equal(bjorn + 1, ServerSide.State.ByPlayerId(76561198000000001L).QuarryKills[0]);
             World.Use(World.Client);
         }
-        private static void SetStatic(System.Type type, string field, object value) =>
-            type.GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, value);
 
         [Fact]
         public void WorldHunt_LeaderRetinueVictoryExpiryAndRestart()
@@ -137,20 +138,21 @@ namespace LanneRix.Tests
             World.Run(5f);
             Assert.True(Shown(ivar, "Охота: в море замечен «Ёрмунганд» со свитой"));
             Assert.Contains(ivar.Chat.m_chatBuffer, l => l.Contains("замечен «Ёрмунганд»"));
+            var leader = ZDOMan.instance.GetAllZDOs().Single(z => z.GetString(Hunt.TagKeyHash) != "" && z.IsValid());
             var ping = Assert.Single(ivar.Chat.GetPingWorldTexts(), t => t.m_name == "Охота · Ёрмунганд");
+            Assert.Equal(leader.GetPosition(), ping.m_position);
             Assert.Equal(2, ZDOMan.instance.GetAllZDOs().Count(z => z.GetString(Hunt.RetinueKeyHash) != ""));
             ClientSide.Request("profile");
             World.Run(0.3f);
             Assert.Equal("Ёрмунганд", ClientSide.Profile.HuntName);
 
             // A new process: the hunt comes back from its file and finds its leader.
-            foreach (var f in new[] { "_nextTick", "_nextSearch", "_lastFightAt", "_missingSince" }) SetStatic(typeof(Hunt), f, f == "_nextTick" || f == "_nextSearch" ? (object)0f : 0d);
-            SetStatic(typeof(Hunt), "_state", null);
+            foreach (var (field, value) in new (string, object)[] { ("_state", null), ("_nextTick", 0f), ("_nextPing", 0f), ("_nextSearch", 0f), ("_lastFightAt", 0d), ("_missingSince", 0d) })
+                SetStatic(typeof(Hunt), field, value);
             World.Run(2f);
             Assert.Contains("идёт охота на «Ёрмунганд»", Admin("path hunt status"));
 
             // Ivar's client owns the leader near him and strikes it down.
-            var leader = ZDOMan.instance.GetAllZDOs().Single(z => z.GetString(Hunt.TagKeyHash) != "" && z.IsValid());
             leader.SetOwner(ivar.Net.GetUID());
             var boss = ZNetScene.instance.CreateObject(leader).GetComponent<Character>();
             Assert.Equal(600f * 3 * 2, boss.GetMaxHealth());
