@@ -175,6 +175,7 @@ namespace LanneRix.Tests
             PluginConfig.HuntKinds[0].Rewards.Value = rewards;
             World.Use(World.Client);
         }
+
         [Fact]
         public void Raft_ConsecratedCrewTitleEscortFishAndSerpentTruce()
         {
@@ -233,6 +234,7 @@ namespace LanneRix.Tests
             PluginConfig.RaftFishChance.Value = fishChance;
             World.Use(World.Client);
         }
+
         [Fact]
         public void Cart_ConsecratedFieldCartPullTitleAndPortalToll()
         {
@@ -320,6 +322,7 @@ namespace LanneRix.Tests
             Assert.Contains("Хальвдан", Admin("path customs"));
             World.Use(World.Client);
         }
+
         [Fact]
         public void KellDome_TrialRightConsecrationShelterAndLoss()
         {
