@@ -2,7 +2,8 @@
 // Each side has its own ZNet, routed RPC and (on a client) local player and HUD; the world (ZDOMan,
 // ZNetScene, ObjectDB) is shared, in place of ZDO sync. A frame enters each side in turn: it sets that
 // side's globals, delivers its waiting messages (what ZNet.Update does with its sockets) and calls the
-// Update of the plugins it was given, as Unity calls a BepInEx plugin's Update every frame.
+// Update of the plugins it was given, as Unity calls a BepInEx plugin's Update every frame: on the server
+// and on the client the plugins serve (the one that connected last), as a game process runs one client.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -32,12 +33,17 @@ public sealed class GameSession
     public readonly List<Side> Clients = new List<Side>();
     private readonly MonoBehaviour[] m_plugins;
     private long m_nextUid = 1000L;
+    /// <summary>The client the plugins serve: the one that connected last (a game process runs one client).</summary>
+    private Side m_served;
 
-    /// <summary>Starts a dedicated server for the world; the plugins' Update runs on every side's frame.</summary>
+    /// <summary>Starts a dedicated server for the world; the plugins' Update runs on the server's frame and the served client's.</summary>
     public GameSession(string worldName, params MonoBehaviour[] plugins)
     {
         m_plugins = plugins ?? new MonoBehaviour[0];
         if (ZDOMan.instance == null) ZDOMan.instance = new ZDOMan();
+        // The world's zones and terrain (shared by the sides, as ZDOMan).
+        if (ZoneSystem.instance == null) ZoneSystem.instance = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        if (WorldGenerator.instance == null) WorldGenerator.instance = new WorldGenerator();
         Server = NewSide("server", true, worldName);
         Enter(Server);
     }
@@ -64,6 +70,7 @@ public sealed class GameSession
     {
         Side client = NewSide(playerName, false, Server.Net.GetWorldName());
         Clients.Add(client);
+        m_served = client;
         Enter(client);
         var ui = new GameObject("_GameGui " + playerName);
         client.MessageHud = ui.AddComponent<MessageHud>();
@@ -107,6 +114,7 @@ public sealed class GameSession
     /// </summary>
     public void Reconnect(Side client)
     {
+        m_served = client;
         Enter(client);
         client.Net.OnNewConnection(client.ServerPeer);
     }
@@ -145,9 +153,19 @@ public sealed class GameSession
     private void Step(Side side)
     {
         Enter(side);
-        // A client keeps the server's player list (the game's "PlayerList" message).
-        if (!side.IsServer) side.Net.m_players = new List<ZNet.PlayerInfo>(Server.Net.GetPlayerList());
-        side.Net.Update();
+        bool served = side.IsServer || side == m_served;
+        if (served) side.Net.Update();
+        else
+        {
+            // Another player's process: its game gets the routed messages (HUD, chat), while the messages
+            // on its link to the server wait for the plugin's client half, which serves one client at a time.
+            side.Net.m_netTime += Time.deltaTime;
+            side.Routed.Deliver();
+        }
+        // The server hears of the destroyed objects; a client gets the server's player list.
+        if (side.IsServer) ZDOMan.instance.HandleSentDestroys();
+        else side.Net.m_players = Server.Net.GetPlayerList();
+        if (!served) return;
         foreach (MonoBehaviour plugin in m_plugins)
             if (plugin != null && plugin.isActiveAndEnabled) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
     }

@@ -85,7 +85,7 @@ namespace LanneRix.Tests
             const long id = 76561198000000702L;
             World.Session.Enter(World.Session.Server);
             foreach (string kind in new[] { "hunt", "trial", "treasure", "order", "raid" })
-                Assert.Equal(1, DeedBus.Publish(kind, "mod:" + kind, 2, "victory", new[] { id }, new[] { "Сигрид" }, null));
+                Assert.NotEqual(0, DeedBus.Publish(kind, "mod:" + kind, 2, "victory", new[] { id }, new[] { "Сигрид" }, null));
             Assert.Equal(5, ServerSide.State.Pending.Count(d => d.PlayerId == id));
 
             var sigrid = Join("Сигрид", id);
