@@ -41,6 +41,9 @@ public sealed class GameSession
     {
         m_plugins = plugins ?? new MonoBehaviour[0];
         if (ZDOMan.instance == null) ZDOMan.instance = new ZDOMan();
+        // The world's zones and terrain (shared by the sides, as ZDOMan).
+        if (ZoneSystem.instance == null) ZoneSystem.instance = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+        if (WorldGenerator.instance == null) WorldGenerator.instance = new WorldGenerator();
         Server = NewSide("server", true, worldName);
         Enter(Server);
     }
@@ -85,7 +88,7 @@ public sealed class GameSession
         ZNetView view = body.AddComponent<ZNetView>();
         ZNetScene.instance?.AddInstance(zdo, view);
         if (ZNetScene.instance == null) view.m_zdo = zdo;
-        body.AddComponent<VisEquipment>();
+        body.AddComponent<VisEquipment>().m_bodyModel = GamePrefabs.Body(body);
         client.LocalPlayer = body.AddComponent<Player>();
         body.SetActive(true);
         client.LocalPlayer.SetPlayerID(playerId, playerName);
@@ -150,7 +153,19 @@ public sealed class GameSession
     private void Step(Side side)
     {
         Enter(side);
-        side.Net.Update();
+        bool served = side.IsServer || side == m_served;
+        if (served) side.Net.Update();
+        else
+        {
+            // Another player's process: its game gets the routed messages (HUD, chat), while the messages
+            // on its link to the server wait for the plugin's client half, which serves one client at a time.
+            side.Net.m_netTime += Time.deltaTime;
+            side.Routed.Deliver();
+        }
+        // The server hears of the destroyed objects; a client gets the server's player list.
+        if (side.IsServer) ZDOMan.instance.HandleSentDestroys();
+        else side.Net.m_players = Server.Net.GetPlayerList();
+        if (!served) return;
         foreach (MonoBehaviour plugin in m_plugins)
             if (plugin != null && plugin.isActiveAndEnabled && (side.IsServer || side == m_served)) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
     }

@@ -290,11 +290,24 @@ public class ZDOMan
 
     public void ForceSendZDO(ZDOID id) { m_forceSend.Add(id); }
 
-    /// <summary>Only the owner destroys; the destruction is handled at once (the game sends it on its next update).</summary>
+    private readonly List<ZDOID> m_destroySendList = new List<ZDOID>();
+
+    /// <summary>
+    /// Only the owner destroys; the destruction is handled on the server's next frame (the game sends it
+    /// to everybody on its next update, after the RPCs sent before it).
+    /// </summary>
     public void DestroyZDO(ZDO zdo)
     {
         if (zdo == null || !zdo.IsOwner()) return;
-        HandleDestroyedZDO(zdo.m_uid);
+        m_destroySendList.Add(zdo.m_uid);
+    }
+
+    /// <summary>Host hook, on the server's frame: handles the destructions sent since the last one.</summary>
+    public void HandleSentDestroys()
+    {
+        ZDOID[] sent = m_destroySendList.ToArray();
+        m_destroySendList.Clear();
+        foreach (ZDOID uid in sent) HandleDestroyedZDO(uid);
     }
 
     /// <summary>Removes a destroyed object: listeners hear of it first, then it leaves the table and the scene.</summary>
