@@ -167,6 +167,6 @@ public sealed class GameSession
         else side.Net.m_players = Server.Net.GetPlayerList();
         if (!served) return;
         foreach (MonoBehaviour plugin in m_plugins)
-            if (plugin != null && plugin.isActiveAndEnabled && (side.IsServer || side == m_served)) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
+            if (plugin != null && plugin.isActiveAndEnabled) UnityEngine.Object.SendMessageTo(plugin, "Update", typeof(MonoBehaviour));
     }
 }

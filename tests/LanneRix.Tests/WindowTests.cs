@@ -140,17 +140,15 @@ namespace LanneRix.Tests
             var side = NewPlayer("Хальвгрим", 76561198000006603L);
             for (int ch = 1; ch <= 5; ch++) Admin("path seadeed Хальвгрим " + ch); // the Sea saga earns a title
             OpenAt("Герой");
-            int logged = Plugin.Log.Lines.Count;
             Click("Хозяин морей");
             Assert.Equal("Хозяин морей", ClientSide.Profile.Title);
             Assert.Contains("[x] Хозяин морей", Buttons().Select(Label));
             Close();
             World.Run(5.5f); // the server's scan sends the new title table to every client
+            Assert.Equal("Хозяин морей", ClientSide.TitlesById[76561198000006603L]);
 
-            Assert.Equal(World.Session.Clients.Count, Plugin.Log.Lines.Skip(logged).Count(l => l.Contains("Путь: титулы:")));
-            World.Session.Enter(World.Client);
+            World.Use(World.Client); // another player's game reads the table that reached it
             Assert.Equal("Хальвгрим, Хозяин морей", side.LocalPlayer.GetHoverName());
-            World.Use(World.Client);
         }
 
         [Fact]
