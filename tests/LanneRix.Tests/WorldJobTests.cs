@@ -127,8 +127,10 @@ namespace LanneRix.Tests
             var deeds = new System.Collections.Generic.List<string>();
             Elralix.Deeds.DeedBus.Subscribe("tests.hunt", (kind, id, tier, result, ids, names) => deeds.Add(kind + " " + result + " " + string.Join(",", names)));
             EventRewards.ServerCatalog.Current.Declare("hunt_horn", "Рог охотника");
-            string rewards = PluginConfig.HuntKinds[0].Rewards.Value;
+            string rewards = PluginConfig.HuntKinds[0].Rewards.Value, rotation = PluginConfig.HuntRotation.Value;
+            float damage = PluginConfig.HuntKinds[0].Damage.Value;
             PluginConfig.HuntKinds[0].Rewards.Value = "hunt_horn";
+            PluginConfig.HuntKinds[0].Damage.Value = 2.5f;
             var at = new Vector3(-3000f, 30f, 3000f);
             var ivar = World.Session.Connect("Ивар", "Steam_76561198000000803", 76561198000000803L, at);
             World.Use(ivar);
@@ -156,6 +158,9 @@ namespace LanneRix.Tests
             leader.SetOwner(ivar.Net.GetUID());
             var boss = ZNetScene.instance.CreateObject(leader).GetComponent<Character>();
             Assert.Equal(600f * 3 * 2, boss.GetMaxHealth());
+            var bite = new Attack();
+            bite.Setup((Humanoid)boss, null);
+            Assert.Equal((1f + 2 * 0.5f) * 2.5f, bite.GetLevelDamageFactor());
             Strike(boss, ivar.LocalPlayer, 5000f);
             World.Run(2f);
             Assert.True(Shown(ivar, "Охота: «Ёрмунганд» — победа! Охотники: Ивар."));
@@ -172,6 +177,18 @@ namespace LanneRix.Tests
             Admin("path hunt start serpent @Steam_76561198000000803");
             Assert.Contains("«Ёрмунганд» убран;", Admin("path hunt stop"));
             Assert.Contains("охоты сейчас нет", Admin("path hunt status"));
+
+            // Its time come, the next starts by itself near a player (the stand-in world is all sea: serpents only).
+            PluginConfig.HuntRotation.Value = "serpent";
+            ivar.MessageHud.m_shown.Clear();
+            World.Session.Server.Net.m_netTime += PluginConfig.HuntIntervalHours.Value * 3600 + 5;
+            World.Run(3f);
+            Assert.Contains(ivar.MessageHud.m_shown, m => m.m_type == MessageHud.MessageType.Center && m.m_text.StartsWith("Охота: в море замечен «Ёрмунганд»"));
+            var next = ZDOMan.instance.GetAllZDOs().Single(z => z.GetString(Hunt.TagKeyHash) != "" && z.IsValid()).GetPosition();
+            Assert.Contains(World.Session.Clients, c => Utils.DistanceXZ(c.LocalPlayer.transform.position, next) <= PluginConfig.HuntMaxDistance.Value);
+            Admin("path hunt stop");
+            PluginConfig.HuntRotation.Value = rotation;
+            PluginConfig.HuntKinds[0].Damage.Value = damage;
             PluginConfig.HuntKinds[0].Rewards.Value = rewards;
             World.Use(World.Client);
         }
@@ -202,8 +219,15 @@ namespace LanneRix.Tests
             Place(tord, next + Vector3.up);
             World.Run(6f);
             Assert.True(Shown(tord, "Торд: 1010 м на освящённом плоту — теперь Покоритель лужи"));
-            Assert.Equal(4, ZDOMan.instance.GetAllZDOs().Count(z => z.GetString(RaftWatch.NeckKeyHash) == key));
+            var necks = ZDOMan.instance.GetAllZDOs().Where(z => z.GetString(RaftWatch.NeckKeyHash) == key).Select(z => z.m_uid).ToList();
+            Assert.Equal(4, necks.Count);
             Assert.Contains(ZDOMan.instance.GetAllZDOs(), z => z.GetPrefab() == "Fish1".GetStableHashCode() && Utils.DistanceXZ(z.GetPosition(), next) < 3f);
+
+            // A new server process: its first tick sweeps the escort left in the world (a fresh one follows).
+            SetStatic(typeof(SeaWatch), "_bootChecked", false);
+            ((System.Collections.IDictionary)typeof(RaftWatch).GetField("Companies", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+            World.Run(1f);
+            Assert.DoesNotContain(ZDOMan.instance.GetAllZDOs(), z => necks.Contains(z.m_uid));
 
             // On the client: a serpent spares the crew and the raft, visits and taunts.
             var (serpentZdo, serpentGo) = Spawn("Serpent", next + new Vector3(30f, 0f, 0f));
