@@ -635,31 +635,17 @@ public class Inventory
     public bool AddItem(ItemDrop.ItemData item)
     {
         bool result = true;
-        if (item.m_shared.m_maxStackSize > 1)
+        bool stackable = item.m_shared.m_maxStackSize > 1;
+        while (stackable && item.m_stack > 0)
         {
-            while (item.m_stack > 0)
-            {
-                ItemDrop.ItemData stack = FindFreeStackItem(item.m_shared.m_name, item.m_quality, item.m_worldLevel);
-                if (stack == null || stack == item) break;
-                int moved = Math.Min(stack.m_shared.m_maxStackSize - stack.m_stack, item.m_stack);
-                stack.m_stack += moved;
-                item.m_stack -= moved;
-            }
-            if (item.m_stack > 0)
-            {
-                Vector2i slot = FindEmptySlot(TopFirst(item));
-                if (slot.x >= 0)
-                {
-                    item.m_gridPos = slot;
-                    m_inventory.Add(item);
-                }
-                else
-                {
-                    result = false;
-                }
-            }
+            ItemDrop.ItemData stack = FindFreeStackItem(item.m_shared.m_name, item.m_quality, item.m_worldLevel);
+            if (stack == null || stack == item) break;
+            int moved = Math.Min(stack.m_shared.m_maxStackSize - stack.m_stack, item.m_stack);
+            stack.m_stack += moved;
+            item.m_stack -= moved;
         }
-        else
+        // What no stack took (a whole unstackable item) goes to an empty slot.
+        if (!stackable || item.m_stack > 0)
         {
             Vector2i slot = FindEmptySlot(TopFirst(item));
             if (slot.x >= 0)
