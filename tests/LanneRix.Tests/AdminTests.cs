@@ -23,13 +23,7 @@ namespace LanneRix.Tests
     {
         private const string AdminName = "Один";
 
-        private static string Admin(string line)
-        {
-            string reply = null;
-            AdminChannel.Submit(line, AdminName, "Steam_76561198000000099", r => reply = r);
-            World.Run(0.3f);
-            return reply;
-        }
+        private static string Admin(string line) => World.Admin(line, AdminName, "Steam_76561198000000099");
 
         /// <summary>A new player logs in; the plugin's client half serves them until World.Use(World.Client).</summary>
         private static GameSession.Side Join(string name, long id)

@@ -36,13 +36,7 @@ namespace LanneRix.Tests
         }
 
         /// <summary>An admin verb of the "path" channel, run by the server's next frame; returns the reply.</summary>
-        private static string Admin(string line)
-        {
-            string reply = null;
-            AdminChannel.Submit("path " + line, "Тест", "", r => reply = r);
-            World.Run(0.3f);
-            return reply;
-        }
+        private static string Admin(string line) => World.Admin("path " + line, "Тест");
 
         private static Recipe RecipeOf(string prefab) => ObjectDB.instance.m_recipes.First(r => r.m_item.name == prefab);
 

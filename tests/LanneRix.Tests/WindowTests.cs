@@ -126,13 +126,7 @@ namespace LanneRix.Tests
             World.Use(World.Client);
         }
 
-        private static string Admin(string line)
-        {
-            string answer = null;
-            AdminChannel.Submit(line, "admin", "", r => answer = r);
-            World.Run(0.5f);
-            return answer;
-        }
+        private static string Admin(string line) => World.Admin(line);
 
         [Fact]
         public void TitleIsChosenOnTheHeroTab_AndOtherPlayersSeeIt()

@@ -49,6 +49,15 @@ namespace LanneRix.Tests
             }
         }
 
+        /// <summary>An admin line for the admin channel, run by the server's next frames; returns the reply.</summary>
+        public static string Admin(string line, string admin = "admin", string adminId = "")
+        {
+            string reply = null;
+            Elralix.Admin.AdminChannel.Submit(line, admin, adminId, r => reply = r);
+            Run(0.5f);
+            return reply;
+        }
+
         /// <summary>Runs frames, then leaves the process on the side of the client in use.</summary>
         public static void Run(float seconds)
         {

@@ -28,13 +28,7 @@ namespace LanneRix.Tests
             go.transform.position = pos;
         }
 
-        private static string Admin(string line)
-        {
-            string reply = null;
-            Elralix.Admin.AdminChannel.Submit(line, "admin", "Steam_1", r => reply = r);
-            World.Run(0.3f);
-            return reply;
-        }
+        private static string Admin(string line) => World.Admin(line, "admin", "Steam_1");
 
         private static bool Shown(GameSession.Side side, string part) => side.MessageHud.m_shown.Any(m => m.m_text.Contains(part));
 
