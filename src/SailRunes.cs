@@ -507,7 +507,7 @@ namespace LanneRix
             for (int yy = y0; yy <= y1; yy++)
                 for (int xx = x0; xx <= x1; xx++)
                 {
-                    float du = (xx + .5f) / w - c.x, dvv = (yy + .5f) / h - c.y;
+                    float du = (xx + .5f - px) / w, dvv = (yy + .5f - py) / h;
                     // Inverts the linear map to turn the UV offset back into metres on the sail
                     // plane.
                     float rx = (map.By * du - map.Ay * dvv) / det, ry = (-map.Bx * du + map.Ax * dvv) / det;

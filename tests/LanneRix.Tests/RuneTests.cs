@@ -166,6 +166,21 @@ namespace LanneRix.Tests
             Assert.NotSame(painted, Albedo(sail.sharedMaterials[0]));
             Assert.True(Near(Albedo(sail.sharedMaterials[0]), Hex("3A6B4A")) > 1000);
 
+            // A sail whose UV tiles one sheet to the right is painted as the plain one, the light field included.
+            Mesh asset = Asset("Karve").sharedMesh;
+            Vector2[] plain = asset.uv;
+            asset.uv = plain.Select(p => new Vector2(p.x + 1f, p.y)).ToArray();
+            try
+            {
+                Color32[] tiled = Albedo(Ship("Karve", new Vector3(310f, 0f, 300f), SeaWatch.SailKeyHash, "laguz+tiwaz/2").sharedMaterials[0]).GetPixels32();
+                Color32[] flat = Albedo(sail.sharedMaterials[0]).GetPixels32();
+                Assert.True(tiled.Where((c, i) => Math.Abs(c.r - flat[i].r) + Math.Abs(c.g - flat[i].g) + Math.Abs(c.b - flat[i].b) > 6).Count() < flat.Length / 100);
+            }
+            finally
+            {
+                asset.uv = plain;
+            }
+
             // A ship with only its key: the design derived from the key.
             string shipKey = "76561198000000093:7";
             Renderer raft = Ship("Raft", new Vector3(320f, 0f, 300f), SeaWatch.ShipKeyHash, shipKey);
