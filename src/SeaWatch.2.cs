@@ -68,6 +68,7 @@ namespace LanneRix
 
         private static float _nextScan;
         private static bool _hooked;
+        private static ZDOMan _hookedMan;
         private static bool _bootChecked;
 
         public static void Tick()
@@ -78,12 +79,13 @@ namespace LanneRix
             }
 
             // Mind the double subscription: a quick world reload can run Awake twice.
-            if (!_hooked)
+            if (!_hooked || _hookedMan != ZDOMan.instance)
             {
                 // Removing before adding leaves exactly one subscription even if this runs again.
                 ZDOMan.instance.m_onZDODestroyed -= OnDestroyed;
                 ZDOMan.instance.m_onZDODestroyed += OnDestroyed;
                 _hooked = true;
+                _hookedMan = ZDOMan.instance;
             }
 
             BootCheck();
