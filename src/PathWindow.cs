@@ -376,7 +376,7 @@ namespace LanneRix
             scrollRect.anchorMax = center;
             scrollRect.anchoredPosition = new Vector2(0f, -25f);
             _scroll = scrollRoot.GetComponentInChildren<ScrollRect>();
-            _content = (RectTransform)_scroll.content;
+            _content = _scroll.content;
             // The view's content already has a vertical layout group; every row added later must
             // carry a height for it, either a LayoutElement or a sized RectTransform.
             VerticalLayoutGroup layout = _content.GetComponent<VerticalLayoutGroup>();

@@ -518,8 +518,8 @@ namespace LanneRix
                     float ring_ = ring > 0 ? Mathf.Clamp01((ring * 0.5f - Mathf.Abs(dist - halo)) * ppu + 0.5f) : 0f;
                     if (halo_ <= 0 && ring_ <= 0) continue;
                     int i = yy * w + xx;
-                    if (halo_ > 0) albedo[i] = Color32.Lerp(albedo[i], new Color32((byte)softTint.r, (byte)softTint.g, (byte)softTint.b, albedo[i].a), halo_ * opacity);
-                    if (ring_ > 0) albedo[i] = Color32.Lerp(albedo[i], new Color32((byte)hardTint.r, (byte)hardTint.g, (byte)hardTint.b, albedo[i].a), ring_ * opacity);
+                    if (halo_ > 0) albedo[i] = Color32.Lerp(albedo[i], new Color32(softTint.r, softTint.g, softTint.b, albedo[i].a), halo_ * opacity);
+                    if (ring_ > 0) albedo[i] = Color32.Lerp(albedo[i], new Color32(hardTint.r, hardTint.g, hardTint.b, albedo[i].a), ring_ * opacity);
                     painted++;
                 }
             return painted;
