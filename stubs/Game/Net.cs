@@ -155,7 +155,7 @@ public class ZPackage
             int n = ReadInt();
             var list = new List<string>(n);
             for (int i = 0; i < n; i++) list.Add(ReadString());
-            return t == typeof(string[]) ? (object)list.ToArray() : list;
+            return t == typeof(string[]) ? list.ToArray() : list;
         }
         if (typeof(ISerializableParameter).IsAssignableFrom(t))
         {

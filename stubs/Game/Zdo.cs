@@ -178,7 +178,7 @@ public class ZDO
     public void Set(int hash, ZDOID id)
     {
         Set(hash, id.UserID);
-        Set(hash + 1, (long)id.ID);
+        Set(hash + 1, id.ID);
     }
 
     public void Set(string name, float value) { Set(name.GetStableHashCode(), value); }
