@@ -242,11 +242,11 @@ namespace LanneRix
             // This fallback matrix is built from the live, possibly animated, transform. It is
             // replaced below when the prefab mesh is found.
             toShip = ship.transform.worldToLocalMatrix * live.transform.localToWorldMatrix;
-            Mesh live1 = MeshOf(live);
+            Mesh liveMesh = MeshOf(live);
             ZNetView nv = ship.GetComponent<ZNetView>();
             GameObject prefab = nv != null && nv.IsValid()
                 ? ZNetScene.instance.GetPrefab(nv.GetZDO().GetPrefab()) : null;
-            if (prefab == null) return live1;
+            if (prefab == null) return liveMesh;
             List<string> path = new List<string>();
             // The path from the ship root to the renderer is rebuilt by name, so the same child
             // can be found in the prefab.
@@ -254,7 +254,7 @@ namespace LanneRix
             Transform asset = prefab.transform.Find(string.Join("/", path));
             Renderer r = asset != null ? asset.GetComponent<Renderer>() : null;
             Mesh m = r != null ? MeshOf(r) : null;
-            if (m == null) return live1;
+            if (m == null) return liveMesh;
             // With the prefab mesh, the matrix is also taken from the prefab hierarchy, so both
             // come from the same rest pose.
             toShip = prefab.transform.worldToLocalMatrix * asset.localToWorldMatrix;
@@ -507,10 +507,10 @@ namespace LanneRix
             for (int yy = y0; yy <= y1; yy++)
                 for (int xx = x0; xx <= x1; xx++)
                 {
-                    float du = (xx + .5f - px) / w, dvv = (yy + .5f - py) / h;
+                    float du = (xx + .5f - px) / w, dv = (yy + .5f - py) / h;
                     // Inverts the linear map to turn the UV offset back into metres on the sail
                     // plane.
-                    float rx = (map.By * du - map.Ay * dvv) / det, ry = (-map.Bx * du + map.Ax * dvv) / det;
+                    float rx = (map.By * du - map.Ay * dv) / det, ry = (-map.Bx * du + map.Ax * dv) / det;
                     float dist = Mathf.Sqrt(rx * rx + ry * ry);
                     float halo_ = Mathf.Clamp01((halo - dist) * ppu + 0.5f);
                     // The ring is a band ring wide centred on the halo radius. Like the halo, it
@@ -608,10 +608,10 @@ namespace LanneRix
             {
                 if (a.Renderer == null) continue;
                 string prefab = a.Ship != null ? Utils.GetPrefabName(a.Ship.gameObject) : "ship";
-                foreach (Material riled in a.Mine ?? new Material[0])
+                foreach (Material mat in a.Mine ?? new Material[0])
                 {
-                    if (riled == null || !riled.HasProperty(MainTex)) continue;
-                    Texture2D painted = riled.GetTexture(MainTex) as Texture2D;
+                    if (mat == null || !mat.HasProperty(MainTex)) continue;
+                    Texture2D painted = mat.GetTexture(MainTex) as Texture2D;
                     // Only textures made by Apply (name ending in _rune) are exported, not other
                     // materials that happen to be in the array.
                     if (painted == null || !painted.name.EndsWith("_rune")) continue;
@@ -634,7 +634,7 @@ namespace LanneRix
                     }
                     written++;
                     sb.Append(string.Format(" {0}: {1}×{2}, тайлинг {3} смещение {4};",
-                        prefab, painted.width, painted.height, riled.GetTextureScale(MainTex), riled.GetTextureOffset(MainTex)));
+                        prefab, painted.width, painted.height, mat.GetTextureScale(MainTex), mat.GetTextureOffset(MainTex)));
                 }
             }
             if (written <= 0) return "нет кораблей с руной";
@@ -678,21 +678,21 @@ namespace LanneRix
                         r.forceRenderingOff, LayerMask.LayerToName(r.gameObject.layer), m != null ? m.name : null, m != null ? (int?)m.vertexCount : null, m != null ? (bool?)m.isReadable : null));
                     sb.Append(string.Format("меш префаба «{0}» (readable {1}); материалы:",
                         cm != null ? cm.name : null, cm != null ? (bool?)cm.isReadable : null));
-                    foreach (Material riled in r.sharedMaterials)
+                    foreach (Material mat in r.sharedMaterials)
                     {
-                        if (riled == null) continue;
-                        Texture tex = riled.HasProperty(MainTex) ? riled.GetTexture(MainTex) : null;
-                        sb.Append(" [" + riled.name + ": " + riled.shader.name +
+                        if (mat == null) continue;
+                        Texture tex = mat.HasProperty(MainTex) ? mat.GetTexture(MainTex) : null;
+                        sb.Append(" [" + mat.name + ": " + mat.shader.name +
                             ", _MainTex " + (tex != null ? string.Format("{0} {1}×{2} {3}", tex.name, tex.width, tex.height, tex.GetType().Name) : "нет") +
-                            ", " + (riled.HasProperty(EmissionMap) ? "есть" : "нет") + " _EmissionMap;");
-                        foreach (string pname in riled.GetTexturePropertyNames())
+                            ", " + (mat.HasProperty(EmissionMap) ? "есть" : "нет") + " _EmissionMap;");
+                        foreach (string pname in mat.GetTexturePropertyNames())
                         {
-                            Texture ptex = riled.GetTexture(pname);
+                            Texture ptex = mat.GetTexture(pname);
                             sb.Append(" " + pname + "=" + (ptex != null ? ptex.name : "—"));
                         }
-                        if (riled.HasProperty("_Color")) sb.Append(" _Color=" + ColorUtility.ToHtmlStringRGBA(riled.GetColor("_Color")));
+                        if (mat.HasProperty("_Color")) sb.Append(" _Color=" + ColorUtility.ToHtmlStringRGBA(mat.GetColor("_Color")));
                         sb.Append(string.Format(" тайлинг {0} смещение {1} keywords: {2}]",
-                            riled.GetTextureScale(MainTex), riled.GetTextureOffset(MainTex), string.Join(" ", riled.shaderKeywords)));
+                            mat.GetTextureScale(MainTex), mat.GetTextureOffset(MainTex), string.Join(" ", mat.shaderKeywords)));
                     }
                     string note;
                     List<Island> islands = Fit(cm, toShip, out note);
