@@ -113,7 +113,7 @@ namespace LanneRix
             // Live root forward goes into Hips local space, then through the Hips inverse bindpose
             // into mesh space, is flattened against U and negated, so it points opposite the
             // character's forward and only sets the sign of back.
-            Vector3 toFront = -Vector3.ProjectOnPlane(BIND[iH].inverse.MultiplyVector(frontDir), U), toArm, back;
+            Vector3 toBack = -Vector3.ProjectOnPlane(BIND[iH].inverse.MultiplyVector(frontDir), U), toArm, back;
             if (pair != "")
             {
                 Vector3 pL = BIND[iL].inverse.MultiplyPoint3x4(Vector3.zero) * scale;
@@ -123,14 +123,14 @@ namespace LanneRix
                 back = -Vector3.Cross(toArm, U).normalized;
                 // Flipping both vectors keeps back = -(toArm × U), so the handedness of the basis
                 // stays the same.
-                if (Vector3.Dot(back, toFront) < 0f) { back = -back; toArm = -toArm; }
+                if (Vector3.Dot(back, toBack) < 0f) { back = -back; toArm = -toArm; }
             }
-            else { back = toFront.normalized; toArm = Vector3.Cross(U, -back).normalized; }
+            else { back = toBack.normalized; toArm = Vector3.Cross(U, -back).normalized; }
             // A normalised zero vector has length 0, so this catches forward parallel to Up or
             // left and right bones that coincide after flattening.
             if (back.magnitude < 0.5f || toArm.magnitude < 0.5f)
             { Fail(cape, "не удалось определить, где спина: пара костей «" + pair + "», вперёд " + Fmt(frontDir) + ", вверх " + Fmt(U) + "; " + dimsMsg); return false; }
-            dimsMsg += ", пара " + (pair == "" ? "нет" : pair) + ", назад по живым костям " + Fmt(toFront.normalized);
+            dimsMsg += ", пара " + (pair == "" ? "нет" : pair) + ", назад по живым костям " + Fmt(toBack.normalized);
 
             f = new Frame { V = V, Uv = UV, Tri = TRI, N = N != null && N.Length == V.Length ? N : null, Origin = Bp, Up = U, Back = back, Right = toArm };
             float yTop = float.MinValue; int above = 0;
