@@ -197,7 +197,7 @@ namespace LanneRix
             var toCopy = new Dictionary<int, int>();
             var picked = new List<int>();
             var subs = new int[mesh.subMeshCount][];
-            float zMin = -reach - 0.05f, zMax = 0.05f, yMin = -reach - 0.05f, yMax = reach + 0.05f;
+            float xMin = -reach - 0.05f, xMax = 0.05f, yMin = -reach - 0.05f, yMax = reach + 0.05f;
 
             for (int sub = 0; sub < mesh.subMeshCount; sub++)
             {
@@ -207,9 +207,8 @@ namespace LanneRix
                     int i0 = t[j], i1 = t[j + 1], i2 = t[j + 2];
                     float x0 = f.X(f.V[i0]), x1 = f.X(f.V[i1]), x2 = f.X(f.V[i2]);
                     float y0 = f.Y(f.V[i0]) - yc, y1 = f.Y(f.V[i1]) - yc, y2 = f.Y(f.V[i2]) - yc;
-                    // Here x is checked against zMin and zMax, both named for z, so the band on x
-                    // runs from -reach - 0.05 up to 0.05.
-                    if (Mathf.Min(x0, x1, x2) >= zMax || Mathf.Max(x0, x1, x2) < zMin) continue;
+                    // The band on x runs from -reach - 0.05 up to 0.05.
+                    if (Mathf.Min(x0, x1, x2) >= xMax || Mathf.Max(x0, x1, x2) < xMin) continue;
                     if (Mathf.Min(y0, y1, y2) > yMax || Mathf.Max(y0, y1, y2) < yMin) continue;
                     if (f.Z(f.V[i0]) < 0.03f || f.Z(f.V[i1]) < 0.03f || f.Z(f.V[i2]) < 0.03f) continue;
                     // Triangles lying wholly on the positive side keep the shared vertices, so
@@ -255,25 +254,25 @@ namespace LanneRix
 
             // Triangles that use a copied vertex move into one extra submesh at
             // the end; all others stay in their own submesh.
-            var keptExtra = new List<int>();
+            var extra = new List<int>();
             var joined = new List<int[]>();
             foreach (var orig in subs)
             {
-                var ex = new List<int>();
+                var kept = new List<int>();
                 for (int j = 0; j + 2 < orig.Length; j += 3)
                 {
                     // A triangle goes to the extra submesh when any of its indices is at least s,
                     // that is, when it uses a copied vertex.
                     bool m = orig[j] >= s || orig[j + 1] >= s || orig[j + 2] >= s;
-                    (m ? keptExtra : ex).Add(orig[j]);
-                    (m ? keptExtra : ex).Add(orig[j + 1]);
-                    (m ? keptExtra : ex).Add(orig[j + 2]);
+                    (m ? extra : kept).Add(orig[j]);
+                    (m ? extra : kept).Add(orig[j + 1]);
+                    (m ? extra : kept).Add(orig[j + 2]);
                 }
-                joined.Add(ex.ToArray());
+                joined.Add(kept.ToArray());
             }
             // The extra submesh is always added, even if it is empty, so the mirror mesh has one
             // more submesh than the source.
-            joined.Add(keptExtra.ToArray());
+            joined.Add(extra.ToArray());
             r.Sub = joined.ToArray();
             var all = new List<int>();
             foreach (var a in r.Sub) { all.AddRange(a); r.Tris += a.Length / 3; }
