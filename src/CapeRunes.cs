@@ -1399,8 +1399,8 @@ namespace LanneRix
                 {
                     _codeByName = new Dictionary<string, string>(StringComparer.Ordinal);
                     foreach (Craft craft in new[] { Craft.Smith, Craft.Armorer, Craft.Fletcher, Craft.Herbalist })
-                        for (int r = 1; r < 4; r++) _codeByName[Ranks.Title(craft, r)] = Titles.Code(craft, r);
-                    for (int t = 1; t <= 7; t++)
+                        for (int r = 1; r < Ranks.Count; r++) _codeByName[Ranks.Title(craft, r)] = Titles.Code(craft, r);
+                    for (int t = 1; t <= Sagas.Count; t++)
                     {
                         _codeByName[Sagas.Title(t, false)] = Sagas.TitleCode(t, false);
                         _codeByName[Sagas.Title(t, true)] = Sagas.TitleCode(t, true);
@@ -1408,7 +1408,7 @@ namespace LanneRix
                     _codeByName[Sea.Title(false)] = Sea.TitleCode(false);
                     _codeByName[Sea.Title(true)] = Sea.TitleCode(true);
                     foreach (QuarryKind k in Quarry.Kinds)
-                        for (int lv = 1; lv <= 4; lv++) _codeByName[k.Title(lv)] = k.TitleCode(lv);
+                        for (int lv = 1; lv <= Quarry.Tiers; lv++) _codeByName[k.Title(lv)] = k.TitleCode(lv);
                     // Особые титулы — свой код на титул.
                     _codeByName["Укротивший вдову"] = "seadragon:1";
                     _codeByName["Покоритель лужи"] = "raft:1";
@@ -1559,7 +1559,7 @@ namespace LanneRix
                 // that width.
                 List<Glyph> all = new List<Glyph>();
                 foreach (RuneGlyph r in RuneGlyphs.All) all.Add(new Glyph(r.Name, r.Strokes));
-                all.Add(new Glyph("seadragon", WidowRune.Rune, 0.68f, 0.8f, WidowRune.Small, 0.8f * 0.6f));
+                all.Add(new Glyph("seadragon", WidowRune.Rune, WidowRune.Scale, WidowRune.Width, WidowRune.Small, WidowRune.Width * WidowRune.SmallWidth));
                 all.Add(new Glyph("raft", RaftRune.Strokes));
                 all.Add(new Glyph("cart", CartRune.Strokes));
                 return all.ToArray();
