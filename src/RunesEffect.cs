@@ -76,8 +76,7 @@ namespace LanneRix
             template.m_icon = Icon(out string from);
             Template = template;
 
-            StatusEffect prefab = template;
-            if (ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(prefab, fixReference: false)))
+            if (ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(template, fixReference: false)))
             {
                 Plugin.Log.LogInfo($"Путь: статус-эффект {EffectName} «Руны судьбы» зарегистрирован (иконка {from}).");
             }
