@@ -486,8 +486,8 @@ namespace LanneRix
                     // painted are replaced, so unpainted slots keep their shared material.
                     Material[] mine = new Material[mats.Length];
                     bool any = false;
-                    Painted idPaint = null;
-                    Material idMat = null;
+                    Painted meshPaint = null;
+                    Material leftMat = null;
                     for (int i = 0; i < mats.Length; i++)
                     {
                         Material m = mats[i];
@@ -522,11 +522,11 @@ namespace LanneRix
                             painted.SetTexture(kv.Key, kv.Value);
                         // When several slots are painted, the mesh and UV of the last slot that
                         // carried them decide the renderer's mesh handling.
-                        if (p.Mesh != null || p.Uv != null) idPaint = p;
+                        if (p.Mesh != null || p.Uv != null) meshPaint = p;
                         if (p.AlbedoLeft != null)
                         {
-                            idMat = new Material(m) { name = m.name + " (rune left)" };
-                            idMat.SetTexture(MainTex, p.AlbedoLeft);
+                            leftMat = new Material(m) { name = m.name + " (rune left)" };
+                            leftMat.SetTexture(MainTex, p.AlbedoLeft);
                         }
                         // Emission is set only when glow is positive, a glow bitmap was made and
                         // the shader has _EmissionMap. The colour is tint × glow, so glow 2
@@ -536,11 +536,11 @@ namespace LanneRix
                             painted.SetTexture(EmissionMap, p.Emission);
                             if (painted.HasProperty(EmissionColor)) painted.SetColor(EmissionColor, c * thisGlow);
                             painted.EnableKeyword("_EMISSION");
-                            if (idMat != null && p.EmissionLeft != null)
+                            if (leftMat != null && p.EmissionLeft != null)
                             {
-                                idMat.SetTexture(EmissionMap, p.EmissionLeft);
-                                if (idMat.HasProperty(EmissionColor)) idMat.SetColor(EmissionColor, c * thisGlow);
-                                idMat.EnableKeyword("_EMISSION");
+                                leftMat.SetTexture(EmissionMap, p.EmissionLeft);
+                                if (leftMat.HasProperty(EmissionColor)) leftMat.SetColor(EmissionColor, c * thisGlow);
+                                leftMat.EnableKeyword("_EMISSION");
                             }
                         }
                         mine[i] = painted;
@@ -555,11 +555,11 @@ namespace LanneRix
                         continue;
                     }
                     // Левая половина зеркальной развёртки — в свой сабмеш со вторым материалом.
-                    if (idMat != null && idPaint?.Mesh != null && idPaint.Mesh.subMeshCount == mats.Length + 1)
-                        mine = new List<Material>(mine) { idMat }.ToArray();
+                    if (leftMat != null && meshPaint?.Mesh != null && meshPaint.Mesh.subMeshCount == mats.Length + 1)
+                        mine = new List<Material>(mine) { leftMat }.ToArray();
                     smr.sharedMaterials = mine;
                     Applied applied = new Applied { Owner = instance, Renderer = smr, Original = mats, Mine = mine, Asset = asset,
-                        Static = idPaint?.Mesh, Uv = idPaint?.Uv };
+                        Static = meshPaint?.Mesh, Uv = meshPaint?.Uv };
                     // Mesh handling is needed only when Paint produced a relayout or mirror mesh.
                     // A plain repaint keeps the renderer's mesh.
                     if (applied.Static != null || applied.Uv != null)
@@ -992,10 +992,10 @@ namespace LanneRix
             float top = b.max.y;
             float drop = PluginConfig.CapeRuneDrop.Value;
             float height = Mathf.Max(0.2f, PluginConfig.CapeRuneHeight.Value * 0.9f);
-            float zLo = top - drop - height, zHi = top - drop + height;
+            float yLo = top - drop - height, yHi = top - drop + height;
 
-            List<int> pick = Select(pos, 0.12f, zLo, zHi);
-            if (pick.Count < 12) pick = Select(pos, 0.22f, zLo, zHi);
+            List<int> pick = Select(pos, 0.12f, yLo, yHi);
+            if (pick.Count < 12) pick = Select(pos, 0.22f, yLo, yHi);
             if (pick.Count < 6)
             {
                 _lastFit = cape + ": мало вершин на спине (" + pick.Count + " из " + pos.Length + "; " + how + "; габариты " + V(b.min) + "–" + V(b.max) + ")";
