@@ -482,9 +482,9 @@ namespace LanneRix
         private static int Field(SailDesign design, CapeRunes.Affine map, int w, int h, float height,
                                  Color tint, float opacity, Color32[] albedo)
         {
-            float glow = Mathf.Clamp(PluginConfig.SailRuneField.Value, 0f, 3f);
-            if (glow <= 0f) return 0;
-            float halo = glow * height * 0.5f * (design.IsPair ? 1.3f : 1f);
+            float fieldScale = Mathf.Clamp(PluginConfig.SailRuneField.Value, 0f, 3f);
+            if (fieldScale <= 0f) return 0;
+            float halo = fieldScale * height * 0.5f * (design.IsPair ? 1.3f : 1f);
             float ring = PluginConfig.SailRuneFieldRing.Value
                 ? Mathf.Clamp(PluginConfig.SailRuneWidth.Value, 0.02f, 0.3f) * height * 0.5f : 0f;
             Color32 softTint = ClothColor(albedo);
