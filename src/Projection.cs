@@ -194,7 +194,7 @@ namespace LanneRix
             // карта глубины: в каждой ячейке сетки шагом 3 мм — самая дальняя назад поверхность
             float[] lx = new float[w * h], ly = new float[w * h];
             byte[] mirrored = new byte[w * h];   // 0 — пусто, 1 — одна точка, 2 — разные места плаща, 3 — зеркальные точки
-            int both = 0, gap = 0, deep = 0;
+            int shared = 0, gap = 0, deep = 0;
             float depthTol = PluginConfig.CapeRuneDepth.Value;
             // Example: extent 0.15 gives ceil(100) + 2 = 102 cells of 3 mm per side.
             int gridW = Mathf.CeilToInt(2f * extent / 0.003f) + 2;
@@ -304,7 +304,7 @@ namespace LanneRix
                             // places that are not mirror images; a 3 can still become 2 later.
                             if ((mirrored[idx] == 1 || mirrored[idx] == 3)
                                 && Mathf.Abs(ly[idx] - ply) + Mathf.Abs(Mathf.Abs(lx[idx]) - Mathf.Abs(plx)) > .03f)
-                            { mirrored[idx] = 2; both++; }
+                            { mirrored[idx] = 2; shared++; }
                             // Reached only when the check above did not fire, so Y and |X| nearly
                             // match while X differs: points mirrored across the centre line.
                             if (mirrored[idx] == 1 && Mathf.Abs(lx[idx] - plx) > .03f)
@@ -351,7 +351,7 @@ namespace LanneRix
             }
             CapeRunes.Note(f.Info + ", центр руны y=" + yc.ToString("F2")
                 + ", отступ " + drop.ToString("F2")
-                + ", общих текселей " + both + ", зеркальных " + gap + ", скрытых " + deep);
+                + ", общих текселей " + shared + ", зеркальных " + gap + ", скрытых " + deep);
             return hit;
         }
 
