@@ -113,10 +113,10 @@ namespace LanneRix
         {
             if (view == null) { return ""; }
             var key = new System.Text.StringBuilder();
-            foreach (RuneView pair in view.RuneList)
+            foreach (RuneView entry in view.RuneList)
             {
-                if (!pair.Effective || pair.Def == null) { continue; }
-                key.Append(pair.Code).Append(pair.Keeper ? ":2:" : ":1:").Append(pair.Value.ToString("R", CultureInfo.InvariantCulture)).Append(';');
+                if (!entry.Effective || entry.Def == null) { continue; }
+                key.Append(entry.Code).Append(entry.Keeper ? ":2:" : ":1:").Append(entry.Value.ToString("R", CultureInfo.InvariantCulture)).Append(';');
             }
             return key.ToString();
         }
@@ -131,13 +131,13 @@ namespace LanneRix
             // The modifier list is always assigned a new list before anything is added to it.
             effect.m_mods = new List<HitData.DamageModPair>();
             var lines = new System.Text.StringBuilder();
-            foreach (RuneView pair in view.RuneList)
+            foreach (RuneView entry in view.RuneList)
             {
-                RuneDef rune = pair.Def;
-                if (!pair.Effective || rune == null) { continue; }
+                RuneDef rune = entry.Def;
+                if (!entry.Effective || rune == null) { continue; }
                 // Value is a percentage, so 15 becomes 0.15. The cost, noise, stealth and stagger
                 // modifiers take it negated, which means a 15 rune lowers them by 15%.
-                float fraction = pair.Value / 100f;
+                float fraction = entry.Value / 100f;
                 switch (rune.Stat)
                 {
                     case RuneStat.JumpStamina: effect.m_jumpStaminaUseModifier = -fraction; break;
@@ -148,9 +148,9 @@ namespace LanneRix
                     case RuneStat.BlockStamina: effect.m_blockStaminaUseModifier = -fraction; break;
                     case RuneStat.Noise: effect.m_noiseModifier = -fraction; break;
                     case RuneStat.Stagger: effect.m_staggerModifier = -fraction; break;
-                    case RuneStat.Poison: effect.m_mods.Add(ResistMod(HitData.DamageType.Poison, pair.Keeper)); break;
-                    case RuneStat.Frost: effect.m_mods.Add(ResistMod(HitData.DamageType.Frost, pair.Keeper)); break;
-                    case RuneStat.Fire: effect.m_mods.Add(ResistMod(HitData.DamageType.Fire, pair.Keeper)); break;
+                    case RuneStat.Poison: effect.m_mods.Add(ResistMod(HitData.DamageType.Poison, entry.Keeper)); break;
+                    case RuneStat.Frost: effect.m_mods.Add(ResistMod(HitData.DamageType.Frost, entry.Keeper)); break;
+                    case RuneStat.Fire: effect.m_mods.Add(ResistMod(HitData.DamageType.Fire, entry.Keeper)); break;
                     // Sets the frost damage percentage and the cold-resistance attribute, and
                     // always adds a slight frost resistance, whatever Keeper says.
                     case RuneStat.FrostDamage:
@@ -162,7 +162,7 @@ namespace LanneRix
                 }
                 // Each rune after the first starts on a new line.
                 if (lines.Length > 0) { lines.Append('\n'); }
-                lines.Append('«').Append(rune.Name).Append("»: ").Append(Runes.Effect(rune, pair.Value, pair.Keeper));
+                lines.Append('«').Append(rune.Name).Append("»: ").Append(Runes.Effect(rune, entry.Value, entry.Keeper));
             }
             effect.RuneLines = lines.ToString();
         }
