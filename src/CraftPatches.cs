@@ -123,11 +123,11 @@ namespace LanneRix
                 return;
             // Reporting needs both the config switch and a connection; upgrades still copy tags
             // back while offline.
-            var server = PluginConfig.Enabled.Value && ClientSide.Connected;
+            var report = PluginConfig.Enabled.Value && ClientSide.Connected;
             var prefab = created.m_dropPrefab.name;
             if (scope.Upgrade == null)
             {
-                if (server)
+                if (report)
                 {
                     // A 32-hex-digit uid ("N" format) is stored on the item before sending, so
                     // later equip reports can refer to it.
@@ -155,7 +155,7 @@ namespace LanneRix
                     ItemStats.FillDurability(created);
                     ClientSide.MarkChanged(player.GetInventory());
                 }
-                if (server)
+                if (report)
                 {
                     // Example: an upgrade from quality 2 to 3 sends delta 1, while a zero or
                     // negative delta sends nothing.
