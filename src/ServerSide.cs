@@ -447,13 +447,13 @@ namespace LanneRix
             if (!Active || BrokenReason != null) return;
             PathSettings s = Settings();
             long now = Now;
-            DeedOutcome trio = new DeedOutcome();
+            DeedOutcome total = new DeedOutcome();
             // A non-null reason means this trial result is not counted; it is logged once for the
             // whole group, while TrialDeed is still called for every participant below.
             string ignored = Dome.Ignored(s, State.DomeOff, kind, id, result);
             if (ignored != null)
                 Plugin.Log.LogWarning("Путь: победа в испытании " + id + " не засчитана (" + ids.Length + " участн.): " + ignored);
-            DeedOutcome lost = new DeedOutcome();
+            DeedOutcome trials = new DeedOutcome();
             // Counts participants without a character id, but only for counted victories in one of
             // the two configured dome trials, so the warning below appears only where a missing id
             // actually costs a victory.
@@ -463,29 +463,29 @@ namespace LanneRix
                 if (ignored == null && kind == "trial" && result == "victory" &&
                     (id == s.DomeTrial || id == s.DomePlusTrial) && ids[i] == 0)
                     zeros++;
-                lost.Add(State.TrialDeed(s, kind, id, result, ids[i], names[i], now));
+                trials.Add(State.TrialDeed(s, kind, id, result, ids[i], names[i], now));
             }
             if (zeros > 0)
                 Plugin.Log.LogWarning("Путь: победа в испытании " + id + ": у " + zeros + " участн. нет ID персонажа — не засчитана им");
-            if (lost.Dropped > 0) Plugin.Log.LogWarning("Путь: очередь побед над Келлом переполнена (PendingDeedsMax), вытеснено " + lost.Dropped);
-            if (lost.Applied || lost.Queued)
+            if (trials.Dropped > 0) Plugin.Log.LogWarning("Путь: очередь побед над Келлом переполнена (PendingDeedsMax), вытеснено " + trials.Dropped);
+            if (trials.Applied || trials.Queued)
                 Plugin.Log.LogInfo("Путь: победа в испытании " + id +
-                    " — участников " + ids.Length + ", засчитано: " + (lost.Applied ? "да" : "нет") +
-                    ", в очереди: " + (lost.Queued ? "да" : "нет"));
+                    " — участников " + ids.Length + ", засчитано: " + (trials.Applied ? "да" : "нет") +
+                    ", в очереди: " + (trials.Queued ? "да" : "нет"));
             // The trial overflow has already been logged above; clearing it keeps the merge below
             // from repeating that count in the general overflow warning.
-            lost.Dropped = 0;
-            trio.Add(lost);
+            trials.Dropped = 0;
+            total.Add(trials);
             // Each participant gets their own State.OnDeed call, with the same kind, tier and
             // result.
             for (int i = 0; i < ids.Length; i++)
-                trio.Add(State.OnDeed(s, kind, tier, result, ids[i], names[i], now));
-            Dispatch(trio);
-            if (trio.Dropped > 0) Plugin.Log.LogWarning("Путь: очередь подвигов переполнена, вытеснено " + trio.Dropped);
-            if (trio.Applied || trio.Queued || trio.Announcements.Count > 0)
+                total.Add(State.OnDeed(s, kind, tier, result, ids[i], names[i], now));
+            Dispatch(total);
+            if (total.Dropped > 0) Plugin.Log.LogWarning("Путь: очередь подвигов переполнена, вытеснено " + total.Dropped);
+            if (total.Applied || total.Queued || total.Announcements.Count > 0)
                 Plugin.Log.LogInfo("Путь: подвиг " + kind + " " + id + " ур. " + tier +
-                    " — игроков " + ids.Length + ", засчитано: " + (trio.Applied ? "да" : "нет") +
-                    ", в очереди: " + (trio.Queued ? "да" : "нет"));
+                    " — игроков " + ids.Length + ", засчитано: " + (total.Applied ? "да" : "нет") +
+                    ", в очереди: " + (total.Queued ? "да" : "нет"));
         }
         /// <summary>
         /// Periodic pass over connected players, throttled by PlayerScanSeconds with a floor of 1
