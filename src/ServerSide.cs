@@ -265,7 +265,7 @@ namespace LanneRix
         /// Reading Ledger first forces the lazy load, so _ledgerBroken is up to date before it is
         /// returned.
         /// </summary>
-        internal static string LedgerBroken { get { var forLoad = Ledger; return _ledgerBroken; } }
+        internal static string LedgerBroken { get { _ = Ledger; return _ledgerBroken; } }
         /// <summary>
         /// Returns the parsed saga reward setting, re-parsing and logging its warnings only when
         /// the config text has changed since the last call; a null setting counts as empty text.
@@ -856,7 +856,7 @@ namespace LanneRix
         /// <summary>
         /// Reading State first guarantees that loading has happened before _broken is reported.
         /// </summary>
-        public static string BrokenReason { get { var x = State; return _broken; } }
+        public static string BrokenReason { get { _ = State; return _broken; } }
         private static PathState _state;
         private static float _nextSave;
         private static bool _checked;
