@@ -101,61 +101,61 @@ namespace LanneRix
             // so rather than acting on a copy of the other plugin's file that would be thrown away.
             if (ServerSide.DomeBroken != null) return "файл купола не прочитан (" + ServerSide.DomeBroken
                 + ") — победы над Келлом, право купола и освящение выключены, файл не тронут";
-            // pre holds the mode word (empty means report only), count holds the tally for
+            // mode holds the mode word (empty means report only), count holds the tally for
             // wins/pluswins, and end is how many leading arguments form the character. The tail
             // checks need at least two or three arguments, so a lone word such as "grant" is
             // always read as a name.
-            var pre = "";
+            var mode = "";
             var count = 0;
             var end = c.Args.Count;
             var tail = c.Args.Count >= 2 ? c.Args[c.Args.Count - 1].ToLowerInvariant() : "";
             var beforeTail = c.Args.Count >= 3 ? c.Args[c.Args.Count - 2].ToLowerInvariant() : "";
             // Example: "dome Ulf the Red wins 3" has Args [Ulf, the, Red, wins, 3]. The tail "3"
-            // parses, beforeTail is "wins", so pre="wins", count=3, end=3, and the name is "Ulf
+            // parses, beforeTail is "wins", so mode="wins", count=3, end=3, and the name is "Ulf
             // the Red". NumberStyles.Integer accepts a sign, so "wins -1" also lands here and is
             // left for AdminDome to turn down. "wins abc" fails the parse and matches no keyword,
-            // so it falls through with pre empty and the whole argument is taken as the name.
+            // so it falls through with mode empty and the whole argument is taken as the name.
             if ((beforeTail == "wins" || beforeTail == "pluswins") && int.TryParse(tail,
                     NumberStyles.Integer, CultureInfo.InvariantCulture, out count))
             {
                 // Both the mode word and its number are dropped from the name.
-                pre = beforeTail; end -= 2;
+                mode = beforeTail; end -= 2;
             }
-            else if (tail == "grant" || tail == "plus" || tail == "free") { pre = tail; end--; }
+            else if (tail == "grant" || tail == "plus" || tail == "free") { mode = tail; end--; }
             else if (tail == "wins" || tail == "pluswins")
                 return "dome <персонаж> wins <n> | pluswins <n> — n ≥ 0, значение счётчика устанавливается";
             // With no mode, the whole parsed argument is the name. With a mode, only the first end
             // arguments are rejoined.
-            var p = st.Find(pre == "" ? c.Argument : string.Join(" ", c.Args.Take(end)), out var err);
+            var p = st.Find(mode == "" ? c.Argument : string.Join(" ", c.Args.Take(end)), out var err);
             // On a miss, err carries Find's own reason, and it is returned unchanged.
             if (p == null) return err;
             var note = "";
             // Only a mode word changes anything. The bare form falls straight through to the
             // report below.
-            if (pre != "")
+            if (mode != "")
             {
                 // AdminDome applies the mode and returns an outcome. The outcome is dispatched,
                 // and the profile is sent even when Applied is false, so the client view is
                 // refreshed either way.
-                var outcome = st.AdminDome(s, p, pre, count);
+                var outcome = st.AdminDome(s, p, mode, count);
                 ServerSide.DispatchAdmin(outcome);
                 ServerSide.SendProfile(p.Key);
                 // The count is logged only for the two tally modes; grant, plus and free have no
                 // number.
-                Plugin.Log.LogInfo("Путь: " + admin + ": dome " + p.Key + " " + pre
-                    + (pre.EndsWith("wins") ? " " + count.ToString(CultureInfo.InvariantCulture) : "")
+                Plugin.Log.LogInfo("Путь: " + admin + ": dome " + p.Key + " " + mode
+                    + (mode.EndsWith("wins") ? " " + count.ToString(CultureInfo.InvariantCulture) : "")
                     + " — " + (outcome.Applied ? "применено" : "без изменений"));
                 // When the change was not applied, the reason is inferred from the mode: free
                 // means the right was already free, a tally mode means a negative n, and
                 // grant/plus means the right was already at that level or higher. When it was
                 // applied, each mode gets its own confirmation.
                 note = !outcome.Applied
-                    ? (pre == "free" ? "право и так свободно. "
-                        : pre.EndsWith("wins") ? "не применено: n должно быть ≥ 0. "
-                                               : "не применено: право уже не ниже. ")
-                    : pre == "grant" ? "право выдано. " : pre == "plus" ? "право поднято до «+». "
-                    : pre == "free" ? "право свободно (купол генератора снимется, когда рядом будет игрок). "
-                                    : "счётчик установлен. ";
+                    ? (mode == "free" ? "право и так свободно. "
+                        : mode.EndsWith("wins") ? "не применено: n должно быть ≥ 0. "
+                                                : "не применено: право уже не ниже. ")
+                    : mode == "grant" ? "право выдано. " : mode == "plus" ? "право поднято до «+». "
+                    : mode == "free" ? "право свободно (купол генератора снимется, когда рядом будет игрок). "
+                                     : "счётчик установлен. ";
             }
             // The report is built from the profile as it is after any change, so it shows the new
             // tally, level and key. The radius comes from the settings for the current level.
@@ -410,16 +410,16 @@ namespace LanneRix
                         // The last argument selects the mode. Metres need an explicit sign, so a
                         // bare number, which could be part of a name, is never read as a delta.
                         // Example: "raft Ulf +500" gives rdelta 500.
-                        var mode2 = c.Args.Count >= 2 ? c.Args[c.Args.Count - 1].ToLowerInvariant() : "";
+                        var mode = c.Args.Count >= 2 ? c.Args[c.Args.Count - 1].ToLowerInvariant() : "";
                         long rdelta = 0;
-                        var granted = mode2 == "grant";
-                        var givenTitle = mode2 == "title";
+                        var granted = mode == "grant";
+                        var givenTitle = mode == "title";
                         var deltaOk = !granted && !givenTitle
-                            && (mode2.StartsWith("+") || mode2.StartsWith("-"))
-                            && long.TryParse(mode2, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out rdelta);
+                            && (mode.StartsWith("+") || mode.StartsWith("-"))
+                            && long.TryParse(mode, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out rdelta);
                         // With no mode word or signed delta, the whole argument is the name and
                         // the verb only reports. A lone "grant" with nothing before it is taken as
-                        // a name because mode2 needs two arguments.
+                        // a name because mode needs two arguments.
                         var rafting = granted | givenTitle | deltaOk;
                         var p = st.Find(rafting ? string.Join(" ", c.Args.Take(c.Args.Count - 1)) : c.Argument, out var err);
                         if (p == null) { result = err; break; }
@@ -428,28 +428,28 @@ namespace LanneRix
                         {
                             // grant and metres are timestamped with the current Unix time; title
                             // takes only the profile.
-                            var out2 = granted ? st.AdminRaftGrant(s, p, DateTimeOffset.UtcNow.ToUnixTimeSeconds())
-                                               : givenTitle ? st.AdminRaftTitle(p)
-                                                            : st.AdminRaftMeters(s, p, rdelta, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+                            var outcome = granted ? st.AdminRaftGrant(s, p, DateTimeOffset.UtcNow.ToUnixTimeSeconds())
+                                                  : givenTitle ? st.AdminRaftTitle(p)
+                                                               : st.AdminRaftMeters(s, p, rdelta, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                             // Whatever the branch, the outcome is dispatched and the profile is
                             // sent, even when nothing was applied.
-                            ServerSide.DispatchAdmin(out2);
+                            ServerSide.DispatchAdmin(outcome);
                             ServerSide.SendProfile(p.Key);
-                            Plugin.Log.LogInfo("Путь: " + admin + ": raft " + p.Key + " " + mode2);
+                            Plugin.Log.LogInfo("Путь: " + admin + ": raft " + p.Key + " " + mode);
                             // A metres change gets no note. Its effect shows in the progress line
                             // below, which reads the metres after the change.
-                            note = granted ? (out2.Applied ? "право выдано. " : "право не выдано: оно уже есть либо SeaShipRaft пуст. ")
-                                 : givenTitle ? (out2.Applied ? "титул выдан. " : "титул уже есть. ") : "";
+                            note = granted ? (outcome.Applied ? "право выдано. " : "право не выдано: оно уже есть либо SeaShipRaft пуст. ")
+                                 : givenTitle ? (outcome.Applied ? "титул выдан. " : "титул уже есть. ") : "";
                         }
-                        var sb4 = new System.Text.StringBuilder(p.Name + ": " + note
+                        var sb = new System.Text.StringBuilder(p.Name + ": " + note
                             + PathTexts.RaftProgress(p.RaftMeters, s.RaftTitleMeters, p.RaftAwarded)
                             + " Право выдавалось: " + (p.RaftGranted ? "да" : "нет") + ".");
                         // Only registrations whose prefab is a raft are listed here; other ships
                         // appear under sea.
                         foreach (var r in p.SeaRights.Where(r => Sea.IsRaftPrefab(r.Prefab)))
-                            sb4.Append('\n').Append(r.Id + " («" + r.Name + "»): " + (r.Ship == "" ? "свободно"
+                            sb.Append('\n').Append(r.Id + " («" + r.Name + "»): " + (r.Ship == "" ? "свободно"
                                 : "плот " + r.Ship + SeaWatch.ShipWhere(r.Ship) + RaftWatch.Describe(r.Ship)));
-                        result = sb4.ToString();
+                        result = sb.ToString();
                         break;
                     }
 
@@ -459,44 +459,44 @@ namespace LanneRix
                         if (ServerSide.CartBroken != null) { result = "файл телеги не прочитан (" + ServerSide.CartBroken + ") — право на телегу, метры, титул и проход порталов выключены, файл не тронут"; break; }
                         // Same parsing as raft, with one more word, free. A signed delta is tried
                         // only when none of the three words matched.
-                        var mode3 = c.Args.Count >= 2 ? c.Args[c.Args.Count - 1].ToLowerInvariant() : "";
+                        var mode = c.Args.Count >= 2 ? c.Args[c.Args.Count - 1].ToLowerInvariant() : "";
                         long cdelta = 0;
-                        var cgranted = mode3 == "grant";
-                        var cfree = mode3 == "free";
-                        var ctitle = mode3 == "title";
-                        var deltaOk3 = !cgranted && !cfree && !ctitle
-                            && (mode3.StartsWith("+") || mode3.StartsWith("-"))
-                            && long.TryParse(mode3, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out cdelta);
-                        var carting = cgranted | cfree | ctitle | deltaOk3;
+                        var cgranted = mode == "grant";
+                        var cfree = mode == "free";
+                        var ctitle = mode == "title";
+                        var deltaOk = !cgranted && !cfree && !ctitle
+                            && (mode.StartsWith("+") || mode.StartsWith("-"))
+                            && long.TryParse(mode, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out cdelta);
+                        var carting = cgranted | cfree | ctitle | deltaOk;
                         var p = st.Find(carting ? string.Join(" ", c.Args.Take(c.Args.Count - 1)) : c.Argument, out var err);
                         if (p == null) { result = err; break; }
-                        var note3 = "";
+                        var note = "";
                         if (carting)
                         {
-                            var now3 = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                             // free goes through AdminCartFree, which returns only a bool, so
                             // nothing is dispatched for it. The other modes return an outcome that
                             // is dispatched.
-                            if (cfree) note3 = st.AdminCartFree(p) ? "право свободно (ключ на прежней телеге больше не считается). " : "право и так свободно. ";
+                            if (cfree) note = st.AdminCartFree(p) ? "право свободно (ключ на прежней телеге больше не считается). " : "право и так свободно. ";
                             else
                             {
-                                var out3 = cgranted ? st.AdminCartGrant(s, p, now3)
-                                                    : ctitle ? st.AdminCartTitle(p)
-                                                             : st.AdminCartMeters(s, p, cdelta, now3);
-                                ServerSide.DispatchAdmin(out3);
-                                note3 = cgranted ? (out3.Applied ? "право выдано. " : "право не выдано: оно уже выдавалось либо CartRight пуст. ")
-                                      : ctitle ? (out3.Applied ? "титул выдан. " : "титул уже есть. ") : "";
+                                var outcome = cgranted ? st.AdminCartGrant(s, p, now)
+                                                       : ctitle ? st.AdminCartTitle(p)
+                                                                : st.AdminCartMeters(s, p, cdelta, now);
+                                ServerSide.DispatchAdmin(outcome);
+                                note = cgranted ? (outcome.Applied ? "право выдано. " : "право не выдано: оно уже выдавалось либо CartRight пуст. ")
+                                     : ctitle ? (outcome.Applied ? "титул выдан. " : "титул уже есть. ") : "";
                             }
                             // The profile is sent and the command is logged for every mode,
                             // applied or not.
                             ServerSide.SendProfile(p.Key);
-                            Plugin.Log.LogInfo("Путь: " + admin + ": cart " + p.Key + " " + mode3);
+                            Plugin.Log.LogInfo("Путь: " + admin + ": cart " + p.Key + " " + mode);
                         }
                         // The report reads the profile after any change. An empty CartRight
                         // setting adds a warning that carts are off. An empty CartKey after a
                         // grant shows the right as free; a key shows the cart and CartWatch's
                         // description, and the watch summary always follows.
-                        result = p.Name + ": " + note3
+                        result = p.Name + ": " + note
                             + PathTexts.CartProgress(p.CartMeters, s.CartTitleMeters, p.CartAwarded)
                             + " Право выдавалось: " + (p.CartGranted ? "да" : "нет") + "." + (s.CartRight == "" ? " CartRight пуст — телеги выключены." : "")
                             + (p.CartKey == "" ? (p.CartGranted ? " Право свободно." : "")
@@ -563,10 +563,10 @@ namespace LanneRix
                         // With no argument, or any word other than start or stop, the verb shows
                         // the status. Everything after the first word goes to Hunt.Start as one
                         // string.
-                        var how = c.Args.Count > 0 ? c.Args[0].ToLowerInvariant() : "status";
-                        var rest2 = string.Join(" ", c.Args.Skip(1));
-                        result = how == "start" ? Hunt.Start(rest2, admin)
-                               : how == "stop" ? Hunt.Stop(admin)
+                        var sub = c.Args.Count > 0 ? c.Args[0].ToLowerInvariant() : "status";
+                        var rest = string.Join(" ", c.Args.Skip(1));
+                        result = sub == "start" ? Hunt.Start(rest, admin)
+                               : sub == "stop" ? Hunt.Stop(admin)
                                : Hunt.Status();
                         break;
                     }
