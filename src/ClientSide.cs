@@ -892,7 +892,7 @@ namespace LanneRix
                 string uid = pkg.ReadString();
                 int coins = pkg.ReadInt();
                 int id = pkg.ReadInt();
-                bool second = pkg.ReadBool();
+                bool refund = pkg.ReadBool();
                 Player player = Player.m_localPlayer;
                 Inventory inventory = player != null ? player.GetInventory() : null;
                 GameObject coinPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Coins") : null;
@@ -915,7 +915,7 @@ namespace LanneRix
                 int stack = Math.Max(1, coinPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize);
                 for (int left = coins; left > 0; left -= stack) inventory.AddItem("Coins", Math.Min(left, stack), 1, 0, 0L, "");
                 player.m_customData["elralix.Path.payouts"] = MasterOrders.AddReceived(data, uid, 100);
-                Notify(PathTexts.PayoutReceived(id, coins, second));
+                Notify(PathTexts.PayoutReceived(id, coins, refund));
                 QueuePayoutTaken(uid);
                 Plugin.Log.LogInfo("Путь: выплата " + uid + ": +" + coins + " монет за заказ №" + id);
                 Request("profile", "");

@@ -1107,21 +1107,21 @@ namespace LanneRix
         /// </summary>
         private static string OrderLine(OrderView o, bool forMaster)
         {
-            string who = $"№{o.Id} «{OrderCatalog.NameOf(o.Prefab)}» ({Tiers.Biome(o.Tier)}), "
-                         + $"не хуже: {Grades.Name(o.MinGrade)} — {o.Coins} монет";
-            if (forMaster) who += $", заказчик {o.Customer}" + (o.Master != "" ? " (адресован вам)" : "");
-            else if (o.Master != "") who += $", мастер {o.Master}";
+            string line = $"№{o.Id} «{OrderCatalog.NameOf(o.Prefab)}» ({Tiers.Biome(o.Tier)}), "
+                          + $"не хуже: {Grades.Name(o.MinGrade)} — {o.Coins} монет";
+            if (forMaster) line += $", заказчик {o.Customer}" + (o.Master != "" ? " (адресован вам)" : "");
+            else if (o.Master != "") line += $", мастер {o.Master}";
             switch (o.State)
             {
-                case "unpaid": return who + ". Ждёт оплаты.";
-                case "open": return who + ". Открыт до " + o.When + ".";
-                case "taken": return who + (o.TakenByMe ? ". Ваш до " : ". Взят мастером " + o.TakenBy + " до ") + o.When + ".";
-                case "done": return who + ". <color=#9be07a>Выполнен</color> мастером " + o.DoneBy + " " + o.When + ".";
-                case "cancelled": return who + ". Отменён " + o.When + ".";
-                case "expired": return who + ". Сгорел " + o.When + ".";
-                case "unpaid-expired": return who + ". Оплата не пришла " + o.When
+                case "unpaid": return line + ". Ждёт оплаты.";
+                case "open": return line + ". Открыт до " + o.When + ".";
+                case "taken": return line + (o.TakenByMe ? ". Ваш до " : ". Взят мастером " + o.TakenBy + " до ") + o.When + ".";
+                case "done": return line + ". <color=#9be07a>Выполнен</color> мастером " + o.DoneBy + " " + o.When + ".";
+                case "cancelled": return line + ". Отменён " + o.When + ".";
+                case "expired": return line + ". Сгорел " + o.When + ".";
+                case "unpaid-expired": return line + ". Оплата не пришла " + o.When
                     + (o.Role == "mine" ? " — если монеты списаны, они вернутся." : ".");
-                default: return who + ".";
+                default: return line + ".";
             }
         }
 
@@ -1264,18 +1264,18 @@ namespace LanneRix
             sizing.preferredHeight = 38f;
             created.GetComponent<Button>().onClick.AddListener(() => onClick());
             if (icon == null) return;
-            var image = new GameObject("Icon", typeof(RectTransform), typeof(Image));
-            image.transform.SetParent(created.transform, false);
-            var box = (RectTransform)image.transform;
+            var iconObject = new GameObject("Icon", typeof(RectTransform), typeof(Image));
+            iconObject.transform.SetParent(created.transform, false);
+            var box = (RectTransform)iconObject.transform;
             box.anchorMin = new Vector2(0f, 0.5f);
             box.anchorMax = new Vector2(0f, 0.5f);
             box.pivot = new Vector2(0f, 0.5f);
             box.anchoredPosition = new Vector2(8f, 0f);
             box.sizeDelta = new Vector2(30f, 30f);
-            Image shown = image.GetComponent<Image>();
-            shown.sprite = icon;
-            shown.preserveAspect = true;
-            shown.raycastTarget = false;
+            Image iconImage = iconObject.GetComponent<Image>();
+            iconImage.sprite = icon;
+            iconImage.preserveAspect = true;
+            iconImage.raycastTarget = false;
         }
 
         /// <summary>
