@@ -914,7 +914,7 @@ namespace LanneRix
                 // One AddItem makes one stack at most, so a payout above the stack size comes in stacks.
                 int stack = Math.Max(1, coinPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize);
                 for (int left = coins; left > 0; left -= stack) inventory.AddItem("Coins", Math.Min(left, stack), 1, 0, 0L, "");
-                player.m_customData["elralix.Path.payouts"] = MasterOrders.AddReceived(data, uid, 100);
+                player.m_customData["elralix.Path.payouts"] = MasterOrders.AddReceived(data, uid, MasterOrders.MaxReceivedPayouts);
                 Notify(PathTexts.PayoutReceived(id, coins, refund));
                 QueuePayoutTaken(uid);
                 Plugin.Log.LogInfo("Путь: выплата " + uid + ": +" + coins + " монет за заказ №" + id);

@@ -276,7 +276,7 @@ namespace LanneRix
                         // The header shows current Renown. The loop then prints one line per biome
                         // from 1 to 7, including biomes with no saga entry.
                         var sb = new System.Text.StringBuilder(p.Name + ": Слава " + p.Renown);
-                        for (var biome = 1; biome <= 7; biome++)
+                        for (var biome = 1; biome <= Sagas.Count; biome++)
                         {
                             // A biome with no entry leaves prog null, which is treated as mask 0
                             // and no award.
@@ -285,7 +285,7 @@ namespace LanneRix
                             // Bit i of the mask marks chapter i, for chapters 0–4. Example: mask 5
                             // (binary 101) lists chapters 0 and 2. Mask 0 gives an empty string,
                             // which prints as "—".
-                            var done = string.Join(", ", Enumerable.Range(0, 5).Where(i => (mask & (1 << i)) != 0)
+                            var done = string.Join(", ", Enumerable.Range(0, Sagas.Chapters).Where(i => (mask & (1 << i)) != 0)
                                                                  .Select(Sagas.ChapterName));
                             // Awarded 2 marks the saga full and 1 marks it completed; any other
                             // value adds no suffix.
@@ -551,7 +551,7 @@ namespace LanneRix
                         // The degree is shown out of 4, with its title when above 0. The kill
                         // figure goes through kind.Count rather than printing the raw counter.
                         result = p.Name + ": «" + kind.SagaName + "» — " + kind.Count(killsNow) + " в счёт, ступень "
-                                 + degree + "/" + 4
+                                 + degree + "/" + Quarry.Tiers
                                  + (degree > 0 ? " (" + kind.Title(degree) + ")" : "")
                                  + (next > 0 ? ", следующая при " + next : "")
                                  + ", Слава " + p.Renown;
@@ -575,7 +575,7 @@ namespace LanneRix
                     {
                         // The level must parse and lie in 1–7 before the lookup. IssueSeal can
                         // still return null, which gets its own reply.
-                        if (c.Args.Count < 2 || !int.TryParse(c.Args[c.Args.Count - 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var level) || level < 1 || level > 7)
+                        if (c.Args.Count < 2 || !int.TryParse(c.Args[c.Args.Count - 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var level) || level < 1 || level > Sagas.Count)
                         {
                             result = "seal <персонаж> <уровень 1–7>";
                             break;

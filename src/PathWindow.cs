@@ -645,7 +645,7 @@ namespace LanneRix
                 return;
             }
             Line("Можно подготовить Шедевр.");
-            AddInput("masterpiece", "Имя Шедевра", _masterpieceName, 24, InputField.ContentType.Standard,
+            AddInput("masterpiece", "Имя Шедевра", _masterpieceName, Masterpieces.MaxNameLength, InputField.ContentType.Standard,
                 t => _masterpieceName = t);
             // The name is trimmed when the button is pressed; an empty name is still sent as an
             // empty argument.
@@ -800,7 +800,7 @@ namespace LanneRix
                 // Awarded 2 or more reads as complete, 1 as passed; otherwise the chapter count
                 // out of five is shown.
                 string status = s.Awarded >= 2 ? "полная" : s.Awarded == 1
-                                    ? "пройдена" : $"{Sagas.ChapterCount(s.Mask)}/{5}";
+                                    ? "пройдена" : $"{Sagas.ChapterCount(s.Mask)}/{Sagas.Chapters}";
                 // A biome with no chapters gets a single short line but still lists its build
                 // unlocks.
                 if (s.Mask == 0)
@@ -810,7 +810,7 @@ namespace LanneRix
                     continue;
                 }
                 Header($"{Tiers.Biome(s.Tier)} — {status}");
-                for (int ch = 0; ch < 5; ch++)
+                for (int ch = 0; ch < Sagas.Chapters; ch++)
                 {
                     // Bit ch of the mask marks chapter ch done. Example: Mask 5 (binary 00101)
                     // marks chapters 0 and 2 done, and hints are shown under 1, 3 and 4.
@@ -984,7 +984,7 @@ namespace LanneRix
                      + (next > 0 ? $", следующий титул — при {next}" : thresholds.Length == 0 ? "" : ", высшая ступень"));
                 // At most four rank rows, each capped by the number of thresholds; rank r uses
                 // thresholds[r - 1], and its mark is set once awarded reaches r.
-                for (int rank = 1; rank <= 4 && rank <= thresholds.Length; rank++)
+                for (int rank = 1; rank <= Quarry.Tiers && rank <= thresholds.Length; rank++)
                     Line(Mark(awarded >= rank) + $"{kind.Count(thresholds[rank - 1])} — {kind.Title(rank)}");
             }
         }

@@ -779,7 +779,7 @@ namespace LanneRix
             SagaFullRenownPerTier = cfg.Bind("Server", "SagaFullRenownPerTier", 100,
                 Admin("Слава за полную сагу × уровень.", Range(0, 10000)));
             SagaChaptersToPass = cfg.Bind("Server", "SagaChaptersToPass", 3,
-                Admin("Сколько глав из пяти нужно, чтобы сага биома считалась пройденной.", Range(1, 5)));
+                Admin("Сколько глав из пяти нужно, чтобы сага биома считалась пройденной.", Range(1, Sagas.Chapters)));
             // Each entry is prefab:saga:level. The saga is a biome name, a number 1–7 or sea; the
             // level is pass or full. Empty text leaves every building open, and entries with an
             // unknown saga or building are skipped with a warning. Settings does not copy it.
@@ -805,7 +805,7 @@ namespace LanneRix
                 Admin("Предмет «Печати саги»: по умолчанию свой предмет мода LanneRixSeal (нестакающийся)."));
 
             SeaSagaTier = cfg.Bind("Server", "SeaSagaTier", 5,
-                Admin("Морская сага: Слава за главы и пороги — как у саги биома этого уровня.", Range(1, 7)));
+                Admin("Морская сага: Слава за главы и пороги — как у саги биома этого уровня.", Range(1, Sagas.Count)));
             SeaScanSeconds = cfg.Bind("Server", "SeaScanSeconds", 5f,
                 Admin("Как часто сервер смотрит, кто на борту: путь, левиафан, Пепельные земли, Глубокий север.", Range(1f, 30f)));
             SeaVoyageKm = cfg.Bind("Server", "SeaVoyageKm", 20f,
@@ -823,7 +823,7 @@ namespace LanneRix
             RaftTitleMeters = cfg.Bind("Server", "RaftTitleMeters", 1000,
                 Admin("Сколько метров пройти на освящённом плоту ради титула «Покоритель лужи» (метры плота не идут в главу «Дальний поход»). 0 — титул не выдаётся.", Range(0, 1000000)));
             RaftNecks = cfg.Bind("Server", "RaftNecks", 4,
-                Admin("Свита освящённого плота: сколько мирных шей плывёт следом, пока на плоту есть игрок. 0 — без свиты.", Range(0, 12)));
+                Admin("Свита освящённого плота: сколько мирных шей плывёт следом, пока на плоту есть игрок. 0 — без свиты.", Range(0, RaftRules.MaxNecks)));
             RaftNeckIdleMinutes = cfg.Bind("Server", "RaftNeckIdleMinutes", 5f,
                 Admin("Через сколько минут без игрока на плоту его шеи пропадают.", Range(0.5f, 120f)));
             RaftFishMinutes = cfg.Bind("Server", "RaftFishMinutes", 10f,
@@ -924,7 +924,7 @@ namespace LanneRix
             RunesEnabled = cfg.Bind("Server", "RunesEnabled", true,
                 Admin("Руны судьбы: false — руны не действуют, поставить их нельзя."));
             RuneSlots = cfg.Bind("Server", "RuneSlots", 5,
-                Admin("Сколько рун судьбы действует одновременно.", Range(1, 13)));
+                Admin("Сколько рун судьбы действует одновременно.", Range(1, Runes.Count)));
             RuneSwapHours = cfg.Bind("Server", "RuneSwapHours", 24f,
                 Admin("Снять или заменить действующую руну можно не чаще, чем раз в столько реальных часов (от прошлого снятия).", Range(0f, 168f)));
             RuneKeeperMultiplier = cfg.Bind("Server", "RuneKeeperMultiplier", 1.5f,

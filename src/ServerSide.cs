@@ -1354,7 +1354,7 @@ namespace LanneRix
                     Plugin.Log.LogWarning("Путь: " + peer.m_playerName + ": " + prefab + " — клиент прислал уровень " + tier +
                         ", по таблице сервера " + serverTier + "; взят серверный");
                 // Batches outside 1 to 10 are clamped, so a request for 40 counts as 10.
-                batches = Mathf.Clamp(batches, 1, 10);
+                batches = Mathf.Clamp(batches, 1, Stacks.MaxBatches);
                 PathSettings s = Settings();
                 long now = Now;
                 Outcome o = State.OnStack(s, key, peer.m_playerName, prefab, kind, serverTier, batches, PeriodOf(s, now));
