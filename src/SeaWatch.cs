@@ -248,9 +248,9 @@ namespace LanneRix
 
                     // Biome stages go by the ship's own position.
                     if (WorldGenerator.IsAshlands(p.x, p.z))
-                        outcome.Add(ServerSide.State.SeaDeed(s, me, 3, now));
+                        outcome.Add(ServerSide.State.SeaDeed(s, me, Sea.Ashlands, now));
                     else if (WorldGenerator.IsDeepnorth(p.x, p.z))
-                        outcome.Add(ServerSide.State.SeaDeed(s, me, 4, now));
+                        outcome.Add(ServerSide.State.SeaDeed(s, me, Sea.NorthSea, now));
 
                     // Distance is horizontal only, so a leviathan 30 m across and 30 m along from
                     // the ship is about 42 m away regardless of depth.
@@ -259,7 +259,7 @@ namespace LanneRix
                     // leviathan found farther out, the miss is logged only while bit 4 of the
                     // profile's SeaMask is clear.
                     if (leviathan <= s.SeaLeviathanMeters)
-                        outcome.Add(ServerSide.State.SeaDeed(s, me, 2, now));
+                        outcome.Add(ServerSide.State.SeaDeed(s, me, Sea.Leviathan, now));
                     else if (leviathan < float.MaxValue && (me.SeaMask & 4) == 0)
                         Plugin.Log.LogInfo($"Путь: {peer.m_playerName} на борту в {leviathan:0} м от левиафана (нужно не дальше {s.SeaLeviathanMeters:0} м)");
 
@@ -444,8 +444,8 @@ namespace LanneRix
             foreach (var att in attackers)
             {
                 var outcome = new DeedOutcome();
-                // A kill of the kind with index 0 also credits sea deed 0.
-                if (kind.Index == 0) outcome.Add(ServerSide.State.SeaDeed(s, att.Value, 0, now));
+                // A kill of the kind with index 0 also credits the Serpent sea deed.
+                if (kind.Index == 0) outcome.Add(ServerSide.State.SeaDeed(s, att.Value, Sea.Serpent, now));
                 outcome.Add(ServerSide.State.QuarryKill(s, att.Value, kind, weight, now));
                 ServerSide.DispatchAdmin(outcome);
                 Plugin.Log.LogInfo($"Путь: {att.Key.m_playerName} — участник убийства ({kind.Key}{(bonemaw ? ", Костепасть" : "")}" +
