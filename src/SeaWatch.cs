@@ -553,18 +553,18 @@ namespace LanneRix
                 }
             }
 
-            var ship2 = "";
+            var tagKey = "";
             if (onDeck)
             {
-                ship2 = ship.GetString(ShipKeyHash, "");
+                tagKey = ship.GetString(ShipKeyHash, "");
                 // An untagged ship gets a fresh random key here; the key reaches the ship only
                 // through the client's tag.
-                if (ship2 == "") ship2 = NewShipKey();
+                if (tagKey == "") tagKey = NewShipKey();
             }
 
             // The last argument tells the check whether the ship already carries some right's tag.
             var denial = ServerSide.State.SeaCanConsecrate(profile,
-                rightId, onDeck ? PrefabName(ship) : null, ship2, onDeck && ship.GetString(RewardKeyHash, "") != "");
+                rightId, onDeck ? PrefabName(ship) : null, tagKey, onDeck && ship.GetString(RewardKeyHash, "") != "");
             if (denial != null) { rpc.Invoke("LanneRix_Message", denial); return; }
 
             // The ship keeps its own sail pattern unless it is invalid or already taken.
@@ -578,12 +578,12 @@ namespace LanneRix
             // another ship.
             Pending.RemoveAll(x => x.Key == key); // one request per player at a time
             // Due two seconds later, when CheckPending reads the tag back from the ZDO.
-            Pending.Add(new PendingTag { Key = key, RightId = rightId, ShipKey = ship2, Sail = sail, Ship = ship.m_uid, Due = Time.realtimeSinceStartup + 2f });
+            Pending.Add(new PendingTag { Key = key, RightId = rightId, ShipKey = tagKey, Sail = sail, Ship = ship.m_uid, Due = Time.realtimeSinceStartup + 2f });
             // The ZDO id goes out as its user id and its uid cast to int, with the ship key and
             // the sail joined by a tab.
             rpc.Invoke("LanneRix_SeaTag", rightId,
-                ship.m_uid.UserID, (int)ship.m_uid.ID, ship2 + "\t" + sail);
-            Plugin.Log.LogInfo($"Путь: {peer.m_playerName} освящает {PrefabName(ship)} {ship.m_uid} правом {rightId}, ключ {ship2}, парус {sail}");
+                ship.m_uid.UserID, (int)ship.m_uid.ID, tagKey + "\t" + sail);
+            Plugin.Log.LogInfo($"Путь: {peer.m_playerName} освящает {PrefabName(ship)} {ship.m_uid} правом {rightId}, ключ {tagKey}, парус {sail}");
         }
 
         /// <summary>A new random ship key.</summary>
