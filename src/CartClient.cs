@@ -636,7 +636,7 @@ namespace LanneRix
             Transform t = c.Vagon.transform;
             // An up.y below 0.25 means a tilt of more than about 75.5 degrees; anything more
             // upright resets the timer.
-            if (t.up.y >= 0.25f)
+            if (t.up.y >= CartRules.FlippedUp)
             {
                 c.Down = 0f;
                 return;
@@ -870,7 +870,7 @@ namespace LanneRix
             Vector3 last = Vector3.zero;
             Quaternion lastRot = Quaternion.identity;
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < CartExit.Count; i++)
             {
                 float ox, oz, perp;
                 CartExit.Offset(i, yaw, out ox, out oz, out perp);
@@ -1205,7 +1205,7 @@ namespace LanneRix
             string line = CartGrumbles.Pick(_phrases, zdo.GetString(CartWatch.SayKindHash, ""), c.Key, at);
             if (line != "")
             {
-                Chat.instance.SetNpcText(c.Vagon.gameObject, Vector3.up * 2.2f, 30f, 6f, right, line, false);
+                Chat.instance.SetNpcText(c.Vagon.gameObject, Vector3.up * 2.2f, CartGrumbles.CullMeters, CartGrumbles.ShowSeconds, right, line, false);
             }
         }
 
