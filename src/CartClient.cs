@@ -911,10 +911,10 @@ namespace LanneRix
             // No candidate had a floor, so the cart is dropped onto the surface under it, searched
             // 30 m down from 3 m above, with its rotation kept; if none is found, it is not moved.
             Vector3 here = c.Vagon.transform.position;
-            float At;
-            if (Floor(c, here + Vector3.up * 3f, 30f, out At))
+            float height;
+            if (Floor(c, here + Vector3.up * 3f, 30f, out height))
             {
-                Put(c, new Vector3(here.x, At + 0.3f, here.z), c.Vagon.transform.rotation);
+                Put(c, new Vector3(here.x, height + 0.3f, here.z), c.Vagon.transform.rotation);
             }
         }
 
