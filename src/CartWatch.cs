@@ -551,7 +551,7 @@ namespace LanneRix
             if (!File.Exists(path)) return "Таможня: журнала ещё нет — пошлину ни разу не брали (файл " + Path.GetFileName(path) + ").";
             // The whole file is read and parsed on every call, then summarised for the given name
             // with a limit of 15.
-            return CustomsSummary.Text(CustomsFile.Read(File.ReadAllText(path)), who, 15);
+            return CustomsSummary.Text(CustomsFile.Read(File.ReadAllText(path)), who, CustomsSummary.Top);
         }
 
         /// <summary>
