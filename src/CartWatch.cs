@@ -480,8 +480,8 @@ namespace LanneRix
                 });
                 // CartToll.FromStacks splits the amount due across the stacks in the same order as
                 // mine. Each stack then loses its own part.
-                var share2 = CartToll.FromStacks(mine.Select(x => x.m_stack).ToList(), due);
-                for (var i = 0; i < mine.Count; i++) if (share2[i] > 0) bag.RemoveItem(mine[i], share2[i]);
+                var perStack = CartToll.FromStacks(mine.Select(x => x.m_stack).ToList(), due);
+                for (var i = 0; i < mine.Count; i++) if (perStack[i] > 0) bag.RemoveItem(mine[i], perStack[i]);
                 taken.Add(new KeyValuePair<string, int>(name, due));
             }
             // The cargo is saved again only if something was removed, so an untouched cart keeps
@@ -507,8 +507,8 @@ namespace LanneRix
                 var text = new StringBuilder();
                 // A missing or empty file gets the header first. Otherwise a line break is added
                 // when the file does not already end with one.
-                var flushed = File.Exists(path) ? new FileInfo(path).Length : 0L;
-                if (flushed == 0) text.Append(CustomsFile.Header);
+                var length = File.Exists(path) ? new FileInfo(path).Length : 0L;
+                if (length == 0) text.Append(CustomsFile.Header);
                 else if (!EndsWithLineBreak(path)) text.Append('\n');
                 // Every record from one crossing gets the same UTC time and the entrance portal's
                 // position, rounded to whole metres.
