@@ -52,15 +52,15 @@ namespace LanneRix
                 var d = Vector3.Distance(instances[i].transform.position, player.transform.position);
                 if (d > ConsecrateMeters)
                     continue;
-                // of is true when the generator's creator id equals this player's id.
-                var of = view.GetZDO().GetLong(ZDOVars.s_creator, 0L) == player.GetPlayerID();
+                // own is true when the generator's creator id equals this player's id.
+                var own = view.GetZDO().GetLong(ZDOVars.s_creator, 0L) == player.GetPlayerID();
                 // The first candidate is taken, the player's own generator replaces a foreign one,
                 // and among equals the nearer one wins. Example: a foreign generator at 3 m and
                 // the player's own at 7 m gives the one at 7 m.
-                if (target == null || (of && !mine) || (of == mine && d < distance))
+                if (target == null || (own && !mine) || (own == mine && d < distance))
                 {
                     target = view;
-                    mine = of;
+                    mine = own;
                     distance = d;
                 }
             }
@@ -171,10 +171,10 @@ namespace LanneRix
                 // and the rest are not examined.
                 if (zdo.GetString(DomeWatch.KeyHash, "") != profile.DomeKey)
                     continue;
-                var reward2 = zdo.GetString(DomeWatch.RewardKeyHash, "");
+                var stored = zdo.GetString(DomeWatch.RewardKeyHash, "");
                 // A matching generator with an empty reward, or one equal to neither configured
                 // reward, gives false.
-                if (reward2 == "" || (reward2 != reward && reward2 != plusReward))
+                if (stored == "" || (stored != reward && stored != plusReward))
                     return false;
                 if (generator.GetFuelRatio() <= 0f)
                     return false;
