@@ -189,8 +189,8 @@ internal static class DomeWatch
         if (!ServerSide.State.Profiles.TryGetValue(key, out var profile)) return;
         // An unparsable argument leaves the generator null, which makes near false and leads to a
         // refusal.
-        var generator = Sea.TryParseShipKey(arg, out var z, out var u)
-            ? ZDOMan.instance.GetZDO(new ZDOID(z, u)) : null;
+        var generator = Sea.TryParseShipKey(arg, out var user, out var id)
+            ? ZDOMan.instance.GetZDO(new ZDOID(user, id)) : null;
         var player = ZDOMan.instance.GetZDO(peer.m_characterID);
         var near = generator != null && player != null && generator.GetPrefab() == PrefabHash &&
                    Vector3.Distance(generator.GetPosition(), player.GetPosition()) <= ConsecrateMeters;
@@ -233,12 +233,12 @@ internal static class DomeWatch
             Plugin.Log.LogInfo($"Путь: {peer.m_playerName}: генератор {generator!.m_uid} уже несёт свободный ключ {carriedKey} — {(consecrated.Applied ? "освящён" : "право не занято")}");
             return;
         }
-        var shipKey = SeaWatch.NewShipKey();
+        var domeKey = SeaWatch.NewShipKey();
         // A player's earlier pending request is replaced by this one.
         Pending.RemoveAll(x => x.Key == key);
-        Pending.Add(new PendingTag { Key = key, DomeKey = shipKey, Generator = generator!.m_uid, Due = Time.realtimeSinceStartup + TagWaitSeconds });
-        rpc.Invoke("LanneRix_DomeNote", "tag", generator!.m_uid.UserID, (int)generator!.m_uid.ID, Net.DomeTagText(shipKey, reward));
-        Plugin.Log.LogInfo($"Путь: {peer.m_playerName} освящает генератор {generator!.m_uid}, ключ {shipKey}, награда {reward}");
+        Pending.Add(new PendingTag { Key = key, DomeKey = domeKey, Generator = generator!.m_uid, Due = Time.realtimeSinceStartup + TagWaitSeconds });
+        rpc.Invoke("LanneRix_DomeNote", "tag", generator!.m_uid.UserID, (int)generator!.m_uid.ID, Net.DomeTagText(domeKey, reward));
+        Plugin.Log.LogInfo($"Путь: {peer.m_playerName} освящает генератор {generator!.m_uid}, ключ {domeKey}, награда {reward}");
     }
 
     private static void CheckPending()
@@ -305,8 +305,8 @@ internal static class DomeWatch
                 }
                 Awaited.Remove(kv.Key);
                 var holder = ServerSide.State.DomeHolder(kv.Key);
-                var shouldRead = zdo.GetString(RewardKeyHash, "");
-                var marker = Dome.WantedMark(s, own, holder != null ? ServerSide.State.DomeRewardFor(s, holder) : null, shouldRead);
+                var current = zdo.GetString(RewardKeyHash, "");
+                var marker = Dome.WantedMark(s, own, holder != null ? ServerSide.State.DomeRewardFor(s, holder) : null, current);
                 // Null means no marker needs writing; an unheld right also loses its mapping.
                 if (marker == null)
                 {
@@ -319,7 +319,7 @@ internal static class DomeWatch
                 // write waits for a later Reconcile.
                 if (peer?.m_rpc == null) continue;
                 peer.m_rpc.Invoke("LanneRix_DomeNote", "tag", kv.Value.UserID, (int)kv.Value.ID, Net.DomeTagText(kv.Key, marker));
-                Plugin.Log.LogInfo($"Путь: генератор {kv.Key} ({holder?.Name ?? "право свободно"}): награда «{shouldRead}» → «{marker}», пишет {peer.m_playerName}");
+                Plugin.Log.LogInfo($"Путь: генератор {kv.Key} ({holder?.Name ?? "право свободно"}): награда «{current}» → «{marker}», пишет {peer.m_playerName}");
             }
         }
         catch (Exception e) { Plugin.Log.LogError("Путь: купол, сверка генераторов: " + e); }
