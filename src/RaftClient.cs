@@ -262,7 +262,7 @@ namespace LanneRix
             // A tagged neck picks no targets, ignores fire and low health, swims at least 6, and
             // drops no loot when killed.
             c.m_aiCannotTargetOthers = true;
-            c.m_swimSpeed = Mathf.Max(c.m_swimSpeed, 6f);   // чтобы шея поспевала за плотом
+            c.m_swimSpeed = Mathf.Max(c.m_swimSpeed, RaftRules.NeckSwimSpeed);   // чтобы шея поспевала за плотом
             MonsterAI ai = c.GetComponent<MonsterAI>();
             if (ai != null)
             {
@@ -313,7 +313,7 @@ namespace LanneRix
 
             Vector3 pos = serpent.transform.position;
             RaftRef raft = null;
-            float best = 50f;
+            float best = RaftSerpent.ApproachMeters;
             foreach (RaftRef r in Rafts)
             {
                 if (!r.Crewed || r.Ship == null) { continue; }
@@ -389,7 +389,7 @@ namespace LanneRix
                 Shown[zdo.m_uid] = at;
                 // The line comes from RaftTaunts.Pick with the raft key and the visit time. It
                 // appears 4 units above the serpent and carries the serpent's hover name.
-                Chat.instance.SetNpcText(serpent.gameObject, Vector3.up * 4f, 60f, 7f, serpent.GetHoverName(), RaftTaunts.Pick(zdo.GetString(VisitRaftHash, ""), at), false);
+                Chat.instance.SetNpcText(serpent.gameObject, Vector3.up * 4f, RaftSerpent.TauntCull, RaftSerpent.TauntSeconds, serpent.GetHoverName(), RaftTaunts.Pick(zdo.GetString(VisitRaftHash, ""), at), false);
             }
         }
     }
