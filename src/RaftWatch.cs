@@ -170,7 +170,7 @@ namespace LanneRix
                 return null;
             }
             // Places the neck by its slot among total, with 7 as the distance argument.
-            RaftRules.NeckOffset(index, total, 7f, out float dx, out float dz);
+            RaftRules.NeckOffset(index, total, RaftRules.NeckRing, out float dx, out float dz);
             float x = raft.x + dx;
             float z = raft.z + dz;
             // Half a unit above whichever is higher, the terrain or the water surface.
