@@ -256,8 +256,8 @@ namespace LanneRix
                     // the ship is about 42 m away regardless of depth.
                     float leviathan = NearestLeviathan(p);
                     // Within the configured radius the leviathan deed is credited; with a
-                    // leviathan found farther out, the miss is logged only while bit 4 of the
-                    // profile's SeaMask is clear.
+                    // leviathan found farther out, the miss is logged only while the leviathan bit
+                    // (value 4) of the profile's SeaMask is clear.
                     if (leviathan <= s.SeaLeviathanMeters)
                         outcome.Add(ServerSide.State.SeaDeed(s, me, Sea.Leviathan, now));
                     else if (leviathan < float.MaxValue && (me.SeaMask & 4) == 0)
