@@ -837,7 +837,7 @@ namespace LanneRix.Core
             long next = NextMasterpieceAt(s, p);
             if (now < next) return "Следующий Шедевр — после " + PathTexts.Date(next, s.ResetOffsetHours) + ".";
             string clean = Masterpieces.CleanName(raw);
-            if (clean == null) return $"Имя Шедевра: 1–{24} символа — буквы, цифры, пробел, дефис.";
+            if (clean == null) return $"Имя Шедевра: 1–{Masterpieces.MaxNameLength} символа — буквы, цифры, пробел, дефис.";
             p.MasterpieceName = clean;
             Dirty = true;
             return "Шедевр «" + clean + "» готов: создайте изделие своего ремесла с трофеем босса его биома в сумке.";
@@ -934,7 +934,7 @@ namespace LanneRix.Core
                 Close(o, OrderState.Cancelled, now);
                 AddPayout(o, o.Customer, true, now);
                 result = OrderPayment.Refunded;
-                return $"Заказ {PathTexts.OrderTitle(o, ItemName(o.Prefab))} истёк: оплата не пришла за {10L} минут. "
+                return $"Заказ {PathTexts.OrderTitle(o, ItemName(o.Prefab))} истёк: оплата не пришла за {MasterOrders.UnpaidSeconds / 60} минут. "
                      + $"{o.Coins} монет вернутся в сумку.";
             }
             if (o.State != OrderState.Unpaid)
