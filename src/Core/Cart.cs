@@ -174,16 +174,14 @@ namespace LanneRix.Core
         {
             var p = (arg ?? "").Split('\t');
             var r = new CartPortalRequest();
-            long steam;
-            uint init;
             // Exactly seven fields are required. Both keys must be accepted by
             // Sea.TryParseShipKey, whose parsed values are discarded. Coordinates and yaw must be
             // finite and under 1,000,000 in magnitude. The revision must be plain digits, with no
             // sign or whitespace. Any failure returns null, so fields set partway through are
             // never seen.
             if (p.Length != 7
-                || !Sea.TryParseShipKey(p[0], out steam, out init)
-                || !Sea.TryParseShipKey(p[1], out steam, out init)
+                || !Sea.TryParseShipKey(p[0], out _, out _)
+                || !Sea.TryParseShipKey(p[1], out _, out _)
                 || !P(p[2], out r.X) || !P(p[3], out r.Y) || !P(p[4], out r.Z) || !P(p[5], out r.Yaw)
                 || !uint.TryParse(p[6], NumberStyles.None, CultureInfo.InvariantCulture, out r.Revision))
             {

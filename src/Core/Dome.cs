@@ -248,12 +248,10 @@ namespace LanneRix.Core
                         int level = Fields.IntAt(f[4], no);
                         if (level < 0 || level > 2) throw new System.FormatException(
                             "строка " + no + ": уровень купола " + f[4] + " — нужно 0, 1 или 2");
-                        long sid;
-                        uint pow;
                         // An empty generator key means no generator is consecrated. A non-empty
                         // key must parse, and the same key may appear only once in the whole file,
                         // even on rows whose profile is missing.
-                        if (f[5] != "" && !Sea.TryParseShipKey(f[5], out sid, out pow))
+                        if (f[5] != "" && !Sea.TryParseShipKey(f[5], out _, out _))
                             throw new System.FormatException(
                                 "строка " + no + ": ключ генератора «" + f[5] + "»");
                         if (f[5] != "" && !keys.Add(f[5])) throw new System.FormatException(

@@ -153,8 +153,8 @@ namespace LanneRix.Core
         /// </summary>
         public DeedOutcome CartConsecrated(PathSettings s, Profile p, string key)
         {
-            var o = new DeedOutcome(); if (CartOff || string.IsNullOrEmpty(key)) return o; long a; uint b;
-            if (!Sea.TryParseShipKey(key, out a, out b) || !p.CartGranted || p.CartKey != "" || CartHeld(key)) return o;
+            var o = new DeedOutcome(); if (CartOff || string.IsNullOrEmpty(key)) return o;
+            if (!Sea.TryParseShipKey(key, out _, out _) || !p.CartGranted || p.CartKey != "" || CartHeld(key)) return o;
             p.CartKey = key; Dirty = true; o.Applied = true;
             o.Announcements.Add(PathTexts.CartConsecrated(p.Name, s.CartRight));
             o.MarkProfile(p.Key);

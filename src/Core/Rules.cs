@@ -230,12 +230,10 @@ namespace LanneRix.Core
                     case "raftright":
                     {
                         Need(f, 8, line);
-                        long shipId;
-                        uint shipHash;
                         // A right needs a non-empty id and a raft prefab; the ship key may be
                         // blank, but a non-blank key must parse.
                         if (f[2] == "" || !Sea.IsRaftPrefab(f[3])
-                            || (f[5] != "" && !Sea.TryParseShipKey(f[5], out shipId, out shipHash)))
+                            || (f[5] != "" && !Sea.TryParseShipKey(f[5], out _, out _)))
                             throw new FormatException(string.Format("строка {0}: право на плот «{1}» {2} {3}", line, f[2], f[3], f[5]));
                         if (f[7] != "" && Sails.Parse(f[7]) == null)
                             throw new FormatException(string.Format("строка {0}: узор паруса «{1}»", line, f[7]));

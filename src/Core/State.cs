@@ -434,12 +434,10 @@ namespace LanneRix.Core {
           }
           case "searight": {
             NeedOneOf(f, 7, 8, line);
-            long pos;
-            uint shape;
             // An empty ship key is allowed. A non-empty key must pass Sea.TryParseShipKey, whose
             // outputs are not used.
             if (f[2] == "" || !Sea.IsShipPrefab(f[3])
-                || (f[5] != "" && !Sea.TryParseShipKey(f[5], out pos, out shape)))
+                || (f[5] != "" && !Sea.TryParseShipKey(f[5], out _, out _)))
               throw new FormatException(string.Format(
                 "строка {0}: право на корабль «{1}» {2} {3}", line, f[2], f[3], f[5]));
             // Seven-field lines carry no sail and get an empty one. A non-empty sail must be
