@@ -360,7 +360,7 @@ namespace LanneRix.Core
             // the kind. Both affixes get the full clamped value, the prepared name is consumed and
             // the cooldown restarts from now.
             float maxAffix = Affixes.Clamp(s.MasterpiecePercent, s.MaxAffixPercent);
-            if (masterpiece && p.MasterpieceName != "" && chapter >= 3
+            if (masterpiece && p.MasterpieceName != "" && chapter >= Masterpieces.Rank
                 && now >= NextMasterpieceAt(s, p) && maxAffix > 0f && Affixes.Available(kind).Length >= 2)
             {
                 var pair = Affixes.PickTwo(kind, rng);
@@ -609,7 +609,7 @@ namespace LanneRix.Core
             // one call yields two events and both rewards.
             var done = new List<ChapterEvent>();
             var prog = p.Of(craft);
-            while (prog.Chapters < 3)
+            while (prog.Chapters < Chapters.Count)
             {
                 int n = prog.Chapters + 1;
                 if (prog.Xp < s.RankXp[n]) break;
@@ -832,7 +832,7 @@ namespace LanneRix.Core
             var p = For(key, name);
             if (!(s.MasterpiecePercent > 0f)) return "Шедевры на сервере выключены.";
             if (p.Craft == Craft.Herbalist) return "Знахарь не создаёт Шедевров: еда и медовухи не несут клейма.";
-            if (p.Craft == Craft.None || p.Of(p.Craft).Chapters < 3)
+            if (p.Craft == Craft.None || p.Of(p.Craft).Chapters < Masterpieces.Rank)
                 return "Шедевр может создать только Великий мастер своего ремесла.";
             long next = NextMasterpieceAt(s, p);
             if (now < next) return "Следующий Шедевр — после " + PathTexts.Date(next, s.ResetOffsetHours) + ".";
@@ -881,7 +881,7 @@ namespace LanneRix.Core
             // and be a different player. On success the order is stored Unpaid with a fresh token,
             // the tier clamped to 1..7 and the customer's profile ensured, and the reply is empty.
             order = null;
-            if (!s.OrdersEnabled) return "Заказы мастерам на сервере выключены.";
+            if (!s.OrdersEnabled) return PathTexts.OrdersOff;
             if (craft == Craft.None || !Crafts.HasItems(craft) || string.IsNullOrEmpty(prefab))
                 return "Это изделие не заказывается: только оружие, инструменты, щиты, броня, луки и арбалеты ремёсел «Пути».";
             if (!s.CraftEnabled(craft)) return "Ремесло «" + Crafts.Name(craft) + "» на сервере выключено: заказать изделие нельзя.";
@@ -909,7 +909,7 @@ namespace LanneRix.Core
             order = new OrderRecord
             {
                 Id = NextOrderId++,
-                Customer = key, Prefab = prefab, Tier = Math.Max(1, Math.Min(7, tier)),
+                Customer = key, Prefab = prefab, Tier = Math.Max(1, Math.Min(Tiers.Max, tier)),
                 Craft = craft, MinGrade = minGrade, Coins = coins, Master = master,
                 Created = now, State = OrderState.Unpaid, Token = NewUid()
             };
@@ -957,7 +957,7 @@ namespace LanneRix.Core
         /// </summary>
         public string OrderTake(PathSettings s, string key, string name, int id, long now)
         {
-            if (!s.OrdersEnabled) return "Заказы мастерам на сервере выключены.";
+            if (!s.OrdersEnabled) return PathTexts.OrdersOff;
             if (!Orders.TryGetValue(id, out OrderRecord o) || o.State != OrderState.Open) return $"Заказ №{id} не открыт.";
             if (For(key, name).Craft != o.Craft) return "Этот заказ — для ремесла «" + Crafts.Name(o.Craft) + "».";
             if (Profile.PlayerOf(o.Customer, s.AltsAreOthers) == Profile.PlayerOf(key, s.AltsAreOthers))
@@ -1040,7 +1040,7 @@ namespace LanneRix.Core
             {
                 if (o.State == OrderState.Unpaid)
                 {
-                    if (now - o.Created >= 600L) Close(o, OrderState.UnpaidExpired, now);
+                    if (now - o.Created >= MasterOrders.UnpaidSeconds) Close(o, OrderState.UnpaidExpired, now);
                     continue;
                 }
                 if (o.State == OrderState.Open)
@@ -1060,7 +1060,7 @@ namespace LanneRix.Core
                         Dirty = true;
                     }
                 }
-                else if (now - o.ClosedAt >= 2678400L)
+                else if (now - o.ClosedAt >= MasterOrders.KeepClosedSeconds)
                 {
                     Orders.Remove(o.Id);
                     Dirty = true;
@@ -1128,7 +1128,7 @@ namespace LanneRix.Core
                     if (xp > 0) text += $", +{xp} опыта";
                     o.Events.AddRange(Advance(s, p, rec.Craft));
                 }
-                if (rec.Tier >= 1 && rec.Tier <= 7) o.OrderDeedTier = rec.Tier;
+                if (rec.Tier >= 1 && rec.Tier <= Tiers.Max) o.OrderDeedTier = rec.Tier;
             }
             else
                 text += $"; награды за заказы на этот период исчерпаны ({s.OrderRewardsPerDay})";
@@ -1329,7 +1329,7 @@ namespace LanneRix.Core
             if (!s.Enabled || !(meters > 0f) || m <= 0) return new DeedOutcome();
             p.SeaMeters += m;
             Dirty = true;
-            return p.SeaMeters >= s.SeaVoyageKm * 1000.0 ? SeaDeed(s, p, 1, now) : new DeedOutcome();
+            return p.SeaMeters >= s.SeaVoyageKm * 1000.0 ? SeaDeed(s, p, Sea.Voyage, now) : new DeedOutcome();
         }
 
         /// <summary>
@@ -1524,7 +1524,7 @@ namespace LanneRix.Core
         /// </summary>
         public SealRecord IssueSeal(string owner, int tier, long now)
         {
-            if (tier < 1 || tier > 7) return null;
+            if (tier < 1 || tier > Tiers.Max) return null;
             var seal = new SealRecord { Uid = NewUid(), Tier = tier, Owner = owner, Issued = now };
             Seals[seal.Uid] = seal;
             Dirty = true;
@@ -1665,7 +1665,7 @@ namespace LanneRix.Core
                 o.MarkProfile(p.Key);
                 Dirty = true;
             }
-            if (prog.Awarded < 2 && prog.Mask == 31)
+            if (prog.Awarded < 2 && prog.Mask == Sagas.AllChapters)
             {
                 prog.Awarded = 2;
                 p.Renown += s.SagaFullRenownPerTier * tier;
@@ -1691,7 +1691,7 @@ namespace LanneRix.Core
         public DeedOutcome SeaDeed(PathSettings s, Profile p, int chapter, long now)
         {
             var o = new DeedOutcome();
-            if (!s.Enabled || chapter < 0 || chapter >= 5 || (p.SeaMask & (1 << chapter)) != 0) return o;
+            if (!s.Enabled || chapter < 0 || chapter >= Sagas.Chapters || (p.SeaMask & (1 << chapter)) != 0) return o;
             p.SeaMask |= 1 << chapter;
             int reward = s.SagaChapterRenownPerTier * s.SeaSagaTier;
             p.Renown += reward;
@@ -1718,7 +1718,7 @@ namespace LanneRix.Core
                 GiveSeaRight(p, s.SeaShipPass, now, o);
                 Dirty = true;
             }
-            if (p.SeaAwarded < 2 && p.SeaMask == 31)
+            if (p.SeaAwarded < 2 && p.SeaMask == Sagas.AllChapters)
             {
                 p.SeaAwarded = 2;
                 p.Renown += s.SagaFullRenownPerTier * s.SeaSagaTier;
@@ -1784,7 +1784,7 @@ namespace LanneRix.Core
             var right = p.SeaRights.FirstOrDefault(r => r.Id == rightId && r.Ship == "");
             if (right == null) return o;
             right.Ship = shipKey;
-            var design = Sails.Parse(sail) ?? Sails.FromKey(shipKey, 5);
+            var design = Sails.Parse(sail) ?? Sails.FromKey(shipKey, Sails.DefaultColors);
             right.Sail = design.Text;
             o.Applied = true;
             o.Announcements.Add(PathTexts.SeaConsecrated(p.Name, right.Name, design));
@@ -1884,8 +1884,8 @@ namespace LanneRix.Core
             // Tier is clamped to 1..7 and batches to 10 per call. Stacks.Xp gets the stack
             // experience already earned this period and the daily limit, so the period total stays
             // capped.
-            tier = Math.Max(1, Math.Min(7, tier));
-            batches = Math.Min(batches, 10);
+            tier = Math.Max(1, Math.Min(Tiers.Max, tier));
+            batches = Math.Min(batches, Stacks.MaxBatches);
             var prog = p.Of(craft);
             o.Xp = Stacks.Xp(tier, batches, p.StackXp, s.StackXpPerDay);
             p.StackXp += o.Xp;
