@@ -220,7 +220,7 @@ namespace LanneRix.Core
                 v.TitleOptions.Add(new KeyValuePair<string, string>(o, Titles.Name(o)));
             // Biome tiers run 1 to 7. A tier with no stored entry shows as empty mask and nothing
             // awarded.
-            for (int t = 1; t <= 7; t++)
+            for (int t = 1; t <= Sagas.Count; t++)
             {
                 // TryGetValue leaves sp null for a missing tier, and the null checks below rely on
                 // that.
@@ -311,7 +311,7 @@ namespace LanneRix.Core
             v.Rank = rank;
             // Grand master needs the top rank and items defined for the craft. The Masterpiece
             // only shows when the percentage is above zero.
-            v.GrandMaster = rank >= 3 && Crafts.HasItems(p.Craft);
+            v.GrandMaster = rank >= Masterpieces.Rank && Crafts.HasItems(p.Craft);
             v.MasterpieceReady = v.GrandMaster && cfg.MasterpiecePercent > 0f
                 ? p.MasterpieceName : "";
             var mpShelf = PathState.NextMasterpieceAt(cfg, p);
@@ -365,7 +365,7 @@ namespace LanneRix.Core
             // At most the 30 newest own orders, by descending id.
             foreach (var o in data.Orders.Values.Where(x => x.Customer == key)
                 .OrderByDescending(x => x.Id)
-                .Take(30))
+                .Take(MasterOrders.MaxListed))
                 v.Orders.Add(OrderViewOf(data, cfg, o, "mine", key, now));
             // The craft's open notices from other players, for its masters.
             if (p.Craft == Craft.None) return;
@@ -386,7 +386,7 @@ namespace LanneRix.Core
                 if (taker != "" && taker != key) continue;
                 // The post-increment checks the count before adding, so at most 30 notices are
                 // listed.
-                if (forMe++ >= 30) break;
+                if (forMe++ >= MasterOrders.MaxListed) break;
                 v.Orders.Add(OrderViewOf(data, cfg, o, "forme", key, now));
             }
         }
