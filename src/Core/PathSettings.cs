@@ -307,15 +307,15 @@ namespace LanneRix.Core
         {
             // This test reads RankXp.Length first, so a null array here would throw rather than
             // reset. Example: {0, 300, 300, 5000} fails Ascending and is replaced.
-            if (RankXp.Length != 4 || RankXp[0] != 0 || !Ascending(RankXp))
+            if (RankXp.Length != Ranks.Count || RankXp[0] != 0 || !Ascending(RankXp))
             {
                 warnings.Add("RankXp: первый порог 0, дальше строго по возрастанию — взято по умолчанию");
                 RankXp = (int[])DefaultRankXp.Clone();
             }
 
             // The length test comes first, so the loop never indexes past a short array.
-            bool oddsOk = GoodChance.Length == 4 && FineChance.Length == 4;
-            for (int i = 0; oddsOk && i < 4; i++)
+            bool oddsOk = GoodChance.Length == Ranks.Count && FineChance.Length == Ranks.Count;
+            for (int i = 0; oddsOk && i < Ranks.Count; i++)
                 oddsOk = GoodChance[i] + FineChance[i] <= 100f;
             if (!oddsOk)
             {
@@ -324,13 +324,13 @@ namespace LanneRix.Core
                 FineChance = (float[])DefaultFineChance.Clone();
             }
 
-            if (ChapterRenown.Length != 3)
+            if (ChapterRenown.Length != Chapters.Count)
                 ChapterRenown = (int[])DefaultChapterRenown.Clone();
 
-            if (MaxAffixPercent > 25f)
+            if (MaxAffixPercent > Affixes.HardMaxPercent)
             {
                 warnings.Add("MaxAffixPercent: не больше 25 — взято 25");
-                MaxAffixPercent = 25f;
+                MaxAffixPercent = Affixes.HardMaxPercent;
             }
             if (ResetHours < 1d)
             {
@@ -355,10 +355,10 @@ namespace LanneRix.Core
             }
             // Reset to 0 without a warning.
             if (SwitchCooldownDays < 0d) SwitchCooldownDays = 0d;
-            if (SagaChaptersToPass < 1 || SagaChaptersToPass > 5)
+            if (SagaChaptersToPass < 1 || SagaChaptersToPass > Sagas.Chapters)
             {
                 warnings.Add("SagaChaptersToPass: от 1 до 5 — значение ограничено");
-                SagaChaptersToPass = SagaChaptersToPass < 1 ? 1 : 5;
+                SagaChaptersToPass = SagaChaptersToPass < 1 ? 1 : Sagas.Chapters;
             }
             if (PendingDeedsMax < 0)
             {
@@ -366,7 +366,7 @@ namespace LanneRix.Core
                 PendingDeedsMax = 0;
             }
             // Any([…]) stops at the first value outside 0–50.
-            if (ForgeBonusByRank.Length != 4 || ForgeBonusByRank.Any(b => b < 0 || b > 50))
+            if (ForgeBonusByRank.Length != Ranks.Count || ForgeBonusByRank.Any(b => b < 0 || b > 50))
             {
                 warnings.Add("ForgeBonusByRank: 4 числа от 0 до 50 — взято по умолчанию");
                 ForgeBonusByRank = (int[])DefaultForgeBonusByRank.Clone();
@@ -396,7 +396,7 @@ namespace LanneRix.Core
                 RuneKeeperMultiplier = 1.5f;
             }
             if (RunePercents == null
-                || RunePercents.Values.Any(v => !(v >= 0f) || v > 25f))
+                || RunePercents.Values.Any(v => !(v >= 0f) || v > Runes.MaxPercent))
             {
                 warnings.Add("RunePercents: каждое от 0 до 25 — взято по умолчанию");
                 RunePercents = Runes.DefaultPercents();
@@ -451,7 +451,7 @@ namespace LanneRix.Core
                 warnings.Add("OrderRewardsPerDay: не меньше 0 — взято 0");
                 OrderRewardsPerDay = 0;
             }
-            if (YieldChanceByRank == null || YieldChanceByRank.Length != 4
+            if (YieldChanceByRank == null || YieldChanceByRank.Length != Ranks.Count
                 || YieldChanceByRank.Any(c => !(c >= 0f) || c > 100f))
             {
                 warnings.Add("YieldChanceByRank: 4 числа от 0 до 100 — взято по умолчанию");
@@ -462,10 +462,10 @@ namespace LanneRix.Core
                 warnings.Add("StackXpPerDay: не меньше 0 — взято 0");
                 StackXpPerDay = 0;
             }
-            if (SeaSagaTier < 1 || SeaSagaTier > 7)
+            if (SeaSagaTier < 1 || SeaSagaTier > Sagas.Count)
             {
                 warnings.Add("SeaSagaTier: от 1 до 7 — значение ограничено");
-                SeaSagaTier = SeaSagaTier < 1 ? 1 : 7;
+                SeaSagaTier = SeaSagaTier < 1 ? 1 : Sagas.Count;
             }
             if (!(SeaVoyageKm >= 0d) || SeaVoyageKm > 1000d)
             {
@@ -473,13 +473,13 @@ namespace LanneRix.Core
                 SeaVoyageKm = SeaVoyageKm > 1000d ? 1000 : 0;
             }
             // HuntThresholds[0] is read only after the null and length tests have passed.
-            if (HuntThresholds == null || HuntThresholds.Length != 4 || HuntThresholds[0] < 1
+            if (HuntThresholds == null || HuntThresholds.Length != Quarry.Tiers || HuntThresholds[0] < 1
                 || !Ascending(HuntThresholds))
             {
                 warnings.Add("HuntThresholds: 4 числа строго по возрастанию, первое не меньше 1 — взято по умолчанию");
                 HuntThresholds = (int[])Quarry.DefaultThresholds.Clone();
             }
-            if (HuntRenown == null || HuntRenown.Length != 4 || HuntRenown.Any(r => r < 0))
+            if (HuntRenown == null || HuntRenown.Length != Quarry.Tiers || HuntRenown.Any(r => r < 0))
             {
                 warnings.Add("HuntRenown: 4 неотрицательных числа — взято по умолчанию");
                 HuntRenown = (int[])Quarry.DefaultRenown.Clone();
@@ -504,10 +504,10 @@ namespace LanneRix.Core
                 warnings.Add("RaftTitleMeters: от 0 до 1000000 — значение ограничено");
                 RaftTitleMeters = RaftTitleMeters < 0 ? 0 : 1000000;
             }
-            if (RaftNecks < 0 || RaftNecks > 12)
+            if (RaftNecks < 0 || RaftNecks > RaftRules.MaxNecks)
             {
                 warnings.Add("RaftNecks: от 0 до 12 — значение ограничено");
-                RaftNecks = RaftNecks < 0 ? 0 : 12;
+                RaftNecks = RaftNecks < 0 ? 0 : RaftRules.MaxNecks;
             }
             if (!(RaftNeckIdleMinutes >= 0.5d) || RaftNeckIdleMinutes > 120d)
             {
@@ -570,15 +570,15 @@ namespace LanneRix.Core
             }
             DomeReward = LanneRix.Core.Dome.ValidId(DomeReward, "kell_dome", "DomeReward", warnings);
             DomePlusReward = LanneRix.Core.Dome.ValidId(DomePlusReward, "kell_dome_plus", "DomePlusReward", warnings);
-            if (DomeRadius < 10 || DomeRadius > 100)
+            if (DomeRadius < Dome.MinRadius || DomeRadius > Dome.MaxRadius)
             {
                 warnings.Add("DomeRadius: от 10 до 100 — значение ограничено");
-                DomeRadius = DomeRadius < 10 ? 10 : 100;
+                DomeRadius = DomeRadius < Dome.MinRadius ? Dome.MinRadius : Dome.MaxRadius;
             }
-            if (DomePlusRadius < 10 || DomePlusRadius > 100)
+            if (DomePlusRadius < Dome.MinRadius || DomePlusRadius > Dome.MaxRadius)
             {
                 warnings.Add("DomePlusRadius: от 10 до 100 — значение ограничено");
-                DomePlusRadius = DomePlusRadius < 10 ? 10 : 100;
+                DomePlusRadius = DomePlusRadius < Dome.MinRadius ? Dome.MinRadius : Dome.MaxRadius;
             }
             // Runs after both radii are in 10–100. Example: base 80 and plus 60 give a plus radius
             // of 80.
