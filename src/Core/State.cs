@@ -191,9 +191,9 @@ namespace LanneRix.Core {
               Upgrades = NonNegative(f[12], line), Worn = NonNegative(f[13], line)
             };
             p.Smith.Xp = NonNegative(f[7], line);
-            p.Smith.Chapters = IntIn(f[8], 0, 3, line);
+            p.Smith.Chapters = IntIn(f[8], 0, Chapters.Count, line);
             p.Armorer.Xp = NonNegative(f[9], line);
-            p.Armorer.Chapters = IntIn(f[10], 0, 3, line);
+            p.Armorer.Chapters = IntIn(f[10], 0, Chapters.Count, line);
             // A repeated key replaces the whole profile, so records already attached to the
             // earlier object are lost.
             st.Profiles[p.Key] = p;
@@ -284,7 +284,7 @@ namespace LanneRix.Core {
                 "строка {0}: ремесло «{1}» хранится в строке profile", line, f[2]));
             CraftProgress g = owner.Of(c);
             g.Xp = NonNegative(f[3], line);
-            g.Chapters = IntIn(f[4], 0, 3, line);
+            g.Chapters = IntIn(f[4], 0, Chapters.Count, line);
             break;
           }
           case "recipes": {
@@ -325,8 +325,8 @@ namespace LanneRix.Core {
             Profile owner = OwnerOf(st, f[1], line);
             // Saga numbers run from 1 to 7. The mask has five bits (0 to 31) and awards run from 0
             // to 2.
-            SagaProgress s = owner.SagaOf(IntIn(f[2], 1, 7, line));
-            s.Mask = IntIn(f[3], 0, 31, line);
+            SagaProgress s = owner.SagaOf(IntIn(f[2], 1, Sagas.Count, line));
+            s.Mask = IntIn(f[3], 0, Sagas.AllChapters, line);
             s.Awarded = IntIn(f[4], 0, 2, line);
             break;
           }
@@ -407,7 +407,7 @@ namespace LanneRix.Core {
           case "sea": {
             Need(f, 5, line);
             Profile owner = OwnerOf(st, f[1], line);
-            owner.SeaMask = IntIn(f[2], 0, 31, line);
+            owner.SeaMask = IntIn(f[2], 0, Sagas.AllChapters, line);
             owner.SeaAwarded = IntIn(f[3], 0, 2, line);
             owner.SeaMeters = Fields.LongAt(f[4], line);
             // LongAt has no range of its own, so negative distance is checked here.
@@ -429,7 +429,7 @@ namespace LanneRix.Core {
             // same bounds as a quarry line, and whichever line comes later wins.
             Profile o = OwnerOf(st, f[1], line);
             o.QuarryKills[0] = NonNegative(f[2], line);
-            o.QuarryAwarded[0] = IntIn(f[3], 0, 4, line);
+            o.QuarryAwarded[0] = IntIn(f[3], 0, Quarry.Tiers, line);
             break;
           }
           case "searight": {
@@ -460,7 +460,7 @@ namespace LanneRix.Core {
               string.Format("строка {0}: неизвестный вид добычи «{1}»", line, f[2]));
             Profile o = OwnerOf(st, f[1], line);
             o.QuarryKills[kind.Index] = NonNegative(f[3], line);
-            o.QuarryAwarded[kind.Index] = IntIn(f[4], 0, 4, line);
+            o.QuarryAwarded[kind.Index] = IntIn(f[4], 0, Quarry.Tiers, line);
             break;
           }
           default:
@@ -517,9 +517,9 @@ namespace LanneRix.Core {
     /// </summary>
     static float PercentAt(string s, int line) {
       float v = Fields.FloatAt(s, line);
-      if (!(v >= 0f && v <= 25f))
+      if (!(v >= 0f && v <= Affixes.HardMaxPercent))
         throw new FormatException(string.Format(
-          "строка {0}: {1} — вне пределов 0..{2}", line, s, 25f));
+          "строка {0}: {1} — вне пределов 0..{2}", line, s, Affixes.HardMaxPercent));
       return v;
     }
 
