@@ -73,8 +73,8 @@ namespace LanneRix.Core
         /// </summary>
         private static string RankNames()
         {
-            var p = new string[4];
-            for (int i = 0; i < 4; i++) p[i] = Ranks.Name(i);
+            var p = new string[Ranks.Count];
+            for (int i = 0; i < Ranks.Count; i++) p[i] = Ranks.Name(i);
             return string.Join(" / ", p);
         }
 
@@ -162,22 +162,22 @@ namespace LanneRix.Core
                 Ranks.Name(0), Ranks.Name(1), s.RankXp[1], Ranks.Name(2), s.RankXp[2],
                 Ranks.Name(3), s.RankXp[3])
                 + "Кроме опыта, каждому рангу нужна глава «Пути мастера» («Саги» → «Мастер»).");
-            // The biome levels 3 and 5, the item counts 3 and 8, and the three distinct wearers
-            // are literals here. They are not read from PathSettings.
+            // The biome levels, the item counts and the distinct wearers come from the Chapters
+            // constants. They are not read from PathSettings.
             p.Lines.Add("Главы Кузнеца, Бронника и Оружейника: I — изделие Добротного "
-                + string.Format("качества или лучше; II — Добротное изделие уровня «{0}» и выше и ", Tiers.Biome(3))
-                + string.Format("{0} ваших изделия, надетых другими игроками; ", 3)
+                + string.Format("качества или лучше; II — Добротное изделие уровня «{0}» и выше и ", Tiers.Biome(Chapters.Chapter2Tier))
+                + string.Format("{0} ваших изделия, надетых другими игроками; ", Chapters.Chapter2Worn)
                 + string.Format("III — Отменное изделие уровня «{0}» и выше и {1} изделий, надетых другими, ",
-                    Tiers.Biome(5), 8)
-                + string.Format("среди надевших — {0} разных игрока.", 3));
+                    Tiers.Biome(Chapters.Chapter3Tier), Chapters.Chapter3Worn)
+                + string.Format("среди надевших — {0} разных игрока.", Chapters.Chapter3Wearers));
             // The Herbalist's chapter requirements come from the Chapters helper for chapters 1 to
             // 3, and the paragraph appears only when that craft is enabled.
             if (s.HerbalistEnabled)
                 p.Lines.Add("Главы Знахаря — разные рецепты: I — " + Chapters.RecipesFor(1) + "; "
                     + "II — " + Chapters.RecipesFor(2) + ", из них " + Chapters.HighRecipesFor(2)
-                    + string.Format(" уровня «{0}» и выше; ", Tiers.Biome(3))
+                    + string.Format(" уровня «{0}» и выше; ", Tiers.Biome(Chapters.Chapter2Tier))
                     + "III — " + Chapters.RecipesFor(3) + ", из них " + Chapters.HighRecipesFor(3)
-                    + string.Format(" уровня «{0}» и выше.", Tiers.Biome(5)));
+                    + string.Format(" уровня «{0}» и выше.", Tiers.Biome(Chapters.Chapter3Tier)));
             // Each XP amount is its setting multiplied by the item's biome level. For example,
             // CraftXpPerTier 10 on a level-3 item gives 30, for the first DailyFullCrafts
             // identical items in each period.
@@ -244,26 +244,26 @@ namespace LanneRix.Core
         private static HelpPage SagaPage(PathSettings s, HelpContext c)
         {
             var p = Page(PageSaga);
-            // The seven biomes and five chapters are literals in this sentence.
-            p.Lines.Add(string.Format("В каждом из {0} биомов — сага из {1} глав. Глава засчитывается сама ", 7, 5)
+            // The seven biomes and five chapters come from Sagas.Count and Sagas.Chapters.
+            p.Lines.Add(string.Format("В каждом из {0} биомов — сага из {1} глав. Глава засчитывается сама ", Sagas.Count, Sagas.Chapters)
                 + "за победу в событии этого биома; порядок любой. "
                 + "Подсказка «как получить» стоит под каждой невыполненной главой («Саги» → «Биомы»).");
             var chapters = new List<string>();
             // The loop variable is c2 because c already names the context. Each hint has its first
             // letter lowered and trailing periods trimmed, so it fits inside one sentence joined
             // by semicolons.
-            for (int c2 = 0; c2 < 5; c2++)
+            for (int c2 = 0; c2 < Sagas.Chapters; c2++)
                 chapters.Add(Sagas.ChapterName(c2) + " — " + Lower(ChapterHints.Saga(c2, 0)).TrimEnd('.'));
             p.Lines.Add("Главы: " + string.Join("; ", chapters) + ".");
             p.Lines.Add(string.Format("Сага пройдена — {0} из {1} глав: титул «Покоритель», руна судьбы биома и "
-                + "постройки молота (ниже). ", s.SagaChaptersToPass, 5)
-                + string.Format("Полная — все {0}: титул «Хранитель», усиленная руна и Печать саги. ", 5)
+                + "постройки молота (ниже). ", s.SagaChaptersToPass, Sagas.Chapters)
+                + string.Format("Полная — все {0}: титул «Хранитель», усиленная руна и Печать саги. ", Sagas.Chapters)
                 + "За полные саги Равнин, Туманных и Пепельных земель — ещё и особые инструменты: "
                 + "Мотыга Ивальди, Топор Вёлунда, Кирка Синдри.");
             // Renown per chapter scales with the biome level, from 1 for the first biome to 7 for
             // the last. The pass and full rewards are given only as multipliers.
             p.Lines.Add(string.Format("Слава: за главу — {0} × уровень биома (Луга — 1, Пепельные земли — {1}), ",
-                    s.SagaChapterRenownPerTier, 7)
+                    s.SagaChapterRenownPerTier, Sagas.Count)
                 + string.Format("за пройденную сагу — {0} ×, за полную — {1} ×.",
                     s.SagaPassRenownPerTier, s.SagaFullRenownPerTier));
             p.Lines.Add("Печать саги одноразовая, её можно передать: мастер с ней в сумке создаёт "
@@ -304,14 +304,14 @@ namespace LanneRix.Core
             var p = Page(PageRoads);
             var chapters = new List<string>();
             // Same hint handling as SagaPage, but the Sea hints also receive the settings.
-            for (int c2 = 0; c2 < 5; c2++)
+            for (int c2 = 0; c2 < Sagas.Chapters; c2++)
                 chapters.Add(Sea.ChapterName(c2) + " — " + Lower(ChapterHints.Sea(c2, s)).TrimEnd('.'));
-            p.Lines.Add(string.Format("Морская сага — {0} глав, порядок любой: ", 5) + string.Join("; ", chapters) + ".");
+            p.Lines.Add(string.Format("Морская сага — {0} глав, порядок любой: ", Sagas.Chapters) + string.Join("; ", chapters) + ".");
             // Right returns an empty string for a ship definition that is not set, so the ship
             // clause simply disappears from the pass or full sentence. The widow ship sentence is
             // added only when SeaShipWidow is set.
             p.Lines.Add(string.Format("Пройдена ({0} из {1} глав) — титул «{2}»{3}. ",
-                    s.SagaChaptersToPass, 5, Sea.Title(false), Right(s.SeaShipPass, c))
+                    s.SagaChaptersToPass, Sagas.Chapters, Sea.Title(false), Right(s.SeaShipPass, c))
                 + "Полная — титул «" + Sea.Title(true) + "»" + Right(s.SeaShipFull, c) + "."
                 + (s.SeaShipWidow != null ? " Полная сага вместе с титулом «Укротивший вдову» (отразите "
                     + "месть Ледяной вдовы) — право освятить корабль «" + s.SeaShipWidow.Name
@@ -396,9 +396,9 @@ namespace LanneRix.Core
                 // The craft rune unlocks at rank 2 and is strengthened at rank 3. The
                 // strengthening multiplier is formatted by Num.
                 p.Lines.Add(string.Format("Руна биома открывается, когда его сага пройдена ({0} из {1} глав), "
-                    + "и усиливается полной сагой. ", s.SagaChaptersToPass, 5)
-                    + "Руна ремесла открывается на ранге «" + Ranks.Name(2) + "» и усиливается на ранге «"
-                    + Ranks.Name(3) + "»; после смены ремесла она остаётся. "
+                    + "и усиливается полной сагой. ", s.SagaChaptersToPass, Sagas.Chapters)
+                    + "Руна ремесла открывается на ранге «" + Ranks.Name(Runes.OpenRank) + "» и усиливается на ранге «"
+                    + Ranks.Name(Runes.KeeperRank) + "»; после смены ремесла она остаётся. "
                     + "Усиленная руна: проценты × " + Num(s.RuneKeeperMultiplier) + ", сопротивление — на уровень выше.");
             }
             p.Lines.Add("Титул выбирается на вкладке «Герой»; он виден над головой и в чате. "

@@ -237,13 +237,13 @@ namespace LanneRix.Core
             // shown instead of a date.
             var when = p.SwitchedAt > 0 ? Date(p.SwitchedAt, s.ResetOffsetHours) : "—";
             var title = Titles.Name(p.Title);
-            // Each craft line shows chapters out of a fixed 3. The period line sums Made over all
-            // items for the period's craft count.
+            // Each craft line shows chapters out of Chapters.Count. The period line sums Made over
+            // all items for the period's craft count.
             return p.Name + " (" + p.Key + ")\nРемесло: " + Crafts.Name(p.Craft) + ", выбрано " + when + "\n"
-                + string.Format("Кузнец: {0} опыта, глав {1}/{2}; ", p.Smith.Xp, p.Smith.Chapters, 3)
-                + string.Format("Бронник: {0} опыта, глав {1}/{2}\n", p.Armorer.Xp, p.Armorer.Chapters, 3)
-                + string.Format("Оружейник: {0} опыта, глав {1}/{2}; ", p.Fletcher.Xp, p.Fletcher.Chapters, 3)
-                + string.Format("Знахарь: {0} опыта, глав {1}/{2}, рецептов {3}\n", p.Herbalist.Xp, p.Herbalist.Chapters, 3, p.Recipes.Count)
+                + string.Format("Кузнец: {0} опыта, глав {1}/{2}; ", p.Smith.Xp, p.Smith.Chapters, Chapters.Count)
+                + string.Format("Бронник: {0} опыта, глав {1}/{2}\n", p.Armorer.Xp, p.Armorer.Chapters, Chapters.Count)
+                + string.Format("Оружейник: {0} опыта, глав {1}/{2}; ", p.Fletcher.Xp, p.Fletcher.Chapters, Chapters.Count)
+                + string.Format("Знахарь: {0} опыта, глав {1}/{2}, рецептов {3}\n", p.Herbalist.Xp, p.Herbalist.Chapters, Chapters.Count, p.Recipes.Count)
                 + string.Format("Слава: {0}; титул: {1}\n", p.Renown, title == "" ? "нет" : title)
                 + string.Format("Изделий: {0}, надеты другими: {1}\n", made, worn)
                 + string.Format("Период {0}: созданий {1}, улучшений {2}, бонусов за надевание {3}, ", p.PeriodId, p.Made.Values.Sum(), p.Upgrades, p.Worn)
@@ -301,7 +301,7 @@ namespace LanneRix.Core
             var where = string.IsNullOrEmpty(deed) ? "" : " (" + deed + ")";
             // Progress is always shown out of 5 chapters.
             return string.Format("Сага {0}: глава «{1}»{2} — +{3} Славы ({4}/{5})",
-                Sagas.Genitive(tier), Sagas.ChapterName(chapter), where, renown, done, 5);
+                Sagas.Genitive(tier), Sagas.ChapterName(chapter), where, renown, done, Sagas.Chapters);
         }
 
         public static string SagaPassed(string name, int tier)
@@ -321,7 +321,7 @@ namespace LanneRix.Core
 
         public static string SeaChapter(int chapter, int renown, int done)
         {
-            return string.Format("Морская сага: глава «{0}» — +{1} Славы ({2}/{3})", Sea.ChapterName(chapter), renown, done, 5);
+            return string.Format("Морская сага: глава «{0}» — +{1} Славы ({2}/{3})", Sea.ChapterName(chapter), renown, done, Sagas.Chapters);
         }
 
         public static string SeaPassed(string name)
@@ -562,8 +562,8 @@ namespace LanneRix.Core
             // thresholds.
             var stats = Chapters.CollectRecipes(p.Recipes);
             var text = new StringBuilder(p.Name + ": рецептов Знахаря " + stats.Recipes
-                + " (уровня «" + Tiers.Biome(3) + "» и выше — " + stats.Tier3
-                + ", «" + Tiers.Biome(5) + "» и выше — " + stats.Tier5 + ")");
+                + " (уровня «" + Tiers.Biome(Chapters.Chapter2Tier) + "» и выше — " + stats.Tier3
+                + ", «" + Tiers.Biome(Chapters.Chapter3Tier) + "» и выше — " + stats.Tier5 + ")");
             // Recipes are listed by tier first, then by key compared ordinally, each with its
             // tier's biome name.
             foreach (var kv in p.Recipes.OrderBy(x => x.Value).ThenBy(x => x.Key, StringComparer.Ordinal))
