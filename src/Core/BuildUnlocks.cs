@@ -74,10 +74,10 @@ namespace LanneRix.Core
             if (int.TryParse(code, NumberStyles.None, CultureInfo.InvariantCulture, out int n))
             {
                 tier = n;
-                return tier >= 1 && tier <= 7;
+                return tier >= 1 && tier <= Sagas.Count;
             }
             // Biome codes for tiers 1 to 7 are compared case-insensitively.
-            for (int i = 1; i <= 7; i++)
+            for (int i = 1; i <= Sagas.Count; i++)
             {
                 if (string.Equals(code, Sagas.BiomeCode(i), StringComparison.OrdinalIgnoreCase))
                 {

@@ -236,7 +236,7 @@ namespace LanneRix.Core
                         CartFile.Need(f, 2, no);
                         // Only version 1 is accepted; any other integer throws, and so does text
                         // that is not a number.
-                        if (Fields.IntAt(f[1], no) != 1) throw new System.FormatException(
+                        if (Fields.IntAt(f[1], no) != Version) throw new System.FormatException(
                             "строка " + no + ": версия " + f[1] + " не поддерживается");
                         break;
                     case "dome":

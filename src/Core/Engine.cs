@@ -192,7 +192,7 @@ namespace LanneRix.Core
             List<string> list = new List<string>();
             foreach (Craft craft in Crafts.All)
                 Add(list, TopCraft(p, craft));
-            for (int tier = 1; tier <= 7; tier++)
+            for (int tier = 1; tier <= Sagas.Count; tier++)
                 Add(list, TopSaga(p, tier));
             Add(list, TopSea(p));
             foreach (QuarryKind kind in Quarry.Kinds)

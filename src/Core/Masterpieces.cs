@@ -43,8 +43,8 @@ namespace LanneRix.Core
 
         public static float ForgeBonus(Craft playerCraft, int rank, ItemKind kind, int[] byRank)
         {
-            // A craft value of 0 gets no bonus.
-            if (playerCraft == 0) return 0f;
+            // Craft.None gets no bonus.
+            if (playerCraft == Craft.None) return 0f;
             // A bonus is paid only for the player's own craft and a rank inside the array. Any
             // other case gives zero.
             if (Crafts.Of(kind) == playerCraft && byRank != null && rank >= 0 && rank < byRank.Length)

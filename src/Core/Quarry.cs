@@ -27,7 +27,7 @@ namespace LanneRix.Core
         public string Title(int tier)
         {
             // Tiers outside 1..4, or beyond the titles given, produce an empty title.
-            if (tier < 1 || tier > 4 || tier > Titles.Length)
+            if (tier < 1 || tier > Quarry.Tiers || tier > Titles.Length)
                 return "";
             return Titles[tier - 1];
         }
