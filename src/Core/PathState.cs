@@ -351,9 +351,9 @@ namespace LanneRix.Core
             // Example: with DailyFullCrafts 2, CraftXpPerTier 10 and tier 4, the first two crafts
             // of one prefab give 40 each and the third gives 0, but it is still recorded and can
             // still roll a grade.
-            p.Made.TryGetValue(prefab, out int idx);
-            p.Made[prefab] = idx + 1;
-            o.Xp = idx < s.DailyFullCrafts ? s.CraftXpPerTier * tier : 0;
+            p.Made.TryGetValue(prefab, out int made);
+            p.Made[prefab] = made + 1;
+            o.Xp = made < s.DailyFullCrafts ? s.CraftXpPerTier * tier : 0;
 
             // A masterpiece needs the caller's masterpiece flag, a prepared name, the third
             // chapter, a passed cooldown, a positive clamped percent and at least two affixes for
@@ -1078,7 +1078,7 @@ namespace LanneRix.Core
         private void FulfilOrder(PathSettings s, ItemRecord rec, string wearerKey, long period, long now, Outcome o)
         {
             // самый ранний подходящий заказ того, кто надел изделие
-            OrderRecord o1 = null;
+            OrderRecord match = null;
             foreach (OrderRecord order in Orders.Values)
             {
                 if (order.ItemUid == rec.Uid) return;
@@ -1086,31 +1086,31 @@ namespace LanneRix.Core
                     || rec.Grade < order.MinGrade || rec.Created < order.Created) continue;
                 // Dictionary order is not guaranteed, so the id comparison keeps the lowest-id
                 // candidate whatever the iteration order.
-                if (o1 != null && o1.Id < order.Id) continue;
+                if (match != null && match.Id < order.Id) continue;
                 string taker = MasterOrders.TakerOf(s, order, now);
                 string reservedFor = taker != "" ? taker : order.Master;
                 if (reservedFor != "" && rec.Crafter != reservedFor) continue;
                 // свой персонаж заказчика — ни денег, ни работы, ни закрытия заказа из-за собственной шапки
                 if (Profile.PlayerOf(rec.Crafter, s.AltsAreOthers) == Profile.PlayerOf(order.Customer, s.AltsAreOthers)) continue;
-                o1 = order;
+                match = order;
             }
-            if (o1 == null) return;
+            if (match == null) return;
             // The order closes and the master's payout is created before the profile lookup, so
             // the coins are owed even when the master has no profile.
-            Close(o1, OrderState.Done, now);
-            o1.ItemUid = rec.Uid;
-            o1.DoneBy = rec.Crafter;
-            AddPayout(o1, rec.Crafter, false, now);
-            o.Order = o1;
-            string title = PathTexts.OrderTitle(o1, ItemName(o1.Prefab));
+            Close(match, OrderState.Done, now);
+            match.ItemUid = rec.Uid;
+            match.DoneBy = rec.Crafter;
+            AddPayout(match, rec.Crafter, false, now);
+            o.Order = match;
+            string title = PathTexts.OrderTitle(match, ItemName(match.Prefab));
             if (!Profiles.TryGetValue(rec.Crafter, out Profile p))
             {
                 // профиля мастера нет: монеты без Славы и опыта
-                o.Notes.Add(new KeyValuePair<string, string>(o1.Customer, "Заказ " + title + " выполнен."));
+                o.Notes.Add(new KeyValuePair<string, string>(match.Customer, "Заказ " + title + " выполнен."));
                 return;
             }
             Roll(p, period);
-            string text = $"плата {o1.Coins} монет придёт в сумку";
+            string text = $"плата {match.Coins} монет придёт в сумку";
             // Renown and experience for orders are capped per period by OrderRewardsPerDay; coins
             // are not. Example: 5 renown per tier and a tier 4 item give 20 renown. Experience
             // also needs the master to still practise the item's craft, and OrderDeedTier is set
@@ -1132,8 +1132,8 @@ namespace LanneRix.Core
             }
             else
                 text += $"; награды за заказы на этот период исчерпаны ({s.OrderRewardsPerDay})";
-            o.Notes.Add(new KeyValuePair<string, string>(p.Key, "Заказ " + title + " выполнен — " + NameOf(o1.Customer) + " носит ваше изделие: " + text + "."));
-            o.Notes.Add(new KeyValuePair<string, string>(o1.Customer, $"Заказ {title} выполнен мастером {p.Name}: плата {o1.Coins} монет передана мастеру."));
+            o.Notes.Add(new KeyValuePair<string, string>(p.Key, "Заказ " + title + " выполнен — " + NameOf(match.Customer) + " носит ваше изделие: " + text + "."));
+            o.Notes.Add(new KeyValuePair<string, string>(match.Customer, $"Заказ {title} выполнен мастером {p.Name}: плата {match.Coins} монет передана мастеру."));
         }
 
         /// <summary>

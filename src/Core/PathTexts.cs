@@ -114,9 +114,9 @@ namespace LanneRix.Core
                 var taker = MasterOrders.TakerOf(s, o, now);
                 // Awaiting takes precedence over taken: an order waiting for payment is never
                 // labelled "взят", even if TakerOf returns someone.
-                var line = o.State == OrderState.Unpaid ? "ждёт оплаты" : (taker != "" ? "взят" : "открыт");
+                var state = o.State == OrderState.Unpaid ? "ждёт оплаты" : (taker != "" ? "взят" : "открыт");
                 text.Append('\n').Append(string.Format("№{0} · {1} · {2} ур. {3} · не хуже: {4} · {5} монет · ",
-                    o.Id, line, o.Prefab, o.Tier, Grades.Name(o.MinGrade), o.Coins)
+                    o.Id, state, o.Prefab, o.Tier, Grades.Name(o.MinGrade), o.Coins)
                     + "заказчик " + st.NameOf(o.Customer) + " · мастер " + (o.Master == "" ? "любой" : st.NameOf(o.Master)));
                 if (taker != "")
                 {

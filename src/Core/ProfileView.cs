@@ -305,9 +305,9 @@ namespace LanneRix.Core
             AddOrders(data, cfg, p, key, now, v);
             if (p.Craft == Craft.None)
                 return v;
-            var b = p.Of(p.Craft);
+            var prog = p.Of(p.Craft);
             // The rank is the number of chapters resolved for the current craft.
-            var rank = b.Chapters;
+            var rank = prog.Chapters;
             v.Rank = rank;
             // Grand master needs the top rank and items defined for the craft. The Masterpiece
             // only shows when the percentage is above zero.
@@ -317,7 +317,7 @@ namespace LanneRix.Core
             var mpShelf = PathState.NextMasterpieceAt(cfg, p);
             if (now < mpShelf)
                 v.MasterpieceNext = PathTexts.Date(mpShelf, cfg.ResetOffsetHours);
-            v.Xp = b.Xp;
+            v.Xp = prog.Xp;
             v.NextXp = Ranks.NextXp(rank, cfg.RankXp);
             // GoodChance and FineChance are indexed by rank, so both arrays must cover ranks 0 to
             // 3.
@@ -343,8 +343,8 @@ namespace LanneRix.Core
             {
                 var ch = new ChapterView { Number = n, Name = Chapters.Name(n), Done = rank >= n };
                 ch.Conditions.AddRange(herbalist
-                    ? Chapters.RecipeConditions(n, recipes, b.Xp, cfg.RankXp[n])
-                    : Chapters.Conditions(n, evidence, b.Xp, cfg.RankXp[n]));
+                    ? Chapters.RecipeConditions(n, recipes, prog.Xp, cfg.RankXp[n])
+                    : Chapters.Conditions(n, evidence, prog.Xp, cfg.RankXp[n]));
                 // A chapter already reached is shown as fully met, whatever the current evidence
                 // says.
                 if (ch.Done)

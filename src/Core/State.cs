@@ -35,10 +35,10 @@ namespace LanneRix.Core {
       // Collects tab-joined crafter and craft-code pairs for items made in a StoredApart craft.
       // The profile loop matches them against the profile key to decide whether to write a
       // progress line with zero progress.
-      HashSet<string> inProfiles = new HashSet<string>();
+      HashSet<string> crafterCrafts = new HashSet<string>();
       foreach (ItemRecord i in st.Items.Values)
         if (Array.IndexOf(StoredApart, i.Craft) >= 0)
-          inProfiles.Add(i.Crafter + "\t" + Crafts.Code(i.Craft));
+          crafterCrafts.Add(i.Crafter + "\t" + Crafts.Code(i.Craft));
 
       foreach (Profile p in st.Profiles.Values) {
         // Fourteen fields in all, matching Need(f, 14) in Parse. Smith and armorer progress are
@@ -80,7 +80,7 @@ namespace LanneRix.Core {
         foreach (Craft c in StoredApart) {
           CraftProgress g = p.Of(c);
           if (g.Xp == 0 && g.Chapters == 0 && p.Craft != c
-              && !inProfiles.Contains(p.Key + "\t" + Crafts.Code(c))) continue;
+              && !crafterCrafts.Contains(p.Key + "\t" + Crafts.Code(c))) continue;
           Fields.Line(o, "progress", p.Key, Crafts.Code(c), Fields.I(g.Xp), Fields.I(g.Chapters));
         }
         if (p.Recipes.Count > 0)
