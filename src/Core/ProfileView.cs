@@ -116,7 +116,7 @@ namespace LanneRix.Core
         public double SwitchDays;     // the full cooldown in days
         public int KeepPercent;       // XP share a switch keeps
 
-        // Lucky Yield and the stack-XP day cap (crafting-progression).
+        // Lucky Yield and the stack-XP day cap.
         public float YieldChance;     // the chance the crafted stack comes out X1..orange
         public int StackXpLeft;       // orange/white bonus drops still worth XP today, until reset
         public int StackXpPerDay;     // the daily cap itself (0 = off)
