@@ -34,10 +34,9 @@ namespace LanneRix
         /// </summary>
         private static float _nextScan;
         /// <summary>
-        /// Set once the destruction handler is attached, so it is attached a single time to each
-        /// object manager; a world reloaded in the same process has a new one.
+        /// The object manager the destruction handler is attached to, so it is attached a single
+        /// time to each; a world reloaded in the same process has a new one.
         /// </summary>
-        private static bool _hooked;
         private static ZDOMan _hookedMan;
         /// <summary>
         /// Set before the boot check body runs, so a check that throws is not retried.
@@ -89,13 +88,12 @@ namespace LanneRix
             // Nothing runs until the world managers exist, and nothing runs while ServerSide
             // reports a broken state.
             if (ZDOMan.instance == null || ZNetScene.instance == null || ServerSide.BrokenReason != null) return;
-            if (!_hooked || _hookedMan != ZDOMan.instance)
+            if (_hookedMan != ZDOMan.instance)
             {
                 // Removing before adding keeps a single subscription even if the handler was
                 // already attached.
                 ZDOMan.instance.m_onZDODestroyed -= OnDestroyed;
                 ZDOMan.instance.m_onZDODestroyed += OnDestroyed;
-                _hooked = true;
                 _hookedMan = ZDOMan.instance;
             }
 
