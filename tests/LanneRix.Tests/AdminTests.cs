@@ -26,13 +26,7 @@ namespace LanneRix.Tests
         private static string Admin(string line) => World.Admin(line, AdminName, "Steam_76561198000000099");
 
         /// <summary>A new player logs in; the plugin's client half serves them until World.Use(World.Client).</summary>
-        private static GameSession.Side Join(string name, long id)
-        {
-            var side = World.Session.Connect(name, "Steam_" + id, id, new Vector3(20f, 30f, 20f));
-            World.Use(side);
-            World.Run(6f);
-            return side;
-        }
+        private static GameSession.Side Join(string name, long id) => World.Join(name, id, new Vector3(20f, 30f, 20f));
 
         private static string KeyOf(long id, string name) => Profile.KeyOf("Steam_" + id, name);
 

@@ -14,13 +14,7 @@ namespace LanneRix.Tests
     public class RuneTests
     {
         /// <summary>A new player, served by the plugin's client half, once the server's scan (5 s) has bound the profile.</summary>
-        private static Player Join(string name, long id)
-        {
-            GameSession.Side side = World.Session.Connect(name, "Steam_" + id, id, new Vector3(id % 100, 30f, 50f));
-            World.Use(side);
-            World.Run(6f);
-            return side.LocalPlayer;
-        }
+        private static Player Join(string name, long id) => World.Join(name, id, new Vector3(id % 100, 30f, 50f)).LocalPlayer;
 
         /// <summary>The player earns a hunt title (kills through the admin verb) and chooses it; the server sends the titles.</summary>
         private static void Title(string name, string kind, int kills, string code)

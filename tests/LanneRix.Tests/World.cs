@@ -49,6 +49,15 @@ namespace LanneRix.Tests
             }
         }
 
+        /// <summary>A new player logs in and is served by the plugin's client half, once the server's scan (5 s) has bound its profile.</summary>
+        public static GameSession.Side Join(string name, long id, UnityEngine.Vector3 at)
+        {
+            var side = Session.Connect(name, "Steam_" + id, id, at);
+            Use(side);
+            Run(6f);
+            return side;
+        }
+
         /// <summary>An admin line for the admin channel, run by the server's next frames; returns the reply.</summary>
         public static string Admin(string line, string admin = "admin", string adminId = "")
         {

@@ -92,9 +92,7 @@ namespace LanneRix.Tests
         {
             World.Session.Enter(World.Client);
             var at = new Vector3(400f, 30f, 400f);
-            var ulf = World.Session.Connect("Ульв", "Steam_76561198000000802", 76561198000000802L, at);
-            World.Use(ulf);
-            World.Run(6f);
+            var ulf = World.Join("Ульв", 76561198000000802L, at);
             Admin("path kills serpent Ульв +9");
             int bjorn = ServerSide.State.ByPlayerId(76561198000000001L).QuarryKills[0];
 
@@ -126,9 +124,7 @@ namespace LanneRix.Tests
             PluginConfig.HuntKinds[0].Rewards.Value = "hunt_horn";
             PluginConfig.HuntKinds[0].Damage.Value = 2.5f;
             var at = new Vector3(-3000f, 30f, 3000f);
-            var ivar = World.Session.Connect("Ивар", "Steam_76561198000000803", 76561198000000803L, at);
-            World.Use(ivar);
-            World.Run(6f);
+            var ivar = World.Join("Ивар", 76561198000000803L, at);
 
             Assert.Contains("Ёрмунганд", Admin("path hunt start serpent Ивар"));
             World.Run(5f);
@@ -258,9 +254,7 @@ namespace LanneRix.Tests
         {
             World.Session.Enter(World.Client);
             var at = new Vector3(2500f, 40f, 2500f);
-            var halv = World.Session.Connect("Хаскульд", "Steam_76561198000000805", 76561198000000805L, at);
-            World.Use(halv);
-            World.Run(6f);
+            var halv = World.Join("Хаскульд", 76561198000000805L, at);
             var player = halv.LocalPlayer;
             player.m_noPlacementCost = true;
             Assert.True(player.TryPlacePiece(ZNetScene.instance.GetPrefab("Cart").GetComponent<Piece>()));
@@ -347,9 +341,7 @@ namespace LanneRix.Tests
             World.Session.Enter(World.Client);
             const long id = 76561198000000806L;
             var at = new Vector3(-2500f, 40f, -2500f);
-            var gunnar = World.Session.Connect("Гисли", "Steam_76561198000000806", id, at);
-            World.Use(gunnar);
-            World.Run(6f);
+            var gunnar = World.Join("Гисли", id, at);
             World.Session.Enter(World.Session.Server);
             Elralix.Deeds.DeedBus.Publish("trial", "kell", 3, "victory", new[] { id }, new[] { "Гисли" }, null);
             Elralix.Deeds.DeedBus.Publish("trial", "kell_plus", 4, "victory", new[] { id }, new[] { "Гисли" }, null);
